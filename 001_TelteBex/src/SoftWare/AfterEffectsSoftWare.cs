@@ -1,0 +1,356 @@
+using Newtonsoft.Json;
+using NLog;
+using TelteBex.Base;
+using TelteBex.Model;
+using TelteBex.Util;
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace TelteBex.SoftWare
+{
+    /// <summary>
+    /// AfterEffects软件解析输出类
+    /// </summary>
+    public class AfterEffectsSoftWare : SoftWareBase
+    {
+        private static Logger log = LogManager.GetCurrentClassLogger();
+
+        #region 重载分析（直调现有的解析引擎）
+        /// <summary>
+        /// 执行软件分析
+        /// </summary>
+        /// <param name="tjn"></param>
+        /// <returns></returns>
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        {
+            ResultModel mr = new ResultModel();
+            mr.TaskInfo = tjn;
+            //1.先执行硬分析：AEanalize
+            string command = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "AEanalize.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+
+            string output = string.Empty;
+            string err = string.Empty;
+            LogHelp.WirteLog(string.Format("开始执行硬解析,命令：{0}", command), 0);
+            log.Info(string.Format("开始执行硬解析,命令：{0}", command));
+            if (!CmdHelp.ExecuteByCmd(command, ref output, ref err))
+            {
+                LogHelp.WirteLog(string.Format("硬解析执行失败，原因：{0}", output), 1);
+                log.Error(string.Format("硬解析执行失败，原因：{0}", output));
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "硬解析失败";
+                return mr;
+            }
+            LogHelp.WirteLog(string.Format("硬解析执行成功,返回内容：{0}", command), 0);
+            log.Info(string.Format("硬解析执行成功,返回内容：{0}", command));
+
+            //3.执行硬分析后取出相应的json分析结果
+            string analysisFilePath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            if (!File.Exists(analysisFilePath))
+            {
+                LogHelp.WirteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath), 1);
+                log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath));
+                mr.ExecutingState = -1;
+                mr.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath);
+                return mr;
+            }
+            //4.读取解析的json
+            string appstr = File.ReadAllText(analysisFilePath);
+            dynamic odk = JsonConvert.DeserializeObject<dynamic>(appstr);
+            string softWareVersion = odk?.applications?.softwareconfig?.version?.ToString();
+            if (softWareVersion == null)
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "无法解析出软件版本";
+                return mr;
+            }
+            SoftWareModel sftModel = GlobalProperty.SoftWareList.Find(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == 6 && m.SoftWareName.Split('-')[1] == softWareVersion);
+            if (sftModel == null)
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = string.Format("当前文件为AE{0}文件，本地未安装AE{1}版本", softWareVersion, softWareVersion);
+                return mr;
+            }
+
+            string preferencesFilePath = Environment.GetEnvironmentVariable("AppData") + "\\Adobe\\After Effects\\" + sftModel.SoftWareName.Split('-')[0];
+            string settingPath = string.Empty;
+            if (File.Exists(preferencesFilePath + string.Format("\\Adobe After Effects {0} 设置.txt", sftModel.SoftWareName.Split('-')[0])))
+            {
+                settingPath = preferencesFilePath + string.Format("\\Adobe After Effects {0} 设置.txt", sftModel.SoftWareName.Split('-')[0]);
+            }
+            if (File.Exists(preferencesFilePath + string.Format("\\Adobe After Effects {0} Prefs.txt", sftModel.SoftWareName.Split('-')[0])))
+            {
+                settingPath = preferencesFilePath + string.Format("\\Adobe After Effects {0} Prefs.txt", sftModel.SoftWareName.Split('-')[0]);
+            }
+
+            if (string.IsNullOrWhiteSpace(settingPath))
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "请先启动AE软件再进行分析";
+                return mr;
+            }
+            if (File.Exists(settingPath + "-temp"))
+            {
+                File.Delete(settingPath + "-temp");
+            }
+            File.Copy(settingPath, settingPath + "-temp");
+            //5.获取当前AE中是否勾选了允许脚本写入文件和访问网络，如果没有则修改
+            string pro_file = IniHelper.Ini_Read("\"Main Pref Section v2\"", "\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\"", settingPath);
+            if (string.IsNullOrEmpty(pro_file) || pro_file.Equals("0"))
+            {
+                IniHelper.Ini_Write("\"Main Pref Section v2\"", "\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\"", "1", settingPath);
+            }
+            //6.执行「AE插件解析脚本」
+            mr = ExecuteSoftAnalysisScript(appstr, sftModel.SoftWareStartPath, tjn);
+
+            //7.将原本的首选项文件进行还原
+            if (File.Exists(settingPath))
+            {
+                File.Delete(settingPath);
+            }
+            File.Copy(settingPath + "-temp", settingPath);
+
+            //8.拿取解析的到的日志文件
+            if (mr.ExecutingState != 1)
+            {
+                return mr;
+            }
+            string analysisLogPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            if (!File.Exists(analysisLogPath))
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "没有找到analysis.log文件";
+                return mr;
+            }
+            var encoding = Encoding.Default;
+            string strappinfo = File.ReadAllText(analysisLogPath, encoding);
+
+            if (string.IsNullOrEmpty(strappinfo))
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return mr;
+            }
+            //9.判断解析的内容是否不为空
+            dynamic ojson = JsonConvert.DeserializeObject<dynamic>(strappinfo);
+            if (string.IsNullOrEmpty(ojson.analysis_log?.ToString()))
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return mr;
+            }
+
+            //10.将AE脚本解析到的日志组装成分析结果
+            AnalysisJsonObj ao = new AnalysisJsonObj
+            {
+                analysis_log = ojson.analysis_log?.ToString(),
+                applications = ojson.applications?.ToString(),
+                analysis_file = tjn.TaskFileName,
+                applications_uc = null,
+                settings = ojson.settings?.ToString(),
+                settings_uc = null,
+                slaves_uc = 5,
+            };
+
+            LogHelp.WirteLog("分析成功", 1);
+            log.Info("分析成功");
+            mr.ExecutingState = 1;
+            mr.ResultContext = JsonConvert.SerializeObject(ao);
+            mr.ResultInfo = "分析成功";
+            return mr;
+        }
+
+        /// <summary>
+        /// 将AE解析内容放入一个文件，再执行此脚本提取出软硬解析有效结果信息
+        /// </summary>
+        /// <param name="appstr">AE解析内容</param>
+        /// <param name="softPath">AE启动路径</param>
+        /// <param name="tjn">任务实体</param>
+        /// <returns></returns>
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        {
+            ResultModel mr = new ResultModel();
+            _ = JsonConvert.DeserializeObject<dynamic>(appstr);
+            string output = string.Empty;
+            try
+            {
+                if (!DecryptScript("AEanalize.jsx"))
+                {
+                    LogHelp.WirteLog("脚本解密失败", 0);
+                    log.Info("脚本解密失败");
+                    mr.ExecutingState = -1;
+                    mr.ResultInfo = "脚本解密失败";
+                    return mr;
+                }
+                string scriptPath = Path.Combine(GlobalProperty.PyScriptPath, "AEanalize.jsx");
+                if (!File.Exists(scriptPath))
+                {
+                    LogHelp.WirteLog("找不到解密脚本", 0);
+                    log.Info("找不到解密脚本");
+                    mr.ExecutingState = -1;
+                    mr.ResultInfo = "找不到解密脚本";
+                    return mr;
+                }
+                string err = string.Empty;
+                _ = new StringBuilder();
+                string command = "\"" + softPath + "\" -noui -s \"app.open(new File(" + ToScriptString(tjn.TaskFilePath) + "));var jsfile = File(" + ToScriptString(scriptPath) + "); var type = 1; var path =" + ToScriptString(tjn.TaskClientSavePath) + "; if (jsfile.open('r')) { var jscript = jsfile.read(); jsfile.close(); }; eval(jscript)\"";
+                LogHelp.WirteLog(string.Format("执行本地脚本命令：{0}", command), 0);
+                log.Info(string.Format("执行本地脚本命令：{0}", command));
+                _ = CmdHelp.ExecuteByCmd(command, ref err, ref output);
+                LogHelp.WirteLog(string.Format("执行命令返回内容：{0}", output), 0);
+                log.Info(string.Format("执行命令返回内容：{0}", output));
+                if (File.Exists(tjn.TaskFilePath))
+                {
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
+                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                }
+                if (File.Exists(scriptPath))
+                {
+                    File.Delete(scriptPath);
+                }
+
+                mr.ExecutingState = 1;
+                mr.ResultInfo = "软解析成功";
+                return mr;
+            }
+            catch (IOException ex2)
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = ex2.Message;
+                return mr;
+            }
+            catch (Exception ex1)
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = ex1.Message;
+                return mr;
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// 将路径转换为脚本中的单引号字符串常量
+        /// </summary>
+        private static string ToScriptString(string path)
+        {
+            return "'" + path.Replace("\\", "/").Replace("'", "\\'").Replace("\"", "\\x22") + "'";
+        }
+
+        public override bool DecryptScript(string scriptName)
+        {
+            return base.DecryptScript(scriptName);
+        }
+
+        #region 资产打包（引擎）【AE专属】
+        /// <summary>
+        /// 执行压缩文件
+        /// </summary>
+        /// <param name="tjn"></param>
+        /// <returns></returns>
+        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        {
+            ResultModel mr = new ResultModel();
+            //1.前置步骤
+            mr = ParsingHoudiniAnalysisJson(tjn, tjn.TaskFilePath);
+            if (mr.ExecutingState != 1)
+            {
+                return mr;
+            }
+            if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            {
+                mr.ExecutingState = -1;
+                mr.ResultInfo = "压缩失败";
+                return mr;
+            }
+            mr.ExecutingState = 1;
+            mr.ResultInfo = "压缩成功";
+            return mr;
+        }
+
+        /// <summary>
+        /// 解析HoudiniAnalysis.json文件
+        /// </summary>
+        /// <param name="tio">任务实例</param>
+        /// <param name="fileSourcePath">发布文件路径</param>
+        /// <returns></returns>
+        private ResultModel ParsingHoudiniAnalysisJson(TaskInfo tio, string fileSourcePath)
+        {
+            ResultModel result = new ResultModel();
+            #region 将「Python分析结果」转换为后续执行脚本所需的数据格式
+            try
+            {
+                string workSourcePath = Path.Combine(fileSourcePath, tio.TaskFileName);
+                string sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
+                string targetPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string copypath = Path.Combine(targetPath, Path.GetDirectoryName(File.ReadAllText(sourcePath)).Replace(":", ""));
+                if (!Directory.Exists(copypath))
+                {
+                    _ = Directory.CreateDirectory(copypath);
+                }
+                File.Copy(workSourcePath, Path.Combine(copypath, tio.TaskFileName), true);
+                Hashtable value = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                foreach (var item in value.Keys)
+                {
+                    Hashtable rt = JsonConvert.DeserializeObject<Hashtable>(value[item].ToString());
+                    if (!item.Equals("global"))
+                    {
+                        foreach (var item1 in rt.Keys)
+                        {
+                            //遍历files数组
+                            if (item1.Equals("files"))
+                            {
+                                Newtonsoft.Json.Linq.JArray op = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JArray>(rt[item1].ToString());
+                                for (int i = 0; i < op.Count(); i++)
+                                {
+                                    if ((op[i]["checkResult"]?.ToString()).ToLower().Equals("found"))
+                                    {
+                                        string cpath = Path.Combine(op[i]["path"]?.ToString(), op[i]["filename"]?.ToString());
+                                        if (!File.Exists(cpath))
+                                        {
+                                            LogHelp.WirteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath), 1);
+                                            log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath));
+                                            result.ExecutingState = -1;
+                                            result.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath);
+                                            return result;
+                                        }
+                                        string filename = Path.GetFileName(cpath);
+                                        string itemtargetPath = Path.Combine(targetPath, Path.GetDirectoryName(cpath).Replace(":", ""));
+                                        if (!Directory.Exists(itemtargetPath))
+                                        {
+                                            _ = Directory.CreateDirectory(itemtargetPath);
+                                        }
+                                        File.Copy(cpath, Path.Combine(itemtargetPath, filename), true);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                result.ExecutingState = 1;
+                result.ResultInfo = "解析脚本成功";
+                return result;
+            }
+            catch (IOException ex2)
+            {
+                LogHelp.WirteLog(string.Format("解析脚本Copy文件失败：{0}", ex2.Message), 1);
+                log.Error(string.Format("解析脚本Copy文件失败：{0}", ex2.Message));
+                result.ExecutingState = -1;
+                result.ResultInfo = ex2.Message;
+                return result;
+            }
+            catch (Exception ex)
+            {
+                LogHelp.WirteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
+                log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
+                result.ExecutingState = -1;
+                result.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);
+                return result;
+            }
+            #endregion
+        }
+
+        #endregion
+    }
+}

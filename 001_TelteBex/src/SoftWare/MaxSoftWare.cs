@@ -1,0 +1,359 @@
+using Newtonsoft.Json;
+using TelteBex.Base;
+using TelteBex.Model;
+using TelteBex.Util;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace TelteBex.SoftWare
+{
+    public class MaxSoftWare : SoftWareBase
+    {
+        private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        {
+            ResultModel tjm = new ResultModel();
+
+            tjm.TaskInfo = tjn;
+
+            
+
+            string analysisCommond = $"\"{Path.Combine(GlobalProperty.PyScriptPath, "analize.exe")}\" \"{tjn.TaskFilePath}\" 1 \"{tjn.TaskClientSavePath}\"";
+
+
+            string output = string.Empty;
+            string errorinfo = string.Empty;
+            log.Info($"开始执行硬解析,命令：{analysisCommond}");
+            LogHelp.WirteLog($"开始执行硬解析,命令：{analysisCommond}",(int)LogType.Info);
+
+            if (!CmdHelp.ExecuteByCmd(analysisCommond, ref output, ref errorinfo))
+            {
+                LogHelp.WirteLog( $"硬解析执行失败，原因：{output}",(int)LogType.Error);
+                log.Error($"硬解析执行失败，原因：{output}");
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "硬解析失败";
+                return tjm;
+            }
+            LogHelp.WirteLog($"硬解析执行成功,返回内容：{analysisCommond}", (int)LogType.Error);
+            log.Info($"硬解析执行成功,返回内容：{analysisCommond}");
+            string applicationsCfgPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            LogHelp.WirteLog("applicationsCfgPath:" + applicationsCfgPath, (int)LogType.Info);
+            log.Info("applicationsCfgPath:" + applicationsCfgPath);
+            if (!File.Exists(applicationsCfgPath))
+            {
+                LogHelp.WirteLog($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在", (int)LogType.Info);
+                log.Error($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在",(int)LogType.Error);
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = $"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在";
+                return tjm;
+            }
+
+            String appStr = File.ReadAllText(applicationsCfgPath);
+            LogHelp.WirteLog("appStr:" + appStr, (int)LogType.Info);
+            log.Info("appStr:" + appStr);
+            dynamic appm = JsonConvert.DeserializeObject(appStr);
+            string softWareVersion = appm?.applications?.softwareconfig?.version?.ToString();
+            log.Info("softWareVersion:" + softWareVersion);
+            LogHelp.WirteLog("softWareVersion:" + softWareVersion, (int)LogType.Info);
+            if (softWareVersion == null)
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "无法解析出软件版本";
+                return tjm;
+            }
+            var rftyes = GlobalProperty.SoftWareList.FindAll(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.Max && m.SoftWareName.ToLower().TrimStart("3dmax".ToCharArray()) == softWareVersion).ToList();
+            if (Convert.ToInt32(softWareVersion) < 2012)
+            {
+                tjm.ExecutingState = (int)ExecutingState.UnSupport;
+                tjm.ResultInfo = $"我们不支持2012以下版本，当前版本{softWareVersion}";
+                return tjm;
+            }
+            if (rftyes == null || rftyes.Count() < 1)
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = $"当前文件为Max{softWareVersion}文件，本地未安装Max{softWareVersion}版本";
+                return tjm;
+            }
+
+            tjm = ExecuteSoftAnalysisScript(appStr, rftyes[0].SoftWareStartPath, tjn);
+            if (tjm.ExecutingState != (int)ExecutingState.Success)
+                return tjm;
+            string analysisFilePath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            if (!File.Exists(analysisFilePath))
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "没有找到analysis.log文件";
+                return tjm;
+            }
+            Encoding enc = Encoding.UTF8;
+            if (softWareVersion.Contains("2012"))
+            {
+                enc = System.Text.Encoding.GetEncoding("gb2312");
+            }
+            string analysisResult = File.ReadAllText(analysisFilePath, enc);
+            if (string.IsNullOrEmpty(analysisResult))
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return tjm;
+            }
+            dynamic actm = JsonConvert.DeserializeObject(analysisResult);
+            if (string.IsNullOrEmpty(actm.analysis_log?.ToString()))
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return tjm;
+            }
+
+            #region 解析最后的结果正文
+            AnalysisJsonObj ajo = new AnalysisJsonObj();
+            ajo.analysis_log = actm.analysis_log?.ToString();
+            ajo.applications = actm.applications?.ToString();
+            ajo.analysis_file = tjn.TaskFileName;
+            ajo.applications_uc = null;
+            ajo.settings = actm.settings?.ToString();
+            ajo.settings_uc = null;
+            ajo.slaves_uc = 5;
+            #endregion
+            LogHelp.WirteLog("分析成功", (int)LogType.Info);
+            log.Info("分析成功");
+            tjm.ExecutingState = (int)ExecutingState.Success;
+            tjm.ResultContext = JsonConvert.SerializeObject(ajo);
+            tjm.ResultInfo = "分析成功";
+            return tjm;
+        }
+
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath,TaskInfo tjn)
+        {
+            ResultModel tjm = new ResultModel();
+            dynamic appm = JsonConvert.DeserializeObject(appstr);
+            string pluginContentPath = string.Empty;
+            try
+            {
+                string scriptName = "analize.ms";
+                if(!DecryptScript(scriptName))
+                {
+                    LogHelp.WirteLog("脚本解密失败", (int)LogType.Info);
+                    log.Info("脚本解密失败");
+                    tjm.ExecutingState = -1;
+                    tjm.ResultInfo = "脚本解密失败";
+                    return tjm;
+                }
+                //拼接执行脚本命令
+                string cmdFile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
+                string cmdCommond = string.Empty;
+                StringBuilder sb = new StringBuilder();
+                if (GlobalProperty.GlobalSettings.Plugintype == 1&&!string.IsNullOrEmpty(GlobalProperty.GlobalSettings.PluginContent) && appm.applications.pluginconfig.Count > 0)
+                {
+                    pluginContentPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Autodesk", "3dsMax", appm.applications.softwareconfig.version.ToString() + " - 64bit", "ENU", "Plugin.UserSettings.ini");
+
+                    string gadditionplugConfigPath= Path.Combine(Path.GetDirectoryName(softPath),"PlugIns");
+                    if(File.Exists(pluginContentPath))
+                    {
+                        File.Copy(pluginContentPath, pluginContentPath+"_backup",true);
+                    }
+                    StringBuilder sbPluginPath=new StringBuilder();
+                    sbPluginPath.AppendLine("[Directories]");
+                    sbPluginPath.AppendLine($"Additional MAX plug-ins={gadditionplugConfigPath}");
+                    
+                    var gplugContent = SearchPlugInIniContent(appstr, GlobalProperty.GlobalSettings.PluginContent);
+                    foreach (var key in gplugContent.Keys)
+                    {
+                        sbPluginPath.AppendLine($"{key}={gplugContent[key]}");
+                    }
+                    sbPluginPath.AppendLine("[Help]");
+                    File.WriteAllText(pluginContentPath, sbPluginPath.ToString(), Encoding.GetEncoding("gb2312"));
+
+                    sb.AppendLine(GetRemoteScripting(appstr));
+                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(tjn.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(tjn.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    sb.AppendLine(cmdCommond);
+                }
+                else
+                {
+                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(tjn.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(tjn.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    sb.AppendLine(cmdCommond);
+                }
+                string analysisScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"maxSoftAnalysisScript.bat");
+                File.WriteAllText(analysisScriptPath, sb.ToString(), Encoding.Default);
+                Process p = new Process();
+
+                ProcessStartInfo start = new ProcessStartInfo(analysisScriptPath);
+
+                p.StartInfo = start;
+                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;//隐藏运行
+                p.StartInfo.CreateNoWindow = false;
+                p.Start();
+
+                p.WaitForExit();
+
+                LogHelp.WirteLog($"执行脚本命令：{sb.ToString()}", (int)LogType.Info);
+                log.Info($"执行脚本命令：{sb.ToString()}");
+                if (File.Exists(tjn.TaskFilePath))
+                {
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
+                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                }
+                //执行完将这个ms脚本移除
+                if (File.Exists(cmdFile))
+                {
+                    File.Delete(cmdFile);
+                }
+
+                tjm.ExecutingState = (int)ExecutingState.Success;
+                tjm.ResultInfo = "软解析成功";
+
+                return tjm;
+
+            }
+            catch (IOException ioex)
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = ioex.Message;
+                return tjm;
+            }
+            catch (Exception ex)
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = ex.Message;
+                return tjm;
+            }
+            finally
+            {
+                if (File.Exists(pluginContentPath))
+                {
+                    File.Delete(pluginContentPath);
+                    if (File.Exists(pluginContentPath + "_backup"))
+                    {
+                        File.Copy(pluginContentPath + "_backup", pluginContentPath, true);
+                    }
+                }
+            }
+        }
+
+        
+
+        private static string EscapeBatchPath(string value)
+        {
+            if (value == null || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+                throw new ArgumentException("路径包含无效字符");
+            return value.Replace("^", "^^").Replace("%", "%%").Replace("&", "^&").Replace("|", "^|").Replace("<", "^<").Replace(">", "^>");
+        }
+
+        public override bool DecryptScript(string scriptName)
+        {
+            return base.DecryptScript(scriptName);
+        }
+
+        public override string GetRemoteScripting(string appstr)
+        {
+            return base.GetRemoteScripting(appstr);
+        }
+        public override Dictionary<string, string> SearchPlugInIniContent(string appm, string content)
+        {
+            return base.SearchPlugInIniContent(appm, content);
+        }
+
+        public override Dictionary<string, object> SearchPlugInContent(string appStr, string content)
+        {
+            return base.SearchPlugInContent(appStr, content);
+        }
+        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        {
+            ResultModel tjm = new ResultModel();
+            //执行解析分析文件
+            tjm = ParsingMaxAnalysisJson(tjn.TaskConfig,tjn.TaskFilePath);
+            if (tjm.ExecutingState != (int)ExecutingState.Success)
+            {
+                return tjm;
+            }
+            if ((!Seven7zHelp.CompressDirectory(tjn.TaskFilePath, tjn.TaskClientSavePath)))
+            {
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = "压缩失败";
+                return tjm;
+            }
+            tjm.ExecutingState = (int)ExecutingState.Success;
+            tjm.ResultInfo = "压缩成功";
+            return tjm;
+        }
+
+        private ResultModel ParsingMaxAnalysisJson(string analysisstr,string fileSourcePath)
+        { 
+            
+            ResultModel tjm = new ResultModel();
+            Dictionary<string, string> fileMap = new Dictionary<string, string>();
+            try
+            {
+                Hashtable ht = JsonConvert.DeserializeObject<Hashtable>(analysisstr);
+                foreach (var lkey in ht.Keys)
+                {
+                    Hashtable lht = JsonConvert.DeserializeObject<Hashtable>(ht[lkey].ToString());
+                    if (lkey.Equals("global"))
+                        continue;
+                    foreach (var elkey in lht.Keys)
+                    {
+                        if (elkey.Equals("files"))
+                        {
+                            var ja = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JArray>(lht[elkey].ToString());
+
+                            for (int i = 0; i < ja.Count(); i++)
+                            {
+                                if ((ja[i]["checkResult"]?.ToString()).ToLower().Equals("found"))
+                                {
+                                    string fitemPath = Path.Combine((ja[i]["path"]?.ToString()), (ja[i]["filename"]?.ToString()));
+
+                                    if (!File.Exists(fitemPath))
+                                    {
+                                        LogHelp.WirteLog($"压缩时前解析分析结果时没有找到此路径:{fitemPath}", (int)LogType.Error);
+                                        log.Error($"压缩时前解析分析结果时没有找到此路径:{fitemPath}");
+                                        tjm.ExecutingState = -1;
+                                        tjm.ResultInfo = $"压缩时前解析分析结果时没有找到此路径:{fitemPath}";
+                                        return tjm;
+                                    }
+                                    string fitemKey = Path.GetFileName(fitemPath);
+                                    if (!fileMap.ContainsKey(fitemKey))
+                                    {
+                                        fileMap.Add(fitemKey, fitemPath);
+                                        File.Copy(fitemPath, Path.Combine(fileSourcePath, (ja[i]["filename"]?.ToString())), true);
+                                    }
+                                    else
+                                    {
+                                        LogHelp.WirteLog($"压缩解析脚本，存在相同的资源素材名：{fitemKey},路径为：{fitemPath}", (int)LogType.Info);
+                                        log.Info($"压缩解析脚本，存在相同的资源素材名：{fitemKey},路径为：{fitemPath}");
+                                    }
+                                    
+                                }
+                            }   
+
+                        }
+                    }
+                }
+
+                tjm.ExecutingState = (int)ExecutingState.Success;
+                tjm.ResultInfo = "解析脚本成功";
+                return tjm;
+            }
+            catch (IOException ioex)
+            {
+                LogHelp.WirteLog($"解析脚本Copy文件失败：{ioex.Message}",(int)LogType.Error);
+                log.Error($"解析脚本Copy文件失败：{ioex.Message}");
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = ioex.Message;
+                return tjm;
+            }
+            catch (Exception ex)
+            {
+                LogHelp.WirteLog($"解析脚本json格式异常：{ex.Message}",(int)LogType.Error);
+                log.Error($"解析脚本json格式异常：{ex.Message}");
+                tjm.ExecutingState = -1;
+                tjm.ResultInfo = $"解析脚本json格式异常：{ex.Message}";
+                return tjm;
+            }
+        }
+    }
+}
