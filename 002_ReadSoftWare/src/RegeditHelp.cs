@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
+using TelteBex.Model;
 
 namespace ReadSoftWare
 {
@@ -252,7 +253,13 @@ namespace ReadSoftWare
 
         
     }
+}
 
+namespace TelteBex.Model
+{
+    /// <summary>
+    /// 本机安装的一个软件；客户端的 GlobalProperty.SoftWareList 也是这个类
+    /// </summary>
     public class SoftWareModel
     {
         /// <summary>

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 
 using TelteBex.Base;
-using TelteBex.Helpers;
 using TelteBex.Model;
 using TelteBex.Util;
 using System.Collections;

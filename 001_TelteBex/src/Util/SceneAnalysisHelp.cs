@@ -44,7 +44,7 @@ namespace TelteBex.Util
             string result = string.Empty;
             string err = string.Empty;
             log.Info(string.Format("开始执行硬解析,命令：{0}", cmdArgs));
-            if (!CmdHelp.ExecuteByCmd(cmdArgs, out result, out err))
+            if (!CmdHelp.ExecuteByCmd(cmdArgs, ref result, ref err))
             {
                 log.Error(string.Format("硬解析执行失败，原因：{0}", result));
                 return string.Empty;
@@ -108,7 +108,7 @@ namespace TelteBex.Util
                         cmdArgs = "\"" + softPath + "\" " + "-batch" + " -file " + "\"" + tjn.TaskFilePath + "\"" + " -script " + "\"" + scriptFile + "\"" + "  1  " + "\"" + tjn.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行本地脚本命令：{0}", cmdArgs));
                     }
-                    CmdHelp.ExecuteByCmd(cmdArgs, out result, out softContent);
+                    CmdHelp.ExecuteByCmd(cmdArgs, ref result, ref softContent);
                     log.Info(string.Format("执行命令返回内容：{0}", softContent));
                 }
                 else if (tjn.TaskFileType == "1")
@@ -171,7 +171,7 @@ namespace TelteBex.Util
                 {
                     cmdArgs = "\"" + softPath + "\" " + "\"" + tjn.TaskFilePath + "\"" + " --background" + " --python " + "\"" + scriptFile + "\"" + "  1  " + "\"" + tjn.TaskClientSavePath + "\"";
                     log.Info(string.Format("执行本地脚本命令：{0}", cmdArgs));
-                    CmdHelp.ExecuteByCmd(cmdArgs, out result, out softContent);
+                    CmdHelp.ExecuteByCmd(cmdArgs, ref result, ref softContent);
                     log.Info(string.Format("执行命令返回内容：{0}", softContent));
                 }
 
