@@ -1,0 +1,13 @@
+using System.Net;
+
+namespace FarmServer
+{
+    public partial class FarmServer
+    {
+        // TODO: the calls of this area.
+        private bool RouteApi(HttpListenerContext context, string path)
+        {
+            return false;
+        }
+    }
+}
