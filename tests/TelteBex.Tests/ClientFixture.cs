@@ -1,5 +1,6 @@
 using CefSharp.WinForms;
 using System;
+using System.Configuration;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using WinFormTelteBex;
@@ -19,7 +20,7 @@ namespace TelteBex.Tests
             Environment.SetEnvironmentVariable("PATH", baseDir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             WorkDir = Path.Combine(Path.GetTempPath(), "teltebex-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkDir);
-            Server = new FarmServer.FarmServer(18080, Path.Combine(WorkDir, "farm"));
+            Server = new FarmServer.FarmServer(new Uri(ConfigurationManager.AppSettings.Get("WebApi")).Port, Path.Combine(WorkDir, "farm"));
             Server.Start();
             Window = new MainForm();
             Bridge = (ClientBridge)Window.Browser.JavascriptObjectRepository.Bound[MainForm.BoundObjectName];

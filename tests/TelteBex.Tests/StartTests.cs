@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -22,9 +23,9 @@ namespace TelteBex.Tests
             using (var window = new MainForm())
             {
                 Assert.IsType<ClientBridge>(window.Browser.JavascriptObjectRepository.Bound[MainForm.BoundObjectName]);
-                Assert.Equal("http://127.0.0.1:18080/index.html", window.Browser.Address);
+                Assert.Equal(ConfigurationManager.AppSettings.Get("WebPage"), window.Browser.Address);
                 Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PyScript"), GlobalProperty.PyScriptPath);
-                Assert.Equal("http://127.0.0.1:18080/", GlobalProperty.GlobalApiBaseUrl);
+                Assert.Equal(ConfigurationManager.AppSettings.Get("WebApi"), GlobalProperty.GlobalApiBaseUrl);
             }
             Assert.Equal("-2", TaskDAL.RetrieveTaskList(new TaskInfo { TaskId = taskId }).Single().TaskStatus);
         }
