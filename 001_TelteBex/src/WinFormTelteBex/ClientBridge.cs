@@ -1,5 +1,9 @@
 using CefSharp;
 using Newtonsoft.Json;
+using System;
+using TelteBex.Base;
+using TelteBex.Model;
+using TelteBex.SoftWare;
 
 namespace WinFormTelteBex
 {
@@ -22,6 +26,39 @@ namespace WinFormTelteBex
         private void SendToPage(string function, object data)
         {
             browser.ExecuteScriptAsync(string.Format("{0}({1})", function, JsonConvert.SerializeObject(data)));
+        }
+
+        /// <summary>
+        /// 按任务的 TaskFileType（SoftWareType 的数字）取对应的软件类，未知类型为 null
+        /// </summary>
+        private static SoftWareBase CreateSoftWare(string taskFileType)
+        {
+            int type;
+            if (!int.TryParse(taskFileType, out type))
+            {
+                return null;
+            }
+            switch ((SoftWareType)type)
+            {
+                case SoftWareType.Maya:
+                    return new MayaSoftWare();
+                case SoftWareType.Max:
+                    return new MaxSoftWare();
+                case SoftWareType.Blend:
+                    return new BlendSoftWare();
+                case SoftWareType.C4d:
+                    return new C4dSoftWare();
+                case SoftWareType.Nuke:
+                    return new NukeSoftWare();
+                case SoftWareType.Houdini:
+                    return new HoudiniSoftWare();
+                case SoftWareType.AfterEffects:
+                    return new AfterEffectsSoftWare();
+                case SoftWareType.Premiere:
+                    return new PremiereSoftWare();
+                default:
+                    return null;
+            }
         }
     }
 }
