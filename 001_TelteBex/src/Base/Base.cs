@@ -16,7 +16,7 @@ namespace TelteBex.Base
         /// <summary>
         /// 按文件大小取切片大小，单位 MB
         /// </summary>
-        protected int GetBufferChunkSize(long fileLength)
+        public int GetBufferChunkSize(long fileLength)
         {
             const long mb = 1048576;
             if (fileLength < 512 * mb)

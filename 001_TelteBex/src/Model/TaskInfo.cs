@@ -36,7 +36,6 @@ namespace TelteBex.Model
         /// 文件大小（FileManagement）
         /// </summary>
         public string TaskFileSize { get; set; }
-        public string Id { get; set; }
         /// <summary>
         /// 整个任务的下载大小，进度的分母
         /// </summary>

@@ -17,7 +17,7 @@ namespace TelteBex.Util
 {
     /// <summary>
     /// Downloads a list of chunk URLs in parallel into
-    /// DownloadDirectory\DownloadTemp\&lt;tjn.Id&gt;. This class only fetches the chunks; it does
+    /// DownloadDirectory\DownloadTemp\&lt;tjn.TaskId&gt;. This class only fetches the chunks; it does
     /// not merge them.
     /// </summary>
     public class FileManageDownloadHelp : DownloadBase
@@ -93,7 +93,7 @@ namespace TelteBex.Util
             try
             {
                 //下载目录
-                string _tempFolder = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, "DownloadTemp", tjn.Id);
+                string _tempFolder = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, "DownloadTemp", tjn.TaskId);
                 var parOpt = new ParallelOptions();
                 parOpt.CancellationToken = cancellationTokenSource.Token;
                 // Each iteration blocks its thread on .Result, so at most one chunk per core is in
@@ -234,7 +234,7 @@ namespace TelteBex.Util
                                 executeNum = e.ProgressPercentage;
                                 // fileLength is tjn.TaskDownloadFileSize, the task-wide size, not
                                 // this chunk's size.
-                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + tjn.Id, tjn);
+                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + tjn.TaskId, tjn);
                                 Trace.WriteLine(e.ProgressPercentage + "||" + e.BytesTransferred + "||" + fileId);
                             }
                         };

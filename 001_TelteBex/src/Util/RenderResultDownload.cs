@@ -373,8 +373,6 @@ namespace TelteBex.Util
                             if (e.ProgressPercentage > 0 && e.ProgressPercentage % 10 == 0 && executeNum != e.ProgressPercentage)
                             {
                                 executeNum = e.ProgressPercentage;
-                                // The last field here is tjn.TaskId, where the other helper sends
-                                // tjn.Id.
                                 DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + tjn.TaskId, tjn);
                                 Trace.WriteLine(e.ProgressPercentage + "||" + e.BytesTransferred + "||" + fileId);
                             }
