@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using TelteBex.DAL;
+using TelteBex.Model;
+using WinFormTelteBex;
+using Xunit;
+
+namespace TelteBex.Tests
+{
+    [Collection("Client")]
+    public class RecordsTests
+    {
+        private readonly ClientFixture fixture;
+
+        public RecordsTests(ClientFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Theory]
+        [InlineData("RetrieveTaskList", "DeleteTask", true)]
+        [InlineData("RetrieveFileManagementList", "DeleteFileManagement", false)]
+        public void RecordsListInTheirOrderFilterByUserAndDeleteTogether(string list, string delete, bool newestFirst)
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            string[] ids = { tag + "-1", tag + "-2" };
+            foreach (string id in ids)
+            {
+                var record = new TaskInfo { TaskId = id, TaskUser = id == ids[0] ? "records-a" : "records-b", TaskNodeTag = tag, TaskStatus = "2" };
+                Assert.True(newestFirst ? TaskDAL.CreateTask(record) : FileManagementDAL.CreateFileManagement(record));
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(newestFirst ? ids.Reverse() : ids, ListedIds(list, new { TaskNodeTag = tag }));
+            Assert.Equal(new[] { ids[1] }, ListedIds(list, new { TaskNodeTag = tag, TaskUser = "records-b" }));
+            Assert.Equal(1, (int)fixture.Call(delete, new { TaskId = string.Join(",", ids) })["ExecutingState"]);
+            Assert.Empty(ListedIds(list, new { TaskNodeTag = tag }));
+        }
+
+        [Fact]
+        public void ChangedSettingIsReadBackAndReachesGlobalSettings()
+        {
+            string before = SysSettingsDAL.RetrieveSysSettingsByKey("DownloadDirectory");
+            string downloads = Path.Combine(fixture.WorkDir, "downloads");
+            try
+            {
+                Assert.Equal(1, (int)fixture.Call("UpdateSysSetting", new { SysKey = "DownloadDirectory", SysValue = downloads })["ExecutingState"]);
+                Assert.Equal(downloads, (string)fixture.Call("RetrieveSysSetting", new { SysKey = "DownloadDirectory" })["ResultContext"]);
+                Assert.Equal(downloads, GlobalProperty.GlobalSettings.DownloadDirectory);
+
+                // A key without a row is neither added nor read.
+                Assert.Equal(-1, (int)fixture.Call("UpdateSysSetting", new { SysKey = "NoSuchSetting", SysValue = "x" })["ExecutingState"]);
+                Assert.Equal(-1, (int)fixture.Call("RetrieveSysSetting", new { SysKey = "NoSuchSetting" })["ExecutingState"]);
+            }
+            finally
+            {
+                SysSettingsDAL.UpdateSysSettings("DownloadDirectory", before);
+                MainForm.LoadGlobalSettings();
+            }
+        }
+
+        [Fact]
+        public void CallApiCarriesTheSignedInUserAndTellsABadRequest()
+        {
+            try
+            {
+                Assert.Equal(1, (int)fixture.Call("SetUser", new { UserName = "user-7", Token = "token-7" })["ExecutingState"]);
+
+                JObject answer = fixture.Call("CallApi", new { Path = "api/task/submit", Method = "POST", Data = "{\"TaskId\":\"t-7\"}" });
+                Assert.Equal("OK", (string)answer["ResponseStatus"]);
+                JObject received = JObject.Parse((string)answer["ResponseContent"]);
+                Assert.Equal("user-7", (string)received["userid"]);
+                Assert.Equal("token-7", (string)received["token"]);
+                Assert.Equal("t-7", (string)received["data"]["TaskId"]);
+
+                JObject refused = fixture.Call("CallApi", new { Path = "api/task/submit", Method = "POST", Data = "not json" });
+                Assert.Equal("BadRequest", (string)refused["ResponseStatus"]);
+                Assert.Equal("请求的参数格式有错误", (string)refused["ResponseMessage"]);
+            }
+            finally
+            {
+                GlobalProperty.UserName = null;
+                GlobalProperty.Token = null;
+            }
+        }
+
+        [Fact]
+        public void ZipOfAFolderOrOfFilesListsJustTheScenes()
+        {
+            string folder = Path.Combine(fixture.WorkDir, "scenes");
+            Directory.CreateDirectory(folder);
+            foreach (string name in new[] { "shot.ma", "shot.mb", "notes.txt" })
+            {
+                File.WriteAllText(Path.Combine(folder, name), name);
+            }
+            string folderZip = Path.Combine(fixture.WorkDir, "folder.zip");
+            string filesZip = Path.Combine(fixture.WorkDir, "files.zip");
+
+            Assert.Equal(1, (int)fixture.Call("ZipDirectory", new { SourcePath = folder, TargetPath = folderZip })["ExecutingState"]);
+            Assert.Equal(new[] { "shot.ma", "shot.mb" }, ListedScenes(folderZip));
+            Assert.Equal(1, (int)fixture.Call("ZipFiles", new { TargetPath = filesZip, FileFullNames = new[] { Path.Combine(folder, "shot.mb"), Path.Combine(folder, "notes.txt") } })["ExecutingState"]);
+            Assert.Equal(new[] { "shot.mb" }, ListedScenes(filesZip));
+        }
+
+        private string[] ListedIds(string method, object filter)
+        {
+            JObject result = fixture.Call(method, filter);
+            Assert.Equal(1, (int)result["ExecutingState"]);
+            return JArray.Parse((string)result["ResultContext"]).Select(r => (string)r["TaskId"]).ToArray();
+        }
+
+        private string[] ListedScenes(string zip)
+        {
+            string names = (string)fixture.Call("ListZipFiles", new { ZipPath = zip, Extensions = ".ma,.mb" })["ResultContext"];
+            return names.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(n => n).ToArray();
+        }
+    }
+}
