@@ -97,25 +97,14 @@ namespace WinFormTelteBex
         }
 
         /// <summary>
-        /// 磁盘的总空间与剩余空间（字节）。参数：{"DriveName":"C"}；返回 ResultModel 的 JSON，
+        /// 磁盘的总空间与剩余空间（字节）。参数：{"DriveName":"C"}（Mono 下为挂载点，如 "/"）；返回 ResultModel 的 JSON，
         /// ResultContext 为 {"TotalSize":..,"FreeSpace":..}。
-        /// DiskCheckHelp 按 Windows 的盘名（"C:\"）找盘；Mono 下的盘以挂载点命名（如 "/"），这时按所给的挂载点取。
         /// </summary>
         public string GetDiskSpace(string json)
         {
             string driveName = (string)JObject.Parse(json)["DriveName"];
-            long totalSize, freeSpace;
-            if (Path.DirectorySeparatorChar == '\\')
-            {
-                totalSize = DiskCheckHelp.GetHardDiskSpace(driveName);
-                freeSpace = DiskCheckHelp.GetHardDiskFreeSpace(driveName);
-            }
-            else
-            {
-                DriveInfo drive = new DriveInfo(driveName);
-                totalSize = drive.TotalSize;
-                freeSpace = drive.TotalFreeSpace;
-            }
+            long totalSize = DiskCheckHelp.GetHardDiskSpace(driveName);
+            long freeSpace = DiskCheckHelp.GetHardDiskFreeSpace(driveName);
             return JsonConvert.SerializeObject(new ResultModel
             {
                 ExecutingState = 1,
