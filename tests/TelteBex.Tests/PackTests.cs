@@ -23,10 +23,7 @@ namespace TelteBex.Tests
 
         /// <summary>
         /// A Maya task packs its scene and the two textures found by the analysis under their
-        /// mirrored folders, and not the one it missed. The paths are Windows-shaped ("D:/proj/tex"),
-        /// read from a working folder that stands for the drives, so "D:" mirrors as "D" as on
-        /// Windows; an absolute path of this machine ("/tmp/...") is rooted without its colon and
-        /// Path.Combine would drop Temp.
+        /// mirrored folders (the absolute path made relative under Temp), and not the one it missed.
         /// </summary>
         [Fact]
         public void CompressTaskPacksTheSceneAndItsFoundFilesUnderTheirMirroredFolders()
@@ -34,46 +31,45 @@ namespace TelteBex.Tests
             string root = Path.Combine(fixture.WorkDir, "pack-" + Guid.NewGuid().ToString("N"));
             string taskId = Guid.NewGuid().ToString("N");
             string sourceData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", "pack");
-            string currentDirectory = Environment.CurrentDirectory;
-            Directory.CreateDirectory(root);
-            Environment.CurrentDirectory = root;
+            string textures = Path.Combine(root, "proj", "tex");
+            string library = Path.Combine(root, "lib");
+            WriteFile(Path.Combine(textures, "a.png"), "a");
+            WriteFile(Path.Combine(library, "b.png"), "b");
+            var config = new
+            {
+                global = new { },
+                textures = new
+                {
+                    files = new[]
+                    {
+                        new { checkResult = "found", path = textures, filename = "a.png" },
+                        new { checkResult = "Found", path = library, filename = "b.png" },
+                        new { checkResult = "missing", path = textures, filename = "c.png" },
+                    }
+                }
+            };
+            string saveFolder = Path.Combine(root, "save");
+            WriteFile(Path.Combine(saveFolder, "shot.ma"), "scene");
+            WriteFile(Path.Combine(sourceData, taskId, "fileSourcePath.txt"), Path.Combine(root, "proj", "scenes", "shot.ma"));
+            CreateTask(taskId, "0", "shot.ma", saveFolder, JsonConvert.SerializeObject(config));
             try
             {
-                WriteFile("D:/proj/tex/a.png", "a");
-                WriteFile("E:/lib/b.png", "b");
-                var config = new
-                {
-                    global = new { },
-                    textures = new
-                    {
-                        files = new[]
-                        {
-                            new { checkResult = "found", path = "D:/proj/tex", filename = "a.png" },
-                            new { checkResult = "Found", path = "E:/lib", filename = "b.png" },
-                            new { checkResult = "missing", path = "D:/proj/tex", filename = "c.png" },
-                        }
-                    }
-                };
-                string saveFolder = Path.Combine(root, "save");
-                WriteFile(Path.Combine(saveFolder, "shot.ma"), "scene");
-                WriteFile(Path.Combine(sourceData, taskId, "fileSourcePath.txt"), "C:/proj/scenes/shot.ma");
-                CreateTask(taskId, "0", "shot.ma", saveFolder, JsonConvert.SerializeObject(config));
-
-                JObject result = fixture.Call("CompressTask", new { TaskId = taskId, ProjectPath = "C:/proj" });
+                JObject result = fixture.Call("CompressTask", new { TaskId = taskId, ProjectPath = Path.Combine(root, "proj") });
 
                 Assert.Equal(1, (int)result["ExecutingState"]);
                 string archive = (string)result["TaskInfo"]["TaskClientSavePath"];
                 Assert.Equal(Path.Combine(root, taskId + ".7z"), archive);
                 string[] files = SevenZip("l -slt \"" + archive + "\"").Split('\n')
                     .Where(l => l.StartsWith("Path = ")).Select(l => l.Substring(7).Trim()).ToArray();
-                Assert.Contains("C/proj/scenes/shot.ma", files);
-                Assert.Contains("D/proj/tex/a.png", files);
-                Assert.Contains("E/lib/b.png", files);
+                string mirror = root.TrimStart('/');
+                Assert.Contains(mirror + "/proj/scenes/shot.ma", files);
+                Assert.Contains(mirror + "/proj/tex/a.png", files);
+                Assert.Contains(mirror + "/lib/b.png", files);
                 Assert.DoesNotContain(files, f => f.EndsWith("c.png"));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(textures, "a.png")));
             }
             finally
             {
-                Environment.CurrentDirectory = currentDirectory;
                 Directory.Delete(root, true);
                 Directory.Delete(sourceData, true);
             }

@@ -302,10 +302,10 @@ namespace TelteBex.SoftWare
                 string strPathSource = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
                 string strTemp = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
 
-                // Stripping ':' turns an absolute path into a relative one, so "D:\proj" becomes
-                // "D\proj" under Temp. Path.Combine would otherwise return the second path
+                // Stripping ':' (and a leading '/') turns an absolute path into a relative one, so
+                // "D:\proj" becomes "D\proj" under Temp. Path.Combine would otherwise return the second path
                 // unchanged, because it is rooted.
-                string strPathDir = Path.Combine(strTemp, Path.GetDirectoryName(File.ReadAllText(strPathSource)).Replace(":", ""));
+                string strPathDir = Path.Combine(strTemp, Path.GetDirectoryName(File.ReadAllText(strPathSource)).Replace(":", "").TrimStart('/'));
                 if (!Directory.Exists(strPathDir))
                 {
                     Directory.CreateDirectory(strPathDir);
@@ -350,7 +350,7 @@ namespace TelteBex.SoftWare
                                         // keeps its full source directory tree under Temp. Two
                                         // drives with the same folder path end up merged in one
                                         // place.
-                                        string strTempAdd = Path.Combine(strTemp, Path.GetDirectoryName(temp).Replace(":", ""));
+                                        string strTempAdd = Path.Combine(strTemp, Path.GetDirectoryName(temp).Replace(":", "").TrimStart('/'));
                                         if (!Directory.Exists(strTempAdd))
                                         {
                                             Directory.CreateDirectory(strTempAdd);

@@ -274,7 +274,7 @@ namespace TelteBex.SoftWare
                 // Drive colons are removed so that absolute paths become relative paths under
                 // Temp. For example, C:\proj\scene.c4d goes to Temp\C\proj\scene.c4d. This keeps
                 // the original folder tree inside the archive.
-                string destFilePath= Path.Combine(destFileParentPath, Path.GetDirectoryName(File.ReadAllText(filesourcePath)).Replace(":", ""));
+                string destFilePath= Path.Combine(destFileParentPath, Path.GetDirectoryName(File.ReadAllText(filesourcePath)).Replace(":", "").TrimStart('/'));
                 if (!Directory.Exists(destFilePath))
                 {
                     Directory.CreateDirectory(destFilePath);
@@ -318,7 +318,7 @@ namespace TelteBex.SoftWare
                                         string copyFileName = Path.GetFileName(copyFilePath);
                                         // Assets get the same colon-stripped layout as the scene,
                                         // so their relative positions to it are kept.
-                                        string copyFileparentPath = Path.Combine(destFileParentPath, Path.GetDirectoryName(copyFilePath).Replace(":", ""));
+                                        string copyFileparentPath = Path.Combine(destFileParentPath, Path.GetDirectoryName(copyFilePath).Replace(":", "").TrimStart('/'));
                                         if (!Directory.Exists(copyFileparentPath))
                                         {
                                             Directory.CreateDirectory(copyFileparentPath);

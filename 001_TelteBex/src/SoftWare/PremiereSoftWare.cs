@@ -185,7 +185,7 @@ namespace TelteBex.SoftWare
                 string sourceFile = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string fileSourcePathFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", tio.TaskUser, tio.TaskId, @"fileSourcePath.txt");
                 string destinationPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string destinationBlendFilePath = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", ""));
+                string destinationBlendFilePath = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/'));
                 if (!Directory.Exists(destinationBlendFilePath))
                 {
                     Directory.CreateDirectory(destinationBlendFilePath);
@@ -218,7 +218,7 @@ namespace TelteBex.SoftWare
                                             return resultModel;
                                         }
                                         string DestinationFile = Path.GetFileName(SourseFile);
-                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(SourseFile).Replace(":", ""));
+                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(SourseFile).Replace(":", "").TrimStart('/'));
                                         if (!Directory.Exists(DestinationDirectory))
                                         {
                                             Directory.CreateDirectory(DestinationDirectory);
