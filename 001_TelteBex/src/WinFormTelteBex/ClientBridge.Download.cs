@@ -35,7 +35,7 @@ namespace WinFormTelteBex
                 SendToPage("renderResultDownloadProgress", obj);
                 lock (chunkBytes)
                 {
-                    TaskDAL.UpdateTask(new TaskInfo { TaskId = task.TaskId, TaskDownloadProgress = DownloadPercent(chunkBytes, obj, task.TaskDownloadFileSize) });
+                    TaskDAL.UpdateTask(new TaskInfo { TaskId = task.TaskId, TaskDownloadProgress = ChunkPercent(chunkBytes, obj) });
                 }
             };
             runningDownloads[tjn.TaskId] = download.CancelTask;
@@ -72,7 +72,7 @@ namespace WinFormTelteBex
                 SendToPage("fileManageDownloadProgress", obj);
                 lock (chunkBytes)
                 {
-                    FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = task.TaskId, TaskUploadProgress = DownloadPercent(chunkBytes, obj, task.TaskDownloadFileSize) });
+                    FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = task.TaskId, TaskUploadProgress = ChunkPercent(chunkBytes, obj) });
                 }
             };
             runningDownloads[tjn.TaskId] = download.CancelTask;
@@ -129,16 +129,6 @@ namespace WinFormTelteBex
         private static string DownloadAnswer(ResultModel result)
         {
             return JsonConvert.SerializeObject(result ?? new ResultModel { ExecutingState = -1, ResultInfo = "下载失败或已取消" });
-        }
-
-        /// <summary>
-        /// 进度 "已下字节|总大小|块号|TaskId" 累计到各块，得到整个任务的百分比（调用方持锁，记录按顺序写入）
-        /// </summary>
-        private static string DownloadPercent(Dictionary<string, long> chunkBytes, object progress, long fileLength)
-        {
-            string[] parts = progress.ToString().Split('|');
-            chunkBytes[parts[2]] = Convert.ToInt64(parts[0]);
-            return fileLength > 0 ? (chunkBytes.Values.Sum() * 100 / fileLength).ToString() : "0";
         }
     }
 }

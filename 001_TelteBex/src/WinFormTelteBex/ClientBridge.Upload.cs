@@ -123,19 +123,17 @@ namespace WinFormTelteBex
         }
 
         /// <summary>
-        /// 助手的进度消息为“本片已发字节|文件总字节|片号|TaskId”：按片累计成整个文件的百分比，
-        /// 交给 save 写入记录，并发给网页 uploadProgress({TaskId, TaskUploadProgress})。
+        /// 助手的进度按片累计成整个文件的百分比，交给 save 写入记录，
+        /// 并发给网页 uploadProgress({TaskId, TaskUploadProgress})。
         /// </summary>
         private Action<object> UploadProgress(string taskId, Func<string, bool> save)
         {
             var sent = new Dictionary<string, long>();
             return message =>
             {
-                string[] parts = message.ToString().Split('|');
                 lock (sent)
                 {
-                    sent[parts[2]] = Convert.ToInt64(parts[0]);
-                    string percent = Math.Min(100, sent.Values.Sum() * 100 / Math.Max(1, Convert.ToInt64(parts[1]))).ToString();
+                    string percent = ChunkPercent(sent, message);
                     save(percent);
                     SendToPage("uploadProgress", new { TaskId = taskId, TaskUploadProgress = percent });
                 }

@@ -1,6 +1,8 @@
 using CefSharp;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using TelteBex.Base;
 using TelteBex.Model;
 using TelteBex.SoftWare;
@@ -26,6 +28,17 @@ namespace WinFormTelteBex
         private void SendToPage(string function, object data)
         {
             browser.ExecuteScriptAsync(string.Format("{0}({1})", function, JsonConvert.SerializeObject(data)));
+        }
+
+        /// <summary>
+        /// 上传下载助手的进度消息为“本块已传字节|总字节|块号|TaskId”：按块累计，得到整个任务的百分比（调用方持锁）
+        /// </summary>
+        private static string ChunkPercent(Dictionary<string, long> chunkBytes, object progress)
+        {
+            string[] parts = progress.ToString().Split('|');
+            chunkBytes[parts[2]] = Convert.ToInt64(parts[0]);
+            long total = Convert.ToInt64(parts[1]);
+            return total > 0 ? Math.Min(100, chunkBytes.Values.Sum() * 100 / total).ToString() : "0";
         }
 
         /// <summary>
