@@ -129,11 +129,10 @@ namespace TelteBex.Tests
         }
 
         [Fact]
-        public void FrameMatchesTheServerCopyAndASecondFetchReplacesItAfterItGrows()
+        public void FrameLandsInANewFolderAndASecondFetchReplacesItAfterItGrows()
         {
             string frame = WriteServerFile("frames/" + Guid.NewGuid().ToString("N") + ".exr", 200000);
-            string local = Path.Combine(downloadDirectory, "frame.exr");
-            Directory.CreateDirectory(downloadDirectory);
+            string local = Path.Combine(downloadDirectory, "frames", "frame.exr");
             var request = new { DownloadUrl = serverUrl + "/frames/" + Path.GetFileName(frame), SavePath = local };
 
             Assert.Equal(1, (int)fixture.Call("DownloadFrame", request)["ExecutingState"]);

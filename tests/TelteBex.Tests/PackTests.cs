@@ -12,7 +12,7 @@ using Xunit;
 namespace TelteBex.Tests
 {
     [Collection("Client")]
-    public class PackTests
+    public class PackTests : IDisposable
     {
         private readonly ClientFixture fixture;
 
@@ -21,82 +21,72 @@ namespace TelteBex.Tests
             this.fixture = fixture;
         }
 
+        public void Dispose()
+        {
+            string sourceData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", "pack");
+            if (Directory.Exists(sourceData))
+            {
+                Directory.Delete(sourceData, true);
+            }
+        }
+
         /// <summary>
-        /// A Maya task packs its scene and the two textures found by the analysis under their
-        /// mirrored folders (the absolute path made relative under Temp), and not the one it missed.
+        /// A Premiere project analysed through the bound object packs with the TaskConfig the page
+        /// sends: the project and the two found files under their mirrored folders (the absolute
+        /// path made relative under Temp), not the missing one; the TaskConfig stays on record.
         /// </summary>
         [Fact]
-        public void CompressTaskPacksTheSceneAndItsFoundFilesUnderTheirMirroredFolders()
+        public void AnalysedProjectPacksWithItsFoundFilesUnderTheirMirroredFolders()
         {
             string root = Path.Combine(fixture.WorkDir, "pack-" + Guid.NewGuid().ToString("N"));
-            string taskId = Guid.NewGuid().ToString("N");
-            string sourceData = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", "pack");
-            string textures = Path.Combine(root, "proj", "tex");
+            string taskId = AnalysedProject(root);
+            string footage = Path.Combine(root, "proj", "footage");
             string library = Path.Combine(root, "lib");
-            WriteFile(Path.Combine(textures, "a.png"), "a");
-            WriteFile(Path.Combine(library, "b.png"), "b");
-            var config = new
+            WriteFile(Path.Combine(footage, "a.mov"), "a");
+            WriteFile(Path.Combine(library, "b.wav"), "b");
+            string config = JsonConvert.SerializeObject(new
             {
                 global = new { },
-                textures = new
+                footage = new
                 {
                     files = new[]
                     {
-                        new { checkResult = "found", path = textures, filename = "a.png" },
-                        new { checkResult = "Found", path = library, filename = "b.png" },
-                        new { checkResult = "missing", path = textures, filename = "c.png" },
+                        new { checkResult = "found", path = footage, filename = "a.mov" },
+                        new { checkResult = "Found", path = library, filename = "b.wav" },
+                        new { checkResult = "missing", path = footage, filename = "c.mov" },
                     }
                 }
-            };
-            string saveFolder = Path.Combine(root, "save");
-            WriteFile(Path.Combine(saveFolder, "shot.ma"), "scene");
-            WriteFile(Path.Combine(sourceData, taskId, "fileSourcePath.txt"), Path.Combine(root, "proj", "scenes", "shot.ma"));
-            CreateTask(taskId, "0", "shot.ma", saveFolder, JsonConvert.SerializeObject(config));
-            try
-            {
-                JObject result = fixture.Call("CompressTask", new { TaskId = taskId, ProjectPath = Path.Combine(root, "proj") });
+            });
+            JObject result = fixture.Call("CompressTask", new { TaskId = taskId, TaskConfig = config });
 
-                Assert.Equal(1, (int)result["ExecutingState"]);
-                string archive = (string)result["TaskInfo"]["TaskClientSavePath"];
-                Assert.Equal(Path.Combine(root, taskId + ".7z"), archive);
-                string[] files = SevenZip("l -slt \"" + archive + "\"").Split('\n')
-                    .Where(l => l.StartsWith("Path = ")).Select(l => l.Substring(7).Trim()).ToArray();
-                string mirror = root.TrimStart('/');
-                Assert.Contains(mirror + "/proj/scenes/shot.ma", files);
-                Assert.Contains(mirror + "/proj/tex/a.png", files);
-                Assert.Contains(mirror + "/lib/b.png", files);
-                Assert.DoesNotContain(files, f => f.EndsWith("c.png"));
-                Assert.Equal("a", File.ReadAllText(Path.Combine(textures, "a.png")));
-            }
-            finally
-            {
-                Directory.Delete(root, true);
-                Directory.Delete(sourceData, true);
-            }
+            Assert.Equal(1, (int)result["ExecutingState"]);
+            string archive = (string)result["TaskInfo"]["TaskClientSavePath"];
+            Assert.Equal(Path.Combine(root, taskId + ".7z"), archive);
+            string[] files = SevenZip("l -slt \"" + archive + "\"").Split('\n')
+                .Where(l => l.StartsWith("Path = ")).Select(l => l.Substring(7).Trim()).ToArray();
+            string mirror = root.TrimStart('/');
+            Assert.Contains(mirror + "/proj/cut.prproj", files);
+            Assert.Contains(mirror + "/proj/footage/a.mov", files);
+            Assert.Contains(mirror + "/lib/b.wav", files);
+            Assert.DoesNotContain(files, f => f.EndsWith("c.mov"));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(footage, "a.mov")));
+            Assert.Equal(config, TaskDAL.RetrieveTaskList(new TaskInfo { TaskId = taskId }).Single().TaskConfig);
         }
 
         [Fact]
         public void AFoundFileThatIsGoneStopsThePackingAndIsNamed()
         {
             string root = Path.Combine(fixture.WorkDir, "pack-" + Guid.NewGuid().ToString("N"));
-            string taskId = Guid.NewGuid().ToString("N");
+            string taskId = AnalysedProject(root);
             string gone = Path.Combine(root, "maps", "gone.png");
             var config = new { maps = new { files = new[] { new { checkResult = "found", path = Path.GetDirectoryName(gone), filename = "gone.png" } } } };
-            WriteFile(Path.Combine(root, "save", "box.max"), "scene");
-            CreateTask(taskId, "1", "box.max", Path.Combine(root, "save"), JsonConvert.SerializeObject(config));
-            try
-            {
-                JObject result = fixture.Call("CompressTask", new { TaskId = taskId });
 
-                Assert.Equal(-1, (int)result["ExecutingState"]);
-                Assert.Contains(gone, (string)result["ResultInfo"]);
-                Assert.False(File.Exists(Path.Combine(root, taskId + ".7z")));
-                Assert.Equal((string)result["ResultInfo"], TaskDAL.RetrieveTaskList(new TaskInfo { TaskId = taskId }).Single().TaskMsgInfo);
-            }
-            finally
-            {
-                Directory.Delete(root, true);
-            }
+            JObject result = fixture.Call("CompressTask", new { TaskId = taskId, TaskConfig = JsonConvert.SerializeObject(config) });
+
+            Assert.Equal(-1, (int)result["ExecutingState"]);
+            Assert.Contains(gone, (string)result["ResultInfo"]);
+            Assert.False(File.Exists(Path.Combine(root, taskId + ".7z")));
+            Assert.Equal((string)result["ResultInfo"], TaskDAL.RetrieveTaskList(new TaskInfo { TaskId = taskId }).Single().TaskMsgInfo);
         }
 
         [Fact]
@@ -124,20 +114,23 @@ namespace TelteBex.Tests
             }
         }
 
-        /// <summary>The task as the analysis leaves it on record.</summary>
-        private static void CreateTask(string taskId, string fileType, string sceneName, string saveFolder, string config)
+        /// <summary>Writes a Premiere project under root and analyses it through the bound object, as the page does first.</summary>
+        private string AnalysedProject(string root)
         {
-            Assert.True(TaskDAL.CreateTask(new TaskInfo
+            string taskId = Guid.NewGuid().ToString("N");
+            string project = Path.Combine(root, "proj", "cut.prproj");
+            WriteFile(project, "version cc2018\nlog sequence Main read\n");
+            JObject analysis = fixture.Call("AnalyseScene", new TaskInfo
             {
                 TaskId = taskId,
-                TaskStatus = "1",
                 TaskUser = "pack",
-                TaskFileType = fileType,
-                TaskFileName = sceneName,
-                TaskFilePath = "C:/proj/scenes/" + sceneName,
-                TaskClientSavePath = saveFolder,
-                TaskConfig = config
-            }));
+                TaskFileType = "7",
+                TaskFileName = "cut.prproj",
+                TaskFilePath = project,
+                TaskClientSavePath = Path.Combine(root, "save")
+            });
+            Assert.Equal(1, (int)analysis["ExecutingState"]);
+            return taskId;
         }
 
         private static void WriteFile(string path, string text)

@@ -87,6 +87,20 @@ namespace TelteBex.Tests
             }
         }
 
+        /// <summary>A mount point answers its sizes; a drive name this machine doesn't have answers 0, not an error.</summary>
+        [Fact]
+        public void DiskSpaceOfAMountPointAndOfADriveThatIsNotThere()
+        {
+            var root = new DriveInfo("/");
+            JObject sizes = JObject.Parse((string)fixture.Call("GetDiskSpace", new { DriveName = "/" })["ResultContext"]);
+            Assert.Equal(root.TotalSize, (long)sizes["TotalSize"]);
+            Assert.InRange((long)sizes["FreeSpace"], 1, root.TotalSize);
+
+            JObject missing = fixture.Call("GetDiskSpace", new { DriveName = "Q" });
+            Assert.Equal(1, (int)missing["ExecutingState"]);
+            Assert.Equal(JObject.FromObject(new { TotalSize = 0, FreeSpace = 0 }), JObject.Parse((string)missing["ResultContext"]));
+        }
+
         [Fact]
         public void ZipOfAFolderOrOfFilesListsJustTheScenes()
         {

@@ -12,7 +12,7 @@ namespace TelteBex.Util
         public static long GetHardDiskSpace(string str_HardDiskName)
         {
             long totalSize = new long();
-            str_HardDiskName = new System.IO.DriveInfo(str_HardDiskName).Name;
+            str_HardDiskName = Path.IsPathRooted(str_HardDiskName) ? str_HardDiskName : str_HardDiskName + ":\\";
             System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
             foreach (System.IO.DriveInfo drive in drives)
             {
@@ -31,7 +31,7 @@ namespace TelteBex.Util
         public static long GetHardDiskFreeSpace(string str_HardDiskName)
         {
             long freeSpace = new long();
-            str_HardDiskName = new System.IO.DriveInfo(str_HardDiskName).Name;
+            str_HardDiskName = Path.IsPathRooted(str_HardDiskName) ? str_HardDiskName : str_HardDiskName + ":\\";
             System.IO.DriveInfo[] drives = System.IO.DriveInfo.GetDrives();
             foreach (System.IO.DriveInfo drive in drives)
             {

@@ -97,13 +97,14 @@ namespace WinFormTelteBex
         }
 
         /// <summary>
-        /// 边渲边下载：把一帧整个取到网页给的路径，替换本地的旧文件。
+        /// 边渲边下载：把一帧整个取到网页给的路径（目录不存在时先建），替换本地的旧文件。
         /// 入参 {"DownloadUrl": 帧的地址, "SavePath": 本地保存路径}，返回 ResultModel JSON
         /// </summary>
         public string DownloadFrame(string frameJson)
         {
             JObject job = JObject.Parse(frameJson);
             string savePath = (string)job["SavePath"];
+            Directory.CreateDirectory(Path.GetDirectoryName(savePath));
             bool done = new RealtimeDownload().HttpDownload((string)job["DownloadUrl"], savePath).GetAwaiter().GetResult();
             return DownloadAnswer(new ResultModel { ExecutingState = done ? 1 : -1, ResultInfo = done ? "下载成功" : "边渲边下载失败", ResultContext = savePath });
         }

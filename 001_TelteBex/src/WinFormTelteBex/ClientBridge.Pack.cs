@@ -13,7 +13,8 @@ namespace WinFormTelteBex
     {
         /// <summary>
         /// 打包分析过的任务：场景及分析中找到的文件压缩成 7z 包，放在分析保存目录旁边（&lt;TaskId&gt;.7z）。
-        /// 参数：TaskInfo 的 JSON（TaskId；Maya 另需 ProjectPath）；返回 ResultModel 的 JSON，
+        /// 参数：TaskInfo 的 JSON（TaskId；TaskConfig，网页按分析结果生成、用户确认过的任务配置，随任务入库；
+        /// Maya 另需 ProjectPath）；返回 ResultModel 的 JSON，
         /// 其 TaskInfo.TaskClientSavePath 为压缩包路径。
         /// </summary>
         public string CompressTask(string taskJson)
@@ -31,9 +32,10 @@ namespace WinFormTelteBex
             task.TaskFilePath = saveFolder;
             task.TaskClientSavePath = Path.Combine(Path.GetDirectoryName(saveFolder), task.TaskId + ".7z");
             task.ProjectPath = page.ProjectPath;
+            task.TaskConfig = page.TaskConfig;
             ResultModel rm = softWare.ExecuteCompress(task);
             rm.TaskInfo = task;
-            TaskDAL.UpdateTask(new TaskInfo { TaskId = task.TaskId, TaskMsgInfo = rm.ResultInfo });
+            TaskDAL.UpdateTask(new TaskInfo { TaskId = task.TaskId, TaskMsgInfo = rm.ResultInfo, TaskConfig = page.TaskConfig });
             return JsonConvert.SerializeObject(rm);
         }
 
