@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TelteBex.DAL;
 using TelteBex.Model;
+using TelteBex.SoftWare;
 using TelteBex.Util;
 using Xunit;
 
@@ -131,6 +133,30 @@ namespace TelteBex.Tests
             Assert.Contains(info, (string)answer["ResultInfo"]);
             Assert.Equal("-1", record.TaskStatus);
             Assert.Equal((string)answer["ResultInfo"], record.TaskErrInfo);
+        }
+
+        [Fact]
+        public void CmdHelpTakesLongOutputAndErrorWithoutHanging()
+        {
+            string error = string.Empty, output = string.Empty;
+            string both = "sh -c \"yes o 2>/dev/null | head -c 100000; yes e 2>/dev/null | head -c 100000 1>&2\"";
+            Assert.True(Task.Run(() => CmdHelp.ExecuteByCmd(both, ref error, ref output)).Wait(60000));
+            Assert.Equal(100000, output.Length);
+            Assert.Equal(100000, error.Length);
+
+            bool hasError = true;
+            Assert.True(Task.Run(() => hasError = CmdHelp.ExecuteByCmd(new[] { "sh -c \"yes o 2>/dev/null | head -c 100000\"" }, ref error, ref output)).Wait(60000));
+            Assert.False(hasError);
+        }
+
+        [Fact]
+        public void PluginIniKeyGivenByTwoMatchingEntriesIsKeptOnce()
+        {
+            string app = "{\"applications\":{\"softwareconfig\":{\"version\":\"2016\"},\"pluginconfig\":[{\"VRay\":\"3.6\"}]}}";
+            string content = "{\"lib\":{\"VRay\":[{\"version\":\"3.6\",\"appVersion\":\"2016\",\"pluginIni\":[{\"VRayPath\":\"a\"}]},"
+                + "{\"version\":\"3.6\",\"appVersion\":\"2016 - 64bit\",\"pluginIni\":[{\"VRayPath\":\"b\"}]}]}}";
+
+            Assert.Equal("b", new MaxSoftWare().SearchPlugInIniContent(app, content).Single().Value);
         }
 
         [Fact]

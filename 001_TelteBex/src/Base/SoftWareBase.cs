@@ -143,9 +143,8 @@ namespace TelteBex.Base
                                             foreach (var key1 in result1.Keys)
                                             {
                                                 // Unlike the env search, a duplicate ini key from a
-                                                // second matching entry makes Add throw, which
-                                                // aborts the whole search through the catch.
-                                                dic.Add(key1?.ToString(), result1[key1]?.ToString());
+                                                // second matching entry replaces the first value.
+                                                dic[key1?.ToString()] = result1[key1]?.ToString();
                                             }
                                         }
 

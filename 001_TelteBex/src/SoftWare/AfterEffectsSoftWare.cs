@@ -284,7 +284,7 @@ namespace TelteBex.SoftWare
                 string workSourcePath = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
                 string targetPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string copypath = Path.Combine(targetPath, Path.GetDirectoryName(File.ReadAllText(sourcePath)).Replace(":", "").TrimStart('/'));
+                string copypath = Path.Combine(targetPath, Path.GetDirectoryName(File.ReadAllText(sourcePath)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(copypath))
                 {
                     _ = Directory.CreateDirectory(copypath);
@@ -316,7 +316,7 @@ namespace TelteBex.SoftWare
                                             return result;
                                         }
                                         string filename = Path.GetFileName(cpath);
-                                        string itemtargetPath = Path.Combine(targetPath, Path.GetDirectoryName(cpath).Replace(":", "").TrimStart('/'));
+                                        string itemtargetPath = Path.Combine(targetPath, Path.GetDirectoryName(cpath).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(itemtargetPath))
                                         {
                                             _ = Directory.CreateDirectory(itemtargetPath);

@@ -296,16 +296,16 @@ namespace TelteBex.SoftWare
             ResultModel result = new ResultModel();
             try
             {
-                // fileSourcePath is tjn.TaskFilePath, the scene file path itself, so it is
-                // combined here with TaskFileName.
+                // fileSourcePath is tjn.TaskFilePath, which the compress caller sets to the folder
+                // that the analysis copied the scene into, so it is combined here with TaskFileName.
                 string strPath = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string strPathSource = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
                 string strTemp = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
 
-                // Stripping ':' (and a leading '/') turns an absolute path into a relative one, so
+                // Stripping ':' (and leading '/' or '\\' of a share) turns an absolute path into a relative one, so
                 // "D:\proj" becomes "D\proj" under Temp. Path.Combine would otherwise return the second path
                 // unchanged, because it is rooted.
-                string strPathDir = Path.Combine(strTemp, Path.GetDirectoryName(File.ReadAllText(strPathSource)).Replace(":", "").TrimStart('/'));
+                string strPathDir = Path.Combine(strTemp, Path.GetDirectoryName(File.ReadAllText(strPathSource)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(strPathDir))
                 {
                     Directory.CreateDirectory(strPathDir);
@@ -350,7 +350,7 @@ namespace TelteBex.SoftWare
                                         // keeps its full source directory tree under Temp. Two
                                         // drives with the same folder path end up merged in one
                                         // place.
-                                        string strTempAdd = Path.Combine(strTemp, Path.GetDirectoryName(temp).Replace(":", "").TrimStart('/'));
+                                        string strTempAdd = Path.Combine(strTemp, Path.GetDirectoryName(temp).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(strTempAdd))
                                         {
                                             Directory.CreateDirectory(strTempAdd);

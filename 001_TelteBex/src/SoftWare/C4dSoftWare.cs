@@ -65,14 +65,13 @@ namespace TelteBex.SoftWare
                 List<int> c4dversionlist = new List<int>();
                 foreach (var item in appsettingsstr.Split(','))
                 {
-                    // Entries with a blank path after '~' are skipped, so a version listed without
-                    // an install path is never chosen.
-                    if(!string.IsNullOrWhiteSpace(item.Split('~')[1]))
+                    // Entries with a blank or no path after '~' (a trailing comma gives an empty
+                    // entry) are skipped, so a version listed without an install path is never chosen.
+                    if(!string.IsNullOrWhiteSpace(item.Split('~').ElementAtOrDefault(1)))
                     {
-                        // Each comma-separated entry must look like "C4DR<number>~<exe path>". An
-                        // entry without '~' throws IndexOutOfRangeException, a non-numeric version
-                        // throws FormatException, and a repeated version makes Dictionary.Add
-                        // throw. None of these are caught in this method.
+                        // Each entry with a path must look like "C4DR<number>~<exe path>". A
+                        // non-numeric version throws FormatException, and a repeated version makes
+                        // Dictionary.Add throw. None of these are caught in this method.
                         var key =Convert.ToInt32(item.Split('~')[0].Replace("C4DR",""));
                         plist.Add(key, item.Split('~')[1]);
                         c4dversionlist.Add(key);
@@ -83,8 +82,9 @@ namespace TelteBex.SoftWare
                 // 21. Any other text throws FormatException.
                 int c4dversion = Convert.ToInt32(version.Replace("R", ""));
                 // List.Find returns default(int), 0, when no configured version is at or above the
-                // scene's, so 0 doubles as "not found". Find takes the first match in list order,
-                // not the smallest, so with settings "C4DR21~a,C4DR19~b" a R19 scene picks R21.
+                // scene's, so 0 doubles as "not found". The list is sorted first, so Find takes the
+                // nearest version: with settings "C4DR21~a,C4DR19~b" a R19 scene picks R19.
+                c4dversionlist.Sort();
                 int recentlyversion = c4dversionlist.Find(m=>m>=c4dversion);
                 if(recentlyversion==0)
                 {
@@ -274,7 +274,7 @@ namespace TelteBex.SoftWare
                 // Drive colons are removed so that absolute paths become relative paths under
                 // Temp. For example, C:\proj\scene.c4d goes to Temp\C\proj\scene.c4d. This keeps
                 // the original folder tree inside the archive.
-                string destFilePath= Path.Combine(destFileParentPath, Path.GetDirectoryName(File.ReadAllText(filesourcePath)).Replace(":", "").TrimStart('/'));
+                string destFilePath= Path.Combine(destFileParentPath, Path.GetDirectoryName(File.ReadAllText(filesourcePath)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(destFilePath))
                 {
                     Directory.CreateDirectory(destFilePath);
@@ -318,7 +318,7 @@ namespace TelteBex.SoftWare
                                         string copyFileName = Path.GetFileName(copyFilePath);
                                         // Assets get the same colon-stripped layout as the scene,
                                         // so their relative positions to it are kept.
-                                        string copyFileparentPath = Path.Combine(destFileParentPath, Path.GetDirectoryName(copyFilePath).Replace(":", "").TrimStart('/'));
+                                        string copyFileparentPath = Path.Combine(destFileParentPath, Path.GetDirectoryName(copyFilePath).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(copyFileparentPath))
                                         {
                                             Directory.CreateDirectory(copyFileparentPath);

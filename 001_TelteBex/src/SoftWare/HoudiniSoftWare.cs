@@ -275,7 +275,7 @@ namespace TelteBex.SoftWare
                 string file = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string taskFileSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
                 string tempFolder = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string fileTempoFolder = Path.Combine(tempFolder, Path.GetDirectoryName(File.ReadAllText(taskFileSource)).Replace(":", "").TrimStart('/'));//文件原始路径
+                string fileTempoFolder = Path.Combine(tempFolder, Path.GetDirectoryName(File.ReadAllText(taskFileSource)).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
                 if (!Directory.Exists(fileTempoFolder))
                 {
                     Directory.CreateDirectory(fileTempoFolder);
@@ -310,7 +310,7 @@ namespace TelteBex.SoftWare
                                             return resultObj;
                                         }
                                         string copyfileName = Path.GetFileName(copeFilePath);
-                                        string copyfilePath = Path.Combine(tempFolder, Path.GetDirectoryName(copeFilePath).Replace(":", "").TrimStart('/'));//文件原始路径
+                                        string copyfilePath = Path.Combine(tempFolder, Path.GetDirectoryName(copeFilePath).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
                                         if (!Directory.Exists(copyfilePath))
                                         {
                                             Directory.CreateDirectory(copyfilePath);

@@ -190,6 +190,7 @@ namespace TelteBex.SoftWare
                 p.Start();
 
                 p.WaitForExit();
+                p.Dispose();
 
                 LogHelp.WirteLog($"执行脚本命令：{sb.ToString()}", (int)LogType.Info);
                 log.Info($"执行脚本命令：{sb.ToString()}");
@@ -229,7 +230,7 @@ namespace TelteBex.SoftWare
                     File.Delete(pluginContentPath);
                     if (File.Exists(pluginContentPath + "_backup"))
                     {
-                        File.Copy(pluginContentPath + "_backup", pluginContentPath, true);
+                        File.Move(pluginContentPath + "_backup", pluginContentPath);
                     }
                 }
             }

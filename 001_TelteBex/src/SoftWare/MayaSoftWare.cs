@@ -346,7 +346,7 @@ namespace TelteBex.SoftWare
                     filePathList.Add(tio.ProjectPath);
                 }
 
-                string orpStr = Path.GetDirectoryName(System.IO.File.ReadAllText(originalPath)).Replace(":", "").TrimStart('/');
+                string orpStr = Path.GetDirectoryName(System.IO.File.ReadAllText(originalPath)).Replace(":", "").TrimStart('/', '\\');
                 string upath = Path.Combine(temppath, orpStr);
                 // The scene is copied only when this mirror directory is new; if it already exists
                 // from an earlier run or a texture copy, the scene copy is skipped.
@@ -398,7 +398,7 @@ namespace TelteBex.SoftWare
                                         }
                                         string filename = Path.GetFileName(fullPath);
 
-                                        string tpath = Path.Combine(temppath, Path.GetDirectoryName(fullPath).Replace(":", "").TrimStart('/'));
+                                        string tpath = Path.Combine(temppath, Path.GetDirectoryName(fullPath).Replace(":", "").TrimStart('/', '\\'));
                                         if (!System.IO.Directory.Exists(tpath))
                                         {
                                             System.IO.Directory.CreateDirectory(tpath);

@@ -223,7 +223,7 @@ namespace TelteBex.SoftWare
                 string nkFileSourcePath = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string fileSourcePathTxt = Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt" });
                 string tempDirectory = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string destTempDirectory = Path.Combine(tempDirectory, Path.GetDirectoryName(File.ReadAllText(fileSourcePathTxt)).Replace(":", "").TrimStart('/'));
+                string destTempDirectory = Path.Combine(tempDirectory, Path.GetDirectoryName(File.ReadAllText(fileSourcePathTxt)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(destTempDirectory))
                 {
                     Directory.CreateDirectory(destTempDirectory);
@@ -257,7 +257,7 @@ namespace TelteBex.SoftWare
                                             return rm;
                                         }
                                         string fileName = Path.GetFileName(insourcepath);
-                                        string destdir = Path.Combine(tempDirectory, Path.GetDirectoryName(insourcepath).Replace(":", "").TrimStart('/'));
+                                        string destdir = Path.Combine(tempDirectory, Path.GetDirectoryName(insourcepath).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(destdir))
                                         {
                                             Directory.CreateDirectory(destdir);

@@ -37,8 +37,8 @@ namespace TelteBex.SoftWare
             log.Info(string.Format("开始执行硬解析,命令：{0}", pyScriptPath));
             if (!RunAnalyser(analyserPath, analyserArgs, ref resultStr, ref error))
             {
-                LogHelp.WirteLog(string.Format("硬解析执行失败，原因：{0}", resultStr), 1);
-                log.Error(string.Format("硬解析执行失败，原因：{0}", resultStr));
+                LogHelp.WirteLog(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error), 1);
+                log.Error(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = "硬解析失败";
                 return resultModel;
@@ -185,7 +185,7 @@ namespace TelteBex.SoftWare
                 string sourceFile = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string fileSourcePathFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", tio.TaskUser, tio.TaskId, @"fileSourcePath.txt");
                 string destinationPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string destinationBlendFilePath = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/'));
+                string destinationBlendFilePath = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(destinationBlendFilePath))
                 {
                     Directory.CreateDirectory(destinationBlendFilePath);
@@ -218,7 +218,7 @@ namespace TelteBex.SoftWare
                                             return resultModel;
                                         }
                                         string DestinationFile = Path.GetFileName(SourseFile);
-                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(SourseFile).Replace(":", "").TrimStart('/'));
+                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(SourseFile).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(DestinationDirectory))
                                         {
                                             Directory.CreateDirectory(DestinationDirectory);

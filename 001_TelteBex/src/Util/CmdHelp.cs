@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 
 namespace TelteBex.Util
 {
@@ -34,15 +35,17 @@ namespace TelteBex.Util
                 p.Start();//启动程序
                 p.StandardInput.WriteLine(_exeStr);//调用的dll
                 p.StandardInput.WriteLine("exit");//退出要调用的dll
-                //获取输出信息
-                string strRst1 = p.StandardOutput.ReadToEnd();//标准输出，//脚本调用没有实际输出（非debug脚本）
+                //获取输出信息，标准输出异步读取，两个管道都不会写满阻塞
+                Task<string> outTask = p.StandardOutput.ReadToEndAsync();//标准输出，//脚本调用没有实际输出（非debug脚本）
                 string strRst2 = p.StandardError.ReadToEnd();//标准错误，有入库或者不存在的
+                string strRst1 = outTask.Result;
                 p.StandardError.Close();
                 log.Error(strRst2);//返回错误消息
                 LogHelp.WirteLog(string.Format("cmd执行错误消息{0}", strRst2));
                 LogHelp.WirteLog(string.Format("cmd执行消息{0}", strRst1));
                 log.Info(strRst1);//返回消息
                 errmsg = strRst2;
+                info = strRst1;
                 return ret;
             }
             catch (System.Exception ex)
@@ -89,16 +92,14 @@ namespace TelteBex.Util
                 }
                 //退出要调用的dll
                 p.StandardInput.WriteLine("exit");
-                //返回错误
+                //返回错误，标准输出同时读走，否则输出多时进程阻塞
+                _ = p.StandardOutput.ReadToEndAsync();
                 string strRst2 = p.StandardError.ReadToEnd();//标准错误，有入库或者不存在的
                 p.StandardError.Close();
                 if (!string.IsNullOrEmpty(strRst2))
                 {
                     ret = true;
                     info = "";
-                }
-                else
-                {
                     log.Error(strRst2);
                 }
 

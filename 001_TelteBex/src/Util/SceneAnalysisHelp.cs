@@ -157,15 +157,8 @@ namespace TelteBex.Util
                     //启动批处理命令
                     pro.Start();
                     pro.WaitForExit();
+                    pro.Dispose();
                     log.Info(string.Format("执行脚本命令：{0}", sbScript.ToString()));
-                    if (File.Exists(softContent))
-                    {
-                        File.Delete(softContent);
-                        if (File.Exists(softContent + "_backup"))
-                        {
-                            File.Copy(softContent + "_backup", softContent, true);
-                        }
-                    }
                 }
                 else if (tjn.TaskFileType == "2")
                 {
@@ -198,6 +191,18 @@ namespace TelteBex.Util
             {
                 log.Error(string.Format("软解析失败：{0}", e.ToString()));
                 return false;
+            }
+            finally
+            {
+                //还原Max插件配置，备份用后即移走
+                if (tjn.TaskFileType == "1" && File.Exists(softContent))
+                {
+                    File.Delete(softContent);
+                    if (File.Exists(softContent + "_backup"))
+                    {
+                        File.Move(softContent + "_backup", softContent);
+                    }
+                }
             }
         }
 
@@ -273,7 +278,7 @@ namespace TelteBex.Util
                                             var hasltableItem = JsonConvert.DeserializeObject<Hashtable>(item?.ToString());
                                             foreach (var key in hasltableItem.Keys)
                                             {
-                                                envList.Add(key?.ToString(), hasltableItem[key]?.ToString());
+                                                envList[key?.ToString()] = hasltableItem[key]?.ToString();
                                             }
                                         }
                                     }
