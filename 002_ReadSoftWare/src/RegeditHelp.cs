@@ -17,9 +17,8 @@ namespace ReadSoftWare
 
 
         /// <summary>
-        /// Scans HKLM for Maya, 3ds Max, Nuke, Houdini and After Effects. Keys are opened writable,
-        /// so the process needs write access to HKLM; any registry or IO failure is shown in a
-        /// message box and rethrown.
+        /// Scans HKLM for Maya, 3ds Max, Nuke, Houdini and After Effects. Keys are opened read-only;
+        /// any registry or IO failure is shown in a message box and rethrown.
         /// </summary>
         public static List<SoftWareModel> ReadSoftWareRegedit()
         {
@@ -40,18 +39,17 @@ namespace ReadSoftWare
                     if (name.Contains("3dmax"))
                     {
                         temp.SoftWareType = 1;
-                        var subregKey = CUserKeys.OpenSubKey(regedits[1], true);
+                        var subregKey = CUserKeys.OpenSubKey(regedits[1]);
                         if (subregKey != null)
                         {
                             var nameLst = subregKey.GetSubKeyNames();
-                            // Each child key containing "MAX" is appended in turn, so with two
-                            // such children the path becomes version\A\B and the second lookup
-                            // finds nothing.
+                            // The first child key containing "MAX" is appended.
                             foreach (var ss in nameLst)
                             {
                                 if (ss.Contains("MAX"))
                                 {
                                     regedits[1] = regedits[1] + "\\" + ss;
+                                    break;
                                 }
                             }
                         }
@@ -59,7 +57,7 @@ namespace ReadSoftWare
 
                         // Reopened after the loop because the path may now end in the matched
                         // child key.
-                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1], true);
+                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1]);
                         if (subregKeyValue != null)
                         {
                             var installdir = subregKeyValue.GetValue("Installdir");
@@ -84,7 +82,7 @@ namespace ReadSoftWare
                     else
                     {
                         temp.SoftWareType = 0;
-                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1], true);
+                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1]);
                         if (subregKeyValue != null)
                         {
                             var installdir = subregKeyValue.GetValue("MAYA_INSTALL_LOCATION");
@@ -109,7 +107,7 @@ namespace ReadSoftWare
                 //Nuke
 
                 var reg = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                var slisttk = CUserKeys.OpenSubKey(reg, true);
+                var slisttk = CUserKeys.OpenSubKey(reg);
                 if (slisttk != null)
                 {
                     var slistKeyname = slisttk.GetSubKeyNames();
@@ -121,15 +119,14 @@ namespace ReadSoftWare
                         if (item.Contains("Nuke "))//筛选package的键
                         {
                             var key = reg + "\\" + item;
-                            var slisttbk = CUserKeys.OpenSubKey(key, true);//打开注册表项
+                            var slisttbk = CUserKeys.OpenSubKey(key);//打开注册表项
                             if (slisttbk != null)
                             {
                                 var displayname = slisttbk.GetValue("DisplayName");
                                 if (displayname != null)
                                 {
-                                    // Without DisplayName the name stays null and the Split on the
-                                    // next line throws a NullReferenceException, aborting the
-                                    // whole scan.
+                                    // Without DisplayName the name stays null, and so does the
+                                    // executable's name below.
                                     temp.SoftWareName = displayname?.ToString();
                                 }
                                 var installLocation = slisttbk.GetValue("InstallLocation");
@@ -138,7 +135,7 @@ namespace ReadSoftWare
                                     // The executable name is the display name up to the first 'v'
                                     // with spaces removed, e.g. "Nuke 11.1v4" gives
                                     // "Nuke11.1.exe". Any 'v' earlier in the name cuts it shorter.
-                                    temp.SoftWareStartPath = installLocation?.ToString() + "\\" + (displayname?.ToString().Split('v')[0]).Replace(" ", "") + ".exe";
+                                    temp.SoftWareStartPath = installLocation?.ToString() + "\\" + displayname?.ToString().Split('v')[0].Replace(" ", "") + ".exe";
                                     if (System.IO.File.Exists(temp.SoftWareStartPath))
                                     {
                                         temp.IsSoftWarePathExisted = 1;
@@ -154,7 +151,7 @@ namespace ReadSoftWare
 
                 //houdini
                 var regs = "SOFTWARE\\Side Effects Software";
-                var slisthtk = CUserKeys.OpenSubKey(regs, true);
+                var slisthtk = CUserKeys.OpenSubKey(regs);
                 if (slisthtk != null)
                 {
                     var slistKeyname = slisthtk.GetSubKeyNames();
@@ -166,7 +163,7 @@ namespace ReadSoftWare
                         if (item.Contains("Houdini "))//筛选package的键
                         {
                             var key = regs + "\\" + item;
-                            var slisttbk = CUserKeys.OpenSubKey(key, true);//打开注册表项
+                            var slisttbk = CUserKeys.OpenSubKey(key);//打开注册表项
                             temp.SoftWareName = item;
                             if (slisttbk != null)
                             {
@@ -190,7 +187,7 @@ namespace ReadSoftWare
 
                 //AE
                 var AERegs = "SOFTWARE\\Adobe\\After Effects";
-                var AEslisthtk = CUserKeys.OpenSubKey(AERegs, true);
+                var AEslisthtk = CUserKeys.OpenSubKey(AERegs);
                 if (AEslisthtk != null)
                 {
                     var slistKeyname = AEslisthtk.GetSubKeyNames();
@@ -224,7 +221,7 @@ namespace ReadSoftWare
                         }
                         // Opened relative to the After Effects key, unlike the other lookups which
                         // use full HKLM paths.
-                        var slisttbk = AEslisthtk.OpenSubKey(item, true);//打开注册表项
+                        var slisttbk = AEslisthtk.OpenSubKey(item);//打开注册表项
                         if (slisttbk != null)
                         {
                             var installLocation = slisttbk.GetValue("InstallPath");

@@ -51,12 +51,14 @@ namespace UninstallQuestionnaire.Util
                 // The url argument is appended directly to WebUrl, so it must supply any
                 // separating slash itself.
                 UriBuilder q = new UriBuilder(WebUrl + url);
-                StringContent content = new StringContent(data, Encoding.UTF8, "application/json");
-                HttpClient client = new HttpClient();
-                HttpResponseMessage resultResponse = client.PostAsync(q.Uri, content).Result;
-                // Any non-success status yields an empty string, as does any exception, so callers
-                // cannot tell a failed request from an empty reply.
-                return resultResponse.IsSuccessStatusCode ? resultResponse.Content.ReadAsStringAsync().Result : string.Empty;
+                using (StringContent content = new StringContent(data, Encoding.UTF8, "application/json"))
+                using (HttpClient client = new HttpClient())
+                using (HttpResponseMessage resultResponse = client.PostAsync(q.Uri, content).Result)
+                {
+                    // Any non-success status yields an empty string, as does any exception, so callers
+                    // cannot tell a failed request from an empty reply.
+                    return resultResponse.IsSuccessStatusCode ? resultResponse.Content.ReadAsStringAsync().Result : string.Empty;
+                }
             }
             catch (Exception ex)
             {

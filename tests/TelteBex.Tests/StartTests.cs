@@ -38,19 +38,34 @@ namespace TelteBex.Tests
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"),
                 "<values><value name=\"MAYA_INSTALL_LOCATION\" type=\"string\">/opt/maya2018/</value></values>");
+            // A Nuke uninstall key with an install location but no display name (its folder under both spellings).
+            foreach (string nuke in new[] { "Nuke 11.1v4", "nuke 11.1v4" })
+            {
+                string uninstall = Path.Combine(registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", nuke);
+                Directory.CreateDirectory(uninstall);
+                File.WriteAllText(Path.Combine(uninstall, "values.xml"), "<values><value name=\"InstallLocation\" type=\"string\">/opt/nuke</value></values>");
+            }
+            string json = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "softWareJson.json");
+            File.Delete(json);
 
             var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReadSoftWare.exe")) { UseShellExecute = false };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (Process process = Process.Start(info))
             {
-                process.WaitForExit();
+                if (!process.WaitForExit(20000))
+                {
+                    process.Kill();
+                }
             }
 
-            var list = JArray.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "softWareJson.json")));
+            var list = JArray.Parse(File.ReadAllText(json));
             var maya = list.Single(s => (string)s["SoftWareName"] == "maya2018");
             Assert.Equal(1, (int)maya["IsSoftWarePathExisted"]);
             Assert.Equal("/opt/maya2018/bin\\mayabatch.exe", (string)maya["SoftWareStartPath"]);
             Assert.Equal(0, (int)list.Single(s => (string)s["SoftWareName"] == "maya2017")["IsSoftWarePathExisted"]);
+            var unnamed = list.Single(s => (int)s["SoftWareType"] == 4);
+            Assert.Null((string)unnamed["SoftWareName"]);
+            Assert.Equal(0, (int)unnamed["IsSoftWarePathExisted"]);
             Directory.Delete(registry, true);
         }
     }

@@ -71,15 +71,17 @@ namespace WinFormTelteBex
                 
                 Task.Run(() =>
                {
-                   //在关联是记录关联mac，若key文件不存在，则是第一次运行，向服务器发送mac地址
+                   //在关联是记录关联mac，若key文件不存在，则尚未登记，向服务器发送mac地址，发送成功后才写key文件
                    var keyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mac.key");
                    if (!File.Exists(keyFile))
                    {
                        var mac = MachineIdCode.Value();
-                       File.WriteAllText(keyFile, mac);
                        var server = ConfigurationManager.AppSettings.Get("WebApi").TrimEnd('/');
                        var content = "{\"mac_address\":\"" + mac + "\"}";
-                       HttpHelper.PostHttp(server + "/client/installclient", content);
+                       if (!string.IsNullOrEmpty(HttpHelper.PostHttp(server + "/client/installclient", content)))
+                       {
+                           File.WriteAllText(keyFile, mac);
+                       }
                    }
                });
             }
@@ -130,7 +132,7 @@ namespace WinFormTelteBex
             settings.UserAgent =
                 "Mozilla/5.0 (Windows NT 10.0; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/57.0.2987.133 Safari/537.36";
 
-            settings.CachePath = "cache";
+            settings.CachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache");
 #if DEBUG
             settings.RemoteDebuggingPort = 8080;
 #endif
