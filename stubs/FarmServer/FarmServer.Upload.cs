@@ -18,11 +18,12 @@ namespace FarmServer
         private readonly ConcurrentDictionary<string, string> joinedFiles = new ConcurrentDictionary<string, string>();
 
         /// <summary>
-        /// POST &lt;upload url&gt;/file, /filem and /filemStatus.
+        /// POST &lt;upload url&gt;/file, /filem and /filemStatus; nothing lies under the endpoint
+        /// &lt;upload url&gt;/file itself.
         /// </summary>
         private bool RouteUpload(HttpListenerContext context, string path)
         {
-            if (context.Request.HttpMethod != "POST")
+            if (context.Request.HttpMethod != "POST" || path.Contains("/file/"))
             {
                 return false;
             }

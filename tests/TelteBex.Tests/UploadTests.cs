@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using TelteBex.Base;
 using TelteBex.DAL;
 using TelteBex.Model;
 using Xunit;
@@ -23,14 +25,16 @@ namespace TelteBex.Tests
             this.fixture = fixture;
         }
 
-        [Fact]
-        public void UploadSceneSendsChunksTheServerJoinsThenDeletesTheChunkFolder()
+        [Theory]
+        [InlineData("")]
+        [InlineData("/file")]
+        public void UploadSceneSendsChunksTheServerJoinsThenDeletesTheChunkFolder(string endpoint)
         {
             string taskId = Guid.NewGuid().ToString("N");
             string scene = WriteFile(Path.Combine(fixture.WorkDir, taskId, "scene.7z"), 3 * 1048576 + 4321);
             Assert.True(TaskDAL.CreateTask(new TaskInfo { TaskId = taskId, TaskStatus = "4", TaskUser = "u6" }));
 
-            JObject result = fixture.Call("UploadScene", new TaskInfo { TaskId = taskId, TaskUser = "u6", TaskFilePath = scene, TaskUploadUrl = UploadUrl() });
+            JObject result = fixture.Call("UploadScene", new TaskInfo { TaskId = taskId, TaskUser = "u6", TaskFilePath = scene, TaskUploadUrl = UploadUrl() + endpoint });
 
             Assert.Equal(1, (int)result["ExecutingState"]);
             Assert.Equal(Md5(File.ReadAllBytes(scene)), Md5(File.ReadAllBytes(fixture.Server.LocalPath("u6/" + taskId + "/scene.7z"))));
@@ -112,6 +116,52 @@ namespace TelteBex.Tests
             finally
             {
                 silent.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("UploadScene")]
+        [InlineData("UploadFile")]
+        public void ChunkThatCanNotBeDeletedAfterItsUploadFailsTheUploadRatherThanLookingCancelled(string method)
+        {
+            string taskId = Guid.NewGuid().ToString("N");
+            string scene = WriteFile(Path.Combine(fixture.WorkDir, taskId, "scene.7z"), 2000);
+            string chunk = Path.Combine(fixture.WorkDir, taskId, "chunks", "0001~" + Md5(File.ReadAllBytes(scene)) + "~1~scene.7z");
+            Directory.CreateDirectory(Path.GetDirectoryName(chunk));
+            File.Copy(scene, chunk);
+            // An immutable chunk is read and sent, but can't be deleted.
+            Chattr("+i", chunk);
+            try
+            {
+                JObject result = fixture.Call(method, new TaskInfo
+                {
+                    TaskId = taskId, TaskUser = "u6", TaskFilePath = scene, TaskUploadFolderPath = Path.GetDirectoryName(chunk), TaskUploadUrl = UploadUrl()
+                });
+
+                Assert.Equal(-1, (int)result["ExecutingState"]);
+                Assert.Equal("上传失败", (string)result["ResultInfo"]);
+            }
+            finally
+            {
+                Chattr("-i", chunk);
+            }
+        }
+
+        [Fact]
+        public void MergeStatusTheServerAnswersWithAFailureEndsTheWait()
+        {
+            // The server answers 404 for a file_uid it holds no joined file for.
+            Task<string> wait = Task.Run(() => new UploadBase().PostConsolidationResult("F" + Guid.NewGuid().ToString("N"), new TaskInfo { TaskUploadUrl = UploadUrl() }));
+
+            Assert.True(wait.Wait(20000));
+            Assert.Equal(string.Empty, wait.Result);
+        }
+
+        private static void Chattr(string flag, string path)
+        {
+            using (Process chattr = Process.Start("chattr", flag + " \"" + path + "\""))
+            {
+                chattr.WaitForExit();
             }
         }
 

@@ -30,65 +30,67 @@ namespace TelteBex.Base
 
                 string fileName = Path.GetFileName(filePath);
                 byte[] buffer = new byte[1024];
-                FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                // Chunk size is in megabytes. If GetBufferChunkSize returns 5, each chunk holds 5
-                // * 1048576 = 5242880 bytes.
-                int bufferLength = GetBufferChunkSize(file.Length) * 1048576;
-                int cycleCount = 0;
-
-                if (file.Length < bufferLength)
+                using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    // A file smaller than one chunk still produces exactly one chunk.
-                    cycleCount = 1;
-                } 
-                else
-                {
-                    // The total goes into every chunk name, so it is computed before writing. A 12
-                    // MB file in 5 MB chunks gives Ceiling(12 / 5) = 3.
-                    cycleCount = (int)Math.Ceiling((float)file.Length / bufferLength);
-                }
-                int chunkNum = 1;
+                    // Chunk size is in megabytes. If GetBufferChunkSize returns 5, each chunk holds 5
+                    // * 1048576 = 5242880 bytes.
+                    int bufferLength = GetBufferChunkSize(file.Length) * 1048576;
+                    int cycleCount = 0;
 
-                // Ends when the source has been read to its end. An empty file produces no chunks.
-                while (file.Position < file.Length)
-                {
-                    // Writes first under the padded index alone, then renames once the hash is
-                    // known.
-                    string chunkFilePath = Path.Combine(saveFilePath, chunkNum.ToString().PadLeft(4, '0'));
-                    FileStream chunkFile = new FileStream(chunkFilePath, FileMode.Create);
-                    int curBufferLength = bufferLength;
-                    int readedSize = 0;
-
-                    // Reads at most 1024 bytes at a time and stops at the chunk budget, so no
-                    // chunk exceeds bufferLength. The last chunk may be shorter.
-                    while (curBufferLength > 0 && (readedSize = file.Read(buffer, 0, Math.Min(curBufferLength, 1024))) > 0)
+                    if (file.Length < bufferLength)
                     {
-                        chunkFile.Write(buffer, 0, readedSize);
-                        curBufferLength -= readedSize;
+                        // A file smaller than one chunk still produces exactly one chunk.
+                        cycleCount = 1;
+                    } 
+                    else
+                    {
+                        // The total goes into every chunk name, so it is computed before writing. A 12
+                        // MB file in 5 MB chunks gives Ceiling(12 / 5) = 3.
+                        cycleCount = (int)Math.Ceiling((float)file.Length / bufferLength);
+                    }
+                    int chunkNum = 1;
+
+                    // Ends when the source has been read to its end. An empty file still produces
+                    // its one (empty) chunk.
+                    while (file.Position < file.Length || chunkNum == 1)
+                    {
+                        // Writes first under the padded index alone, then renames once the hash is
+                        // known.
+                        string chunkFilePath = Path.Combine(saveFilePath, chunkNum.ToString().PadLeft(4, '0'));
+                        using (FileStream chunkFile = new FileStream(chunkFilePath, FileMode.Create))
+                        {
+                            int curBufferLength = bufferLength;
+                            int readedSize = 0;
+
+                            // Reads at most 1024 bytes at a time and stops at the chunk budget, so no
+                            // chunk exceeds bufferLength. The last chunk may be shorter.
+                            while (curBufferLength > 0 && (readedSize = file.Read(buffer, 0, Math.Min(curBufferLength, 1024))) > 0)
+                            {
+                                chunkFile.Write(buffer, 0, readedSize);
+                                curBufferLength -= readedSize;
+                            }
+                        }
+
+                        // Chunk name is index~MD5~total~original name, e.g. "0001~<32 lowercase hex
+                        // chars>~3~scene.max". The MD5 is taken after the chunk is closed so the hash
+                        // covers the whole written file.
+                        string newName = string.Format("{0}~{1}~{2}~{3}", chunkNum.ToString().PadLeft(4, '0'), this.GetMD5HashFromFile(chunkFilePath), cycleCount.ToString(), fileName);
+                        string chunkNewFilePath = Path.Combine(saveFilePath, newName);
+
+                        // File.Move fails if the target exists, so a leftover chunk from an earlier
+                        // split is removed first.
+                        if (File.Exists(chunkNewFilePath))
+                        {
+                            File.Delete(chunkNewFilePath);
+                        }
+
+                        File.Move(chunkFilePath, chunkNewFilePath);
+                        chunkNum++;
                     }
 
-                    chunkFile.Close();
-
-                    // Chunk name is index~MD5~total~original name, e.g. "0001~<32 lowercase hex
-                    // chars>~3~scene.max". The MD5 is taken after the chunk is closed so the hash
-                    // covers the whole written file.
-                    string newName = string.Format("{0}~{1}~{2}~{3}", chunkNum.ToString().PadLeft(4, '0'), this.GetMD5HashFromFile(chunkFilePath), cycleCount.ToString(), fileName);
-                    string chunkNewFilePath = Path.Combine(saveFilePath, newName);
-
-                    // File.Move fails if the target exists, so a leftover chunk from an earlier
-                    // split is removed first.
-                    if (File.Exists(chunkNewFilePath))
-                    {
-                        File.Delete(chunkNewFilePath);
-                    }
-
-                    File.Move(chunkFilePath, chunkNewFilePath);
-                    chunkNum++;
+                    LogHelp.WirteLog(string.Format("切分文件成功,共切分{0}个文件", chunkNum), 0);
+                    log.Info(string.Format("切分文件成功,共切分{0}个文件", chunkNum));
                 }
-                file.Close();
-
-                LogHelp.WirteLog(string.Format("切分文件成功,共切分{0}个文件", chunkNum), 0);
-                log.Info(string.Format("切分文件成功,共切分{0}个文件", chunkNum));
                 return true;
             }
             catch (Exception ex)
@@ -107,10 +109,12 @@ namespace TelteBex.Base
         {
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open);
-                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(fileName, FileMode.Open))
+                using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
+                {
+                    retVal = md5.ComputeHash(file);
+                }
 
                 StringBuilder enByte = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
@@ -167,8 +171,9 @@ namespace TelteBex.Base
             int i = 1;
             string res = string.Empty;
 
-            // Polls until the farm reports status "finished". There is no attempt limit, so the
-            // call blocks until then.
+            // Polls until the farm answers: status "finished" gives "ok"; any other status, none,
+            // or a failure HTTP status ends the wait with string.Empty. Attempts that get no answer
+            // are retried without an attempt limit.
             do
             {
                 HttpResponseMessage response = new HttpResponseMessage();
@@ -176,7 +181,7 @@ namespace TelteBex.Base
                 {
                     using (HttpClient client = new HttpClient())
                     {
-                        UriBuilder builder = new UriBuilder(tjn.TaskUploadUrl + "/filemStatus");
+                        UriBuilder builder = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filemStatus");
 
                         FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string>
                         {
@@ -196,9 +201,19 @@ namespace TelteBex.Base
 
                             dynamic retval = JsonConvert.DeserializeObject<dynamic>(response.Content.ReadAsStringAsync().Result);
                             res = retval.status;
-                            // The counter only advances on successful HTTP responses. Failed or
-                            // thrown attempts are retried under the same number.
+                            // The counter only advances on successful HTTP responses. Thrown
+                            // attempts are retried under the same number.
                             i = i + 1;
+                            if (!"finished".Equals(res))
+                            {
+                                return string.Empty;
+                            }
+                        }
+                        else
+                        {
+                            // A failure HTTP status (e.g. 404 for a file_uid the farm doesn't
+                            // know) ends the wait too.
+                            return string.Empty;
                         }
                     }
                     
@@ -218,7 +233,8 @@ namespace TelteBex.Base
                 }
 
 
-                // Waits 5 seconds after every attempt, including the one that returns "finished".
+                // Waits 5 seconds after every attempt that got no answer, and after the one that
+                // returns "finished".
                 Thread.Sleep(5000);
             }
             while (!res.Equals("finished"));
@@ -227,6 +243,15 @@ namespace TelteBex.Base
             log.Info(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), true);
             return "ok";
         }
+
+        /// <summary>
+        /// 上传地址去掉结尾的 /file（上传方法也接受带 /file 的地址），合包与查询接在其后
+        /// </summary>
+        protected static string UploadBaseUrl(string uploadUrl)
+        {
+            return uploadUrl.EndsWith("/file") ? uploadUrl.Substring(0, uploadUrl.Length - "/file".Length) : uploadUrl;
+        }
+
         private static Logger log = LogManager.GetCurrentClassLogger();
     }
 }

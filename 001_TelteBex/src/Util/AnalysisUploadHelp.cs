@@ -117,6 +117,8 @@ namespace TelteBex.Util
                                 LogHelp.WirteLog(string.Format("分片上传完成，删除异常：{0}", ex.Message), 1);
                                 log.Error(string.Format("分片上传完成，删除异常：{0}", ex.Message));
                                 Trace.WriteLine(string.Format("分片上传完成，删除异常：{0}", ex.Message));
+                                resultModel.ExecutingState = -1;
+                                resultModel.ResultInfo = "上传失败";
                                 CancellationTokenSource.Cancel();
                             }
                         }
@@ -179,7 +181,8 @@ namespace TelteBex.Util
             {
                 //取消任务会引发操作异常，故与直接捕获他
                 Trace.WriteLine(string.Format("取消任务异常，但不处理此异常{0}", operationCanceledEx.Message));
-                return null;
+                //删除分片失败时取消的是上传失败，不是用户取消
+                return resultModel.ExecutingState == -1 ? resultModel : null;
             }
             catch (Exception ex)
             {
@@ -226,7 +229,7 @@ namespace TelteBex.Util
                         //设置缓存请求，更新返回请求
                         client.DefaultRequestHeaders.CacheControl = CacheControlHeaderValue.Parse("no-cache");
                         string serverSaveUrl = string.Empty;
-                        if (tjn.TaskUploadUrl.Contains("/file"))
+                        if (tjn.TaskUploadUrl.EndsWith("/file"))
                         {
                             serverSaveUrl = tjn.TaskUploadUrl;
                         }
@@ -295,8 +298,8 @@ namespace TelteBex.Util
                                 LogHelp.WirteLog(string.Format("分块{0}文件上传失败", filePath));
                                 log.Info($"分块{filePath}文件上传失败");
                                 Trace.WriteLine($"分块{filePath}文件上传失败");
-                                LogHelp.WirteLog(string.Format("分块上传失败,返回相应状态{0},返回内容{1}", responseMegObj.StatusCode, responseMegObj.RequestMessage.Content));
-                                log.Info($"分块上传失败,返回相应状态{responseMegObj.StatusCode},返回内容{responseMegObj.RequestMessage.Content}");
+                                LogHelp.WirteLog(string.Format("分块上传失败,返回相应状态{0},返回内容{1}", responseMegObj.StatusCode, responseMegObj.Content.ReadAsStringAsync().Result));
+                                log.Info($"分块上传失败,返回相应状态{responseMegObj.StatusCode},返回内容{responseMegObj.Content.ReadAsStringAsync().Result}");
                                 await Task.Delay(3000 * RetryNumbe);
                                 RetryNumbe++;
                             }
@@ -338,7 +341,7 @@ namespace TelteBex.Util
         {
             using (HttpClient client = new HttpClient())
             {
-                UriBuilder UrlBuilder = new UriBuilder(tjn.TaskUploadUrl + "/filem");
+                UriBuilder UrlBuilder = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filem");
 
                 // 添加额外的表单字段
                 System.Net.Http.FormUrlEncodedContent formContent =
@@ -350,8 +353,8 @@ namespace TelteBex.Util
                         { "fileName", System.IO.Path.GetFileName(tjn.TaskFilePath) }
 
                     });
-                LogHelp.WirteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", tjn.TaskUploadUrl + "/filem", tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
-                log.Info(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", tjn.TaskUploadUrl + "/filem", tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
+                LogHelp.WirteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
+                log.Info(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
                 using (HttpResponseMessage response = client.PostAsync(UrlBuilder.Uri, formContent).Result)
                 {
                     if (response.IsSuccessStatusCode)

@@ -112,11 +112,13 @@ namespace TelteBex.Util
                                 {
                                     // Break plus Cancel stops new pieces from starting, and the
                                     // token makes Parallel.For throw OperationCanceledException.
-                                    // That exception reaches the catch below, which returns null,
-                                    // not a failed result.
+                                    // The failed result set here tells the catch below that this
+                                    // is a failure, not a user cancel.
                                     loopState.Break();
                                     LogHelp.WirteLog($"分片上传完成，删除异常：{ex.Message}", 1);
                                     log.Error($"分片上传完成，删除异常：{ex.Message}");
+                                    result.ExecutingState = -1;
+                                    result.ResultInfo = "上传失败";
                                     CancellationTokenSource.Cancel();
                                     return;
                                 }
@@ -126,6 +128,8 @@ namespace TelteBex.Util
                                 loopState.Break();
                                 LogHelp.WirteLog($"未能完成全部任务，上传失败", 1);
                                 log.Error($"未能完成全部任务，上传失败");
+                                result.ExecutingState = -1;
+                                result.ResultInfo = "上传失败";
                                 if (!CancellationTokenSource.IsCancellationRequested)
                                 {
                                     CancellationTokenSource.Cancel();
@@ -184,7 +188,8 @@ namespace TelteBex.Util
             catch (OperationCanceledException ex)
             {
                 Trace.WriteLine($"取消任务异常，但不处理此异常{ex.Message}");
-                return null;
+                // A piece that failed cancelled the token itself: that is a failed upload.
+                return result.ExecutingState == -1 ? result : null;
             }
             catch (Exception e)
             {
@@ -230,8 +235,8 @@ namespace TelteBex.Util
                         client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
                         client.DefaultRequestHeaders.CacheControl = CacheControlHeaderValue.Parse("no-cache");
                         string url = string.Empty;
-                        // Adds the "/file" endpoint unless the URL already contains it anywhere.
-                        if (tjn.TaskUploadUrl.Contains("/file"))
+                        // Adds the "/file" endpoint unless the URL already ends with it.
+                        if (tjn.TaskUploadUrl.EndsWith("/file"))
                         {
                             url = tjn.TaskUploadUrl;
                         }
@@ -380,7 +385,7 @@ namespace TelteBex.Util
         {
             using (HttpClient client = new HttpClient())
             {
-                var _baseAddress = new UriBuilder(tjn.TaskUploadUrl + "/filem");
+                var _baseAddress = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filem");
                 Dictionary<string, string> nameValues = new Dictionary<string, string>();
                 nameValues.Add("userId", tjn.TaskUser);
                 nameValues.Add("uuid", tjn.TaskId);

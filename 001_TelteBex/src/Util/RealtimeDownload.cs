@@ -98,13 +98,13 @@ namespace TelteBex.Util
                                 stream.Read(byteArray, 0, byteArray.Length);
                                 stream.Seek(0, System.IO.SeekOrigin.Begin);
                                 /////把byte数组写入文件   
-                                FileStream fstream = new FileStream(savefilepath, FileMode.Create);
-                                BinaryWriter write = new BinaryWriter(fstream);
-                                // FileMode.Create above replaces the local file with exactly the
-                                // bytes of this response.
-                                write.Write(byteArray);
-                                write.Close();
-                                fstream.Close();
+                                using (FileStream fstream = new FileStream(savefilepath, FileMode.Create))
+                                using (BinaryWriter write = new BinaryWriter(fstream))
+                                {
+                                    // FileMode.Create above replaces the local file with exactly the
+                                    // bytes of this response.
+                                    write.Write(byteArray);
+                                }
                                 return true;
                             }
                         }
