@@ -90,7 +90,7 @@ namespace SevenZip
         }
     }
 
-    public class SevenZipExtractor : SevenZipBase
+    public class SevenZipExtractor : SevenZipBase, IDisposable
     {
         public SevenZipExtractor(string archiveFullName)
         {
@@ -103,5 +103,10 @@ namespace SevenZip
         }
 
         public ReadOnlyCollection<string> ArchiveFileNames { get; private set; }
+
+        /// <summary>Nothing is held: the archive is closed once its names are read.</summary>
+        public void Dispose()
+        {
+        }
     }
 }

@@ -171,9 +171,10 @@ namespace TelteBex.Base
             int i = 1;
             string res = string.Empty;
 
-            // Polls until the farm answers: status "finished" gives "ok"; any other status, none,
-            // or a failure HTTP status ends the wait with string.Empty. Attempts that get no answer
-            // are retried without an attempt limit.
+            // Polls until the farm reports status "finished", which gives "ok". Any other status,
+            // or none, is polled again; a failure HTTP status (the farm has no joined file for
+            // file_uid) ends the wait with string.Empty. Attempts that get no answer are retried
+            // without an attempt limit.
             do
             {
                 HttpResponseMessage response = new HttpResponseMessage();
@@ -204,10 +205,6 @@ namespace TelteBex.Base
                             // The counter only advances on successful HTTP responses. Thrown
                             // attempts are retried under the same number.
                             i = i + 1;
-                            if (!"finished".Equals(res))
-                            {
-                                return string.Empty;
-                            }
                         }
                         else
                         {
@@ -233,11 +230,11 @@ namespace TelteBex.Base
                 }
 
 
-                // Waits 5 seconds after every attempt that got no answer, and after the one that
-                // returns "finished".
+                // Waits 5 seconds after every attempt that did not end the wait, including the one
+                // that returns "finished".
                 Thread.Sleep(5000);
             }
-            while (!res.Equals("finished"));
+            while (!"finished".Equals(res));
 
             LogHelp.WirteLog(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), 0);
             log.Info(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), true);

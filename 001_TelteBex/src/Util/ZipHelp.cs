@@ -111,26 +111,26 @@ namespace TelteBex.Util
                 string resultStrName = string.Empty;
                 string[] exts = extensionStr.Split(',');
                 SevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
-                // The extractor is not disposed, so the archive file may stay open after this
-                // returns.
-                SevenZipExtractor sevenZipExtractor = new SevenZipExtractor(zipPath);
-                foreach (var filename in sevenZipExtractor.ArchiveFileNames)
+                using (SevenZipExtractor sevenZipExtractor = new SevenZipExtractor(zipPath))
                 {
-                    foreach (var ext in exts)
+                    foreach (var filename in sevenZipExtractor.ArchiveFileNames)
                     {
-                        string fName = Path.GetFileName(filename);
-                        if (Path.GetExtension(filename).ToLower().Equals(ext.ToLower()))
+                        foreach (var ext in exts)
                         {
-                            LogHelp.WirteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", 0);
-                            log.Info($"zip包中探测出的文件名：{fName},文件路径：{filename}");
-                            resultStrName += fName + ",";
+                            string fName = Path.GetFileName(filename);
+                            if (Path.GetExtension(filename).ToLower().Equals(ext.ToLower()))
+                            {
+                                LogHelp.WirteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", 0);
+                                log.Info($"zip包中探测出的文件名：{fName},文件路径：{filename}");
+                                resultStrName += fName + ",";
+                            }
                         }
                     }
+                    // The count logged is every entry in the archive, not just the matches.
+                    LogHelp.WirteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", 0);
+                    log.Info($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件");
+                    return resultStrName;
                 }
-                // The count logged is every entry in the archive, not just the matches.
-                LogHelp.WirteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", 0);
-                log.Info($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件");
-                return resultStrName;
             }
             catch (Exception ex)
             {

@@ -107,7 +107,7 @@ namespace WinFormTelteBex
         }
 
         /// <summary>
-        /// 登记取消方法后执行上传，结束时注销。助手在取消（或切片失败）时返回 null，答“上传未完成”。
+        /// 登记取消方法后执行上传，结束时注销。助手在取消时返回 null，答“上传未完成”。
         /// </summary>
         private ResultModel RunUpload(string taskId, Action cancel, Func<ResultModel> upload)
         {
