@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -117,6 +121,123 @@ namespace TelteBex.Tests
             Assert.Equal(new[] { "shot.ma", "shot.mb" }, ListedScenes(folderZip));
             Assert.Equal(1, (int)fixture.Call("ZipFiles", new { TargetPath = filesZip, FileFullNames = new[] { Path.Combine(folder, "shot.mb"), Path.Combine(folder, "notes.txt") } })["ExecutingState"]);
             Assert.Equal(new[] { "shot.mb" }, ListedScenes(filesZip));
+        }
+
+        /// <summary>Uploads write their progress on worker threads while the page lists the records and reads a setting.</summary>
+        [Fact]
+        public void RecordsAreReadAndWrittenFromSeveralThreadsAtOnce()
+        {
+            string tag = Guid.NewGuid().ToString("N");
+            var errors = new ConcurrentQueue<Exception>();
+            Thread[] threads = Enumerable.Range(0, 4).Select(n => new Thread(() =>
+            {
+                try
+                {
+                    string id = tag + "-" + n;
+                    Assert.True(TaskDAL.CreateTask(new TaskInfo { TaskId = id, TaskNodeTag = tag, TaskStatus = "2" }));
+                    for (int i = 0; i < 20; i++)
+                    {
+                        Assert.True(TaskDAL.UpdateTask(new TaskInfo { TaskId = id, TaskUploadProgress = i.ToString() }));
+                        Assert.Equal(i.ToString(), TaskDAL.RetrieveTaskList(new TaskInfo { TaskId = id }).Single().TaskUploadProgress);
+                        Assert.NotNull(SysSettingsDAL.RetrieveSysSettingsByKey("Plugintype"));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    errors.Enqueue(ex);
+                }
+            })).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            fixture.Call("DeleteTask", new { TaskId = string.Join(",", Enumerable.Range(0, 4).Select(n => tag + "-" + n)) });
+            Assert.Empty(errors);
+        }
+
+        /// <summary>A reader from GetDataReader reads its rows; no call leaves its connection open.</summary>
+        [Fact]
+        public void HelperReadersReadTheirRowsAndCloseTheirConnections()
+        {
+            int thread = Thread.CurrentThread.ManagedThreadId;
+            int opened = 0;
+            var open = new HashSet<object>();
+            SQLiteConnectionEventHandler track = (sender, e) =>
+            {
+                if (Thread.CurrentThread.ManagedThreadId != thread)
+                {
+                    return;
+                }
+                if (e.EventType == SQLiteConnectionEventType.Opened)
+                {
+                    opened++;
+                    open.Add(sender);
+                }
+                else if (e.EventType == SQLiteConnectionEventType.Closed)
+                {
+                    open.Remove(sender);
+                }
+            };
+            SQLiteConnection.Changed += track;
+            try
+            {
+                Assert.Equal("info", SqliteHelper.GetDataInfo<TaskInfo>("SELECT 'info' AS TaskId").TaskId);
+                Assert.Equal("info", SqliteHelper.GetDataInfo<TaskInfo>("SELECT @v AS TaskId", new[] { new SQLiteParameter("@v", "info") }).TaskId);
+                var readers = new Func<SQLiteDataReader>[]
+                {
+                    () => SqliteHelper.GetDataReader("SELECT 'row'"),
+                    () => SqliteHelper.GetDataReader("SELECT @v", new[] { new SQLiteParameter("@v", "row") }),
+                    () => SqliteHelper.GetDataReader("SELECT @v", new[] { new SQLiteParameter("@v", "row") }, true, null),
+                    () => SqliteHelper.GetDataReader("SELECT 'row'", true, null),
+                };
+                foreach (Func<SQLiteDataReader> read in readers)
+                {
+                    using (SQLiteDataReader reader = read())
+                    {
+                        Assert.True(reader.Read());
+                        Assert.Equal("row", reader.GetString(0));
+                    }
+                }
+            }
+            finally
+            {
+                SQLiteConnection.Changed -= track;
+            }
+            Assert.Equal(6, opened);
+            Assert.Empty(open);
+        }
+
+        /// <summary>SQLite has no stored procedures: UpdateProc and ExecSP run their text as SQL.</summary>
+        [Fact]
+        public void ProcedureHelpersRunTheirTextAsSql()
+        {
+            string before = SysSettingsDAL.RetrieveSysSettingsByKey("PluginContent");
+            try
+            {
+                Assert.True(SqliteHelper.UpdateProc("UPDATE SysSetting SET SysValue=@v WHERE SysKey='PluginContent'", new[] { new SQLiteParameter("@v", "proc") }));
+                DataTable table = SqliteHelper.ExecSP("SELECT SysValue FROM SysSetting WHERE SysKey=@k", new SQLiteParameter("@k", "PluginContent"));
+                Assert.Equal("proc", (string)table.Rows.Cast<DataRow>().Single()[0]);
+            }
+            finally
+            {
+                SysSettingsDAL.UpdateSysSettings("PluginContent", before);
+            }
+        }
+
+        /// <summary>A failed command leaves the lock free for other threads and a failed statement leaves the usual rollback.</summary>
+        [Fact]
+        public void FailedCommandsLeaveTheLockAndTheTransactionUsable()
+        {
+            Assert.ThrowsAny<Exception>(() => SqliteHelper.ExecuteCommand("UPDATE SysSetting SET SysValue=SysValue", (SQLiteParameter[])null));
+            bool written = false;
+            var other = new Thread(() => written = SysSettingsDAL.UpdateSysSettings("Plugintype", SysSettingsDAL.RetrieveSysSettingsByKey("Plugintype"))) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000) && written);
+
+            SqliteHelper.BeginTransaction();
+            Assert.False(SqliteHelper.TranExecuteCommand("UPDATE NoSuchTable SET x=1"));
+            SqliteHelper.RollbackTransaction();
+            SqliteHelper.BeginTransaction();
+            Assert.False(SqliteHelper.TranExecuteCommand("UPDATE NoSuchTable SET x=1"));
+            Assert.Throws<InvalidOperationException>(() => SqliteHelper.CommitTransaction());
         }
 
         private string[] ListedIds(string method, object filter)

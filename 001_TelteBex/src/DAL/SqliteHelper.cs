@@ -9,7 +9,8 @@ using System.ComponentModel;
 namespace TelteBex.DAL
 {
     /// <summary>
-    /// All members are static, and the connection and transaction references are process-wide. Only
+    /// All members are static. Each thread has its own connection reference, while the transaction
+    /// references are process-wide. Only
     /// the ExecuteCommand(string) and ExecuteCommand(string, ref string) overloads and
     /// ExecuteCommand(string, SQLiteParameter[]) take the lock.
     /// </summary>
@@ -24,7 +25,8 @@ namespace TelteBex.DAL
         //对象锁
         static readonly object objlock = new object();
 
-        //定义连接对象
+        //定义连接对象，每个线程各自一个
+        [ThreadStatic]
         static SQLiteConnection con;
 
         //连接字符串
@@ -36,9 +38,9 @@ namespace TelteBex.DAL
         {
             get
             {
-                // Each access builds and opens a brand-new connection and stores it in the shared
-                // static field. A later access from any caller replaces the reference, so con
-                // always points at the most recently opened connection.
+                // Each access builds and opens a brand-new connection and stores it in this
+                // thread's field. A later access on the same thread replaces the reference, so con
+                // points at the connection this thread opened last.
                 con = new SQLiteConnection(conString);
                 con.Open();
                 return con;
@@ -77,9 +79,9 @@ namespace TelteBex.DAL
         //事务开启
         public static void BeginTransaction()
         {
-            // BeginTransaction must run before any Tran* method or CommitTransaction. Those
-            // methods read conTran and tran without checking them, and a null transaction throws
-            // on Commit or Rollback.
+            // BeginTransaction must run before any Tran* method or CommitTransaction. The Tran*
+            // methods read conTran and tran without checking them, and CommitTransaction fails
+            // without a transaction.
             conTran = new SQLiteConnection(conString);
             conTran.Open();
             //使用事务需要将创建的命令指定事物
@@ -92,7 +94,12 @@ namespace TelteBex.DAL
             {
                 // Whether Commit succeeds or throws, the finally block closes and disposes both
                 // objects. After a commit attempt, the static fields still hold disposed objects
-                // until BeginTransaction runs again.
+                // until BeginTransaction runs again. A transaction that a Tran* method has already
+                // rolled back is cleared, so there is nothing to commit and the commit fails.
+                if (tran == null)
+                {
+                    throw new InvalidOperationException("事务未开启或已回滚，无法提交");
+                }
                 tran.Commit();
             }
             catch (Exception ex)
@@ -122,9 +129,9 @@ namespace TelteBex.DAL
         {
             if (tran != null)
             {
-                // Both checks are null checks only. Calling this after CommitTransaction, or after
-                // a Tran* method has already rolled back, reaches Rollback on an already disposed
-                // transaction.
+                // Both checks are null checks only. After a Tran* method has already rolled back,
+                // both fields are null and nothing is left to do here. Calling this after
+                // CommitTransaction reaches Rollback on an already disposed transaction.
                 tran.Rollback();
                 tran.Dispose();
             }
@@ -147,9 +154,8 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static bool ExecuteCommand(string sql)
         {
-            // The lock covers the whole call, including closing the connection, because con is a
-            // shared static that a concurrent caller could otherwise replace between opening and
-            // closing. The lock is released in finally so an exception cannot leave it held.
+            // The lock covers the whole call, including closing the connection. The lock is
+            // released in finally so an exception cannot leave it held.
             Monitor.Enter(objlock);
             try
             {
@@ -164,9 +170,8 @@ namespace TelteBex.DAL
             }
             finally
             {
-                // con is the shared field set by the Com getter, not a local variable. It is the
-                // connection opened for this call only while no other thread has read Com in the
-                // meantime.
+                // con is this thread's field set by the Com getter, so it is the connection opened
+                // for this call.
                 if (con != null)
                 {
                     con.Close();
@@ -222,9 +227,8 @@ namespace TelteBex.DAL
             // it cannot affect connections opened by other methods.
             SQLiteConnection con = new SQLiteConnection(conString);
             con.Open();
-            // The connection is opened before the lock is taken, and the lock is released only
-            // after the finally block. An exception other than SQLiteException leaves the method
-            // without reaching Monitor.Exit.
+            // The connection is opened before the lock is taken. The lock is released in finally,
+            // so an exception other than SQLiteException cannot leave it held.
             Monitor.Enter(objlock);
             try
             {
@@ -242,9 +246,8 @@ namespace TelteBex.DAL
             {
                 con.Close();
                 con.Dispose();
+                Monitor.Exit(objlock);
             }
-
-            Monitor.Exit(objlock);
 
             return flag;
         }
@@ -259,15 +262,14 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static bool ExecuteCommand(string sql, SQLiteParameter[] pars, bool isNewCon, SQLiteConnection _con)
         {
-            // No lock is taken in this overload. Other callers can replace the shared con between
-            // opening and closing it.
+            // No lock is taken in this overload.
             try
             {
                 if (isNewCon)
                 {
                     // The passed-in connection is only a slot for the new connection. Whatever the
-                    // caller supplied is ignored when isNewCon is true. In every branch, _con is
-                    // closed and disposed in finally if it is not null.
+                    // caller supplied is ignored when isNewCon is true. Only in this branch is _con
+                    // closed and disposed in finally.
                     _con = new SQLiteConnection(conString);
                     _con.Open();
                     SQLiteCommand com = _con.CreateCommand();
@@ -295,9 +297,8 @@ namespace TelteBex.DAL
                     con.Close();
                     con.Dispose();
                 }
-                // When isNewCon is false, a non-null caller-supplied connection is still closed
-                // and disposed here, even though this method never used it.
-                if (_con != null)
+                // When isNewCon is false, a caller-supplied connection is left as it is.
+                if (isNewCon && _con != null)
                 {
                     _con.Close();
                     _con.Dispose();
@@ -342,7 +343,7 @@ namespace TelteBex.DAL
                     con.Close();
                     con.Dispose();
                 }
-                if (_con != null)
+                if (isNewCon && _con != null)
                 {
                     _con.Close();
                     _con.Dispose();
@@ -365,9 +366,9 @@ namespace TelteBex.DAL
             }
             catch (SQLiteException ex)
             {
-                // A failed statement rolls back and disposes the whole shared transaction before
-                // the error is logged. Any later Tran* call or CommitTransaction in the same unit
-                // of work then runs against disposed objects.
+                // A failed statement rolls back, disposes and clears the whole shared transaction
+                // before the error is logged. A later Tran* call in the same unit of work then
+                // throws, CommitTransaction fails and RollbackTransaction has nothing left to do.
                 TranRollBack();
 
                 log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "TranExecuteCommand", sql, ex.Message));
@@ -560,7 +561,7 @@ namespace TelteBex.DAL
                     con.Close();
                     con.Dispose();
                 }
-                if (_con != null)
+                if (isNewCon && _con != null)
                 {
                     _con.Close();
                     _con.Dispose();
@@ -607,7 +608,7 @@ namespace TelteBex.DAL
                     con.Close();
                     con.Dispose();
                 }
-                if (_con != null)
+                if (isNewCon && _con != null)
                 {
                     _con.Close();
                     _con.Dispose();
@@ -760,16 +761,15 @@ namespace TelteBex.DAL
             }
             else
             {
-                // This branch swallows SQLiteException without logging, unlike the isNewCon
-                // branch. Callers see only a null result.
                 try
                 {
                     SQLiteCommand com = Com;
                     com.CommandText = sql;
                     return com.ExecuteScalar();
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataValue", sql, ex.Message));
                     return null;
                 }
                 finally
@@ -833,21 +833,24 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static SQLiteDataReader GetDataReader(string sql)
         {
+            SQLiteDataReader sdr = null;
             try
             {
                 SQLiteCommand com = Com;
                 com.CommandText = sql;
-                // The reader is returned, but the finally block then closes the connection it
-                // reads from. Callers receive a reader tied to a closed connection.
-                return com.ExecuteReader();
+                // The returned reader owns its connection and closes it when the caller closes
+                // the reader. The finally block closes the connection only when no reader is
+                // returned.
+                return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            catch (SQLiteException)
+            catch (SQLiteException ex)
             {
+                log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                 return null;
             }
             finally
             {
-                if (con != null)
+                if (sdr == null && con != null)
                 {
                     con.Close();
                     con.Dispose();
@@ -861,20 +864,22 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static SQLiteDataReader GetDataReader(string sql, SQLiteParameter[] pars)
         {
+            SQLiteDataReader sdr = null;
             try
             {
                 SQLiteCommand com = Com;
                 com.CommandText = sql;
                 com.Parameters.AddRange(pars);
-                return com.ExecuteReader();
+                return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            catch (SQLiteException)
+            catch (SQLiteException ex)
             {
+                log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                 return null;
             }
             finally
             {
-                if (con != null)
+                if (sdr == null && con != null)
                 {
                     con.Close();
                     con.Dispose();
@@ -888,6 +893,7 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static SQLiteDataReader GetDataReader(string sql, SQLiteParameter[] pars, bool isNewCon, SQLiteConnection _con)
         {
+            SQLiteDataReader sdr = null;
             if (isNewCon)
             {
                 _con = new SQLiteConnection(conString);
@@ -897,18 +903,18 @@ namespace TelteBex.DAL
                     SQLiteCommand com = _con.CreateCommand();
                     com.CommandText = sql;
                     com.Parameters.AddRange(pars);
-                    // The connection created here is closed in finally as the reader is returned,
-                    // so the reader is bound to a closed connection. A query error returns null
-                    // without logging.
-                    return com.ExecuteReader();
+                    // The connection created here is closed when the caller closes the reader, or
+                    // in finally when no reader is returned.
+                    return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                     return null;
                 }
                 finally
                 {
-                    if (_con != null)
+                    if (sdr == null && _con != null)
                     {
                         _con.Close();
                         _con.Dispose();
@@ -922,15 +928,16 @@ namespace TelteBex.DAL
                     SQLiteCommand com = Com;
                     com.CommandText = sql;
                     com.Parameters.AddRange(pars);
-                    return com.ExecuteReader();
+                    return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                     return null;
                 }
                 finally
                 {
-                    if (con != null)
+                    if (sdr == null && con != null)
                     {
                         con.Close();
                         con.Dispose();
@@ -945,6 +952,7 @@ namespace TelteBex.DAL
         /// <returns></returns>
         public static SQLiteDataReader GetDataReader(string sql, bool isNewCon, SQLiteConnection _con)
         {
+            SQLiteDataReader sdr = null;
             if (isNewCon)
             {
                 _con = new SQLiteConnection(conString);
@@ -953,15 +961,16 @@ namespace TelteBex.DAL
                 {
                     SQLiteCommand com = _con.CreateCommand();
                     com.CommandText = sql;
-                    return com.ExecuteReader();
+                    return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                     return null;
                 }
                 finally
                 {
-                    if (_con != null)
+                    if (sdr == null && _con != null)
                     {
                         _con.Close();
                         _con.Dispose();
@@ -974,15 +983,16 @@ namespace TelteBex.DAL
                 {
                     SQLiteCommand com = Com;
                     com.CommandText = sql;
-                    return com.ExecuteReader();
+                    return sdr = com.ExecuteReader(CommandBehavior.CloseConnection);
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataReader", sql, ex.Message));
                     return null;
                 }
                 finally
                 {
-                    if (con != null)
+                    if (sdr == null && con != null)
                     {
                         con.Close();
                         con.Dispose();
@@ -1079,8 +1089,9 @@ namespace TelteBex.DAL
                     sda.Dispose();
                     return dt;
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataTable", sql, ex.Message));
                     return null;
                 }
                 finally
@@ -1104,8 +1115,9 @@ namespace TelteBex.DAL
                     sda.Dispose();
                     return dt;
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataTable", sql, ex.Message));
                     return null;
                 }
                 finally
@@ -1143,8 +1155,9 @@ namespace TelteBex.DAL
                     sda.Dispose();
                     return dt;
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataTable", sql, ex.Message));
                     return null;
                 }
                 finally
@@ -1169,8 +1182,9 @@ namespace TelteBex.DAL
                     sda.Dispose();
                     return dt;
                 }
-                catch (SQLiteException)
+                catch (SQLiteException ex)
                 {
+                    log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "GetDataTable", sql, ex.Message));
                     return null;
                 }
                 finally
@@ -1331,7 +1345,7 @@ namespace TelteBex.DAL
             if (isNewCon)
             {
                 // When isNewCon is true, a local connection is used, so this path never touches
-                // the shared con field.
+                // the con field.
                 SQLiteConnection c = new SQLiteConnection(conString);
                 c.Open();
                 try
@@ -1573,7 +1587,8 @@ namespace TelteBex.DAL
             SQLiteCommand com = Com;
             //指定命令文本
             com.CommandText = sql;
-            //创建DataReader
+            //创建DataReader,用完关闭Com打开的连接
+            using (SQLiteConnection c = con)
             using(SQLiteDataReader sdr = com.ExecuteReader())
             {
                 //判断能不能读取到数据
@@ -1618,7 +1633,8 @@ namespace TelteBex.DAL
             com.CommandText = sql;
             //赋值参数
             com.Parameters.AddRange(pars);
-            //创建DataReader
+            //创建DataReader,用完关闭Com打开的连接
+            using (SQLiteConnection c = con)
             using(SQLiteDataReader sdr = com.ExecuteReader())
             {
                 //判断能不能读取到数据
@@ -1652,9 +1668,9 @@ namespace TelteBex.DAL
         #endregion
 
         /// <summary>
-        /// 以存储过程方式执行更新或插入操作
+        /// 执行更新或插入操作(SQLite没有存储过程,按sql语句执行)
         /// </summary>
-        /// <param name="sql">存储过程名称</param>
+        /// <param name="sql">sql语句</param>
         /// <param name="pars">参数集合</param>
         /// <returns>返回成功或失败</returns>
         public static bool UpdateProc(string sql, SQLiteParameter[] pars)
@@ -1664,7 +1680,7 @@ namespace TelteBex.DAL
                 //创建命令
                 SQLiteCommand com = Com;
                 //指定命令类型
-                com.CommandType = CommandType.StoredProcedure;
+                com.CommandType = CommandType.Text;
                 //指定命令文本
                 com.CommandText = sql;
                 com.Parameters.AddRange(pars);
@@ -1696,10 +1712,9 @@ namespace TelteBex.DAL
         private static bool TranUpdate(List<string> sqlStr, List<SQLiteParameter[]> parsArr)//事务处理方法
         {
             bool flag = false;
-            // Reading Com here opens a fresh connection and command, so myTran takes whatever
-            // Transaction that new command carries. Each command inside the loop comes from yet
-            // another Com read, with its own connection.
-            myTran = Com.Transaction;
+            // Reading Con here opens one connection and myTran is begun on it. Each command inside
+            // the loop is made on that same connection, which the finally block closes.
+            myTran = Con.BeginTransaction();
             try
             {
                 // Every statement runs once with every parameter array. For example, 2 statements
@@ -1709,10 +1724,7 @@ namespace TelteBex.DAL
                 {
                     foreach (SQLiteParameter[] pars in parsArr)
                     {
-                        // Every read of Com opens a new connection and overwrites the static con.
-                        // Only the connection from the last read is the one the finally block
-                        // closes.
-                        SQLiteCommand com = Com;//取得命令对象 
+                        SQLiteCommand com = con.CreateCommand();//取得命令对象 
                         com.CommandText = sql;
                         com.Parameters.AddRange(pars);
                         flag = com.ExecuteNonQuery() > 0;
@@ -1745,10 +1757,10 @@ namespace TelteBex.DAL
         }
 
         /// <summary>
-        /// 执行存储过程
+        /// 执行查询(SQLite没有存储过程,按sql语句执行)
         /// </summary>
-        /// <param name="spName">存储过程名称</param>
-        /// <param name="sqlParams">存储过程中的参数</param>
+        /// <param name="spName">sql语句</param>
+        /// <param name="sqlParams">sql语句中的参数</param>
         /// <returns>返回结果集</returns>
         public static DataTable ExecSP(string spName, params object[] sqlParams)
         {
@@ -1756,7 +1768,7 @@ namespace TelteBex.DAL
             SQLiteDataAdapter sAdapter = new SQLiteDataAdapter();//sql数据集合
             DataSet ds = new DataSet();
             cgCommand.CommandText = spName;
-            cgCommand.CommandType = CommandType.StoredProcedure;
+            cgCommand.CommandType = CommandType.Text;
             // Each element is added directly as a parameter object. Elements are expected to be
             // SQLiteParameter or a value the collection accepts; anything else throws before the
             // try.
@@ -1784,7 +1796,7 @@ namespace TelteBex.DAL
             {
                 if (con != null) { con.Close(); }
 
-                log.Error(string.Format("错误方法:{0},存储过程名称:{1},错误信息：{2}", "ExecSP", spName, ex.Message));
+                log.Error(string.Format("错误方法:{0},sql语句:{1},错误信息：{2}", "ExecSP", spName, ex.Message));
                 return null;
             }
         }
@@ -1858,7 +1870,7 @@ namespace TelteBex.DAL
             {
                 // If Rollback throws, it is rethrown out of the catch block of the calling Tran*
                 // method. The finally block still closes and disposes the connection and
-                // transaction first.
+                // transaction first, and clears both fields.
                 tran.Rollback();
             }
             catch (Exception ex)
@@ -1881,6 +1893,9 @@ namespace TelteBex.DAL
                 {
                     conTran.Dispose();
                 }
+
+                tran = null;
+                conTran = null;
             }
         }
 
