@@ -196,12 +196,15 @@ namespace TelteBex.Tests
                         Assert.Equal("row", reader.GetString(0));
                     }
                 }
+                // A new connection's write after the calls above leaves their connections alone.
+                Assert.NotNull(SysSettingsDAL.RetrieveSysSettingsByKey("Plugintype"));
+                Assert.True(SqliteHelper.ExecuteCommand("UPDATE SysSetting SET SysValue=SysValue WHERE SysKey='Plugintype'", true, null));
             }
             finally
             {
                 SQLiteConnection.Changed -= track;
             }
-            Assert.Equal(6, opened);
+            Assert.Equal(8, opened);
             Assert.Empty(open);
         }
 

@@ -292,7 +292,7 @@ namespace TelteBex.DAL
             }
             finally
             {
-                if (con != null)
+                if (!isNewCon && con != null)
                 {
                     con.Close();
                     con.Dispose();
@@ -338,7 +338,7 @@ namespace TelteBex.DAL
             }
             finally
             {
-                if (con != null)
+                if (!isNewCon && con != null)
                 {
                     con.Close();
                     con.Dispose();
@@ -556,7 +556,7 @@ namespace TelteBex.DAL
             }
             finally
             {
-                if (con != null)
+                if (!isNewCon && con != null)
                 {
                     con.Close();
                     con.Dispose();
@@ -603,7 +603,7 @@ namespace TelteBex.DAL
             }
             finally
             {
-                if (con != null)
+                if (!isNewCon && con != null)
                 {
                     con.Close();
                     con.Dispose();
