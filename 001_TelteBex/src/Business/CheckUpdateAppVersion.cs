@@ -40,13 +40,13 @@ namespace TelteBex.Business
                 {
                     var result = client.GetStringAsync($"{TelteBexServerVersionPath}?type={type}&version={version}").Result;
                     var list = JsonConvert.DeserializeObject<List<string>>(result);
-                    LogHelp.WirteLog(string.Format("检查更新：类型{0}，本地版本{1}，新版本{2}个", type, version, list.Count));
+                    LogHelp.WriteLog(string.Format("检查更新：类型{0}，本地版本{1}，新版本{2}个", type, version, list.Count));
                     return list;
                 }
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog(string.Format("检查更新失败:{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("检查更新失败:{0}", ex.Message), 1);
                 log.Error(string.Format("检查更新失败:{0}", ex.Message));
                 return new List<string>();
             }
@@ -67,11 +67,11 @@ namespace TelteBex.Business
                         entry.ExtractToFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, entry.FullName), true);
                     }
                 }
-                LogHelp.WirteLog(string.Format("升级程序已更新：{0}", version));
+                LogHelp.WriteLog(string.Format("升级程序已更新：{0}", version));
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog(string.Format("升级程序更新失败:{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("升级程序更新失败:{0}", ex.Message), 1);
                 log.Error(string.Format("升级程序更新失败:{0}", ex.Message));
             }
         }

@@ -1,7 +1,7 @@
 namespace TelteBex.Model
 {
     /// <summary>
-    /// 日志类型，LogHelp.WirteLog 的 logtype：0 信息，1 错误
+    /// 日志类型，LogHelp.WriteLog 的 logtype：0 信息，1 错误
     /// </summary>
     public static class LogType
     {

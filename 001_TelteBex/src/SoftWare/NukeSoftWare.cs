@@ -32,22 +32,22 @@ namespace TelteBex.SoftWare
             String strOutput = string.Empty;
             string strErr = string.Empty;
             log.Info(string.Format("开始执行硬解析,命令：{0}", cmdline));
-            LogHelp.WirteLog(string.Format("开始执行硬解析,命令：{0}", cmdline));
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdline));
             if (!CmdHelp.ExecuteByCmd(cmdline, ref strOutput, ref strErr))
             {
-                LogHelp.WirteLog(string.Format("硬解析执行失败，原因：{0}", strOutput), LogType.Error);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strOutput), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}", strOutput));
                 rmodel.ExecutingState = -1;
                 rmodel.ResultInfo = "硬解析失败";
                 return rmodel;
             }
 
-            LogHelp.WirteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdline));
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdline));
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdline));
             string analysisAppFileName = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisAppFileName))
             {
-                LogHelp.WirteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisAppFileName), LogType.Error);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisAppFileName), LogType.Error);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisAppFileName));
                 rmodel.ExecutingState = -1;
                 rmodel.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisAppFileName);
@@ -114,7 +114,7 @@ namespace TelteBex.SoftWare
                     aj.settings = nukejobj?.settings?.ToString();
                     aj.settings_uc = null;
                     aj.slaves_uc = 5;
-                    LogHelp.WirteLog("分析成功");
+                    LogHelp.WriteLog("分析成功");
                     log.Info("分析成功");
                     rmodel.ExecutingState = 1;
                     rmodel.ResultContext = JsonConvert.SerializeObject(aj);
@@ -135,7 +135,7 @@ namespace TelteBex.SoftWare
                 string scriptName = "NukeS.py";
                 if (!DecryptScript(scriptName))
                 {
-                    LogHelp.WirteLog("脚本解密失败");
+                    LogHelp.WriteLog("脚本解密失败");
                     log.Info(string.Format("脚本解密失败"));
                     rmodel.ExecutingState = -1;
                     rmodel.ResultInfo = "脚本解密失败";
@@ -145,7 +145,7 @@ namespace TelteBex.SoftWare
                 string scriptfile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
                 if (!File.Exists(scriptfile))
                 {
-                    LogHelp.WirteLog("找不到解密脚本");
+                    LogHelp.WriteLog("找不到解密脚本");
                     log.Info(string.Format("找不到解密脚本"));
                     rmodel.ExecutingState = -1;
                     rmodel.ResultInfo = "找不到解密脚本";
@@ -156,10 +156,10 @@ namespace TelteBex.SoftWare
                 StringBuilder script = new StringBuilder();
                 strCmd = string.Format("\"{0}\" --nukex -q -b -t  \"{1}\" \"{2}\" {3} \"{4}\"", softPath, scriptfile, tjn.TaskFilePath, "1", tjn.TaskClientSavePath);
                 log.Info(string.Format("执行本地脚本命令：{0}", strCmd));
-                LogHelp.WirteLog(string.Format("执行本地脚本命令：{0}", strCmd));
+                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCmd));
                 CmdHelp.ExecuteByCmd(strCmd, ref strErr, ref strOutput);
                 log.Info(string.Format("执行命令返回内容：{0}", strOutput));
-                LogHelp.WirteLog(string.Format("执行命令返回内容：{0}", strOutput));
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", strOutput));
 
                 #region 记录源文件路径
                 if (File.Exists(tjn.TaskFilePath))
@@ -250,7 +250,7 @@ namespace TelteBex.SoftWare
                                         string insourcepath = Path.Combine(jArray[i]["path"]?.ToString(), jArray[i]["filename"]?.ToString());
                                         if (!File.Exists(insourcepath))
                                         {
-                                            LogHelp.WirteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", insourcepath), LogType.Error);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", insourcepath), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", insourcepath));
                                             rm.ExecutingState = -1;
                                             rm.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", insourcepath);
@@ -278,7 +278,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ex)
             {
-                LogHelp.WirteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), LogType.Error);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ex.Message));
                 rm.ExecutingState = -1;
                 rm.ResultInfo = ex.Message;
@@ -286,7 +286,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 rm.ExecutingState = -1;
                 rm.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

@@ -33,24 +33,24 @@ namespace TelteBex.SoftWare
             string error = string.Empty;
 
             //分析文件
-            LogHelp.WirteLog(string.Format("开始执行硬解析,命令：{0}", pyScriptPath));
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", pyScriptPath));
             log.Info(string.Format("开始执行硬解析,命令：{0}", pyScriptPath));
             if (!RunAnalyser(analyserPath, analyserArgs, ref resultStr, ref error))
             {
-                LogHelp.WirteLog(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error), 1);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error), 1);
                 log.Error(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = "硬解析失败";
                 return resultModel;
             }
-            LogHelp.WirteLog(string.Format("硬解析执行成功,返回内容：{0}", pyScriptPath));
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", pyScriptPath));
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", pyScriptPath));
 
             //2、获取分析生成的analysis.log文件路径，先判断是否存在
             string resultPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(resultPath))
             {
-                LogHelp.WirteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath), 1);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath), 1);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath);
@@ -113,7 +113,7 @@ namespace TelteBex.SoftWare
             analysisJsonObj.settings = afteranaljson?.settings?.ToString();
             analysisJsonObj.settings_uc = null;
             analysisJsonObj.slaves_uc = 5;
-            LogHelp.WirteLog(string.Format("分析成功"));
+            LogHelp.WriteLog(string.Format("分析成功"));
             log.Info(string.Format("分析成功"));
             resultModel.ExecutingState = 1;
             resultModel.ResultContext = JsonConvert.SerializeObject(analysisJsonObj);
@@ -211,7 +211,7 @@ namespace TelteBex.SoftWare
                                         string SourseFile = Path.Combine(jarray[i]["path"]?.ToString(), jarray[i]["filename"]?.ToString());
                                         if (!File.Exists(SourseFile))
                                         {
-                                            LogHelp.WirteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile), 1);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile), 1);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile));
                                             resultModel.ExecutingState = -1;
                                             resultModel.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile);
@@ -237,7 +237,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException iox)
             {
-                LogHelp.WirteLog(string.Format("解析脚本Copy文件失败：{0}", iox.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", iox.Message), 1);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", iox.Message));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = iox.Message;
@@ -245,7 +245,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

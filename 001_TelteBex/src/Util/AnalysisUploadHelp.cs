@@ -62,18 +62,18 @@ namespace TelteBex.Util
             //1、判断源目录是否有文件  
             if (GetFolderSize(tjn.TaskUploadFolderPath) == 0)
             {
-                LogHelp.WirteLog("文件切分开始");
+                LogHelp.WriteLog("文件切分开始");
                 var isok = SplitFile(tjn.TaskFilePath, tjn.TaskUploadFolderPath);
                 if (!isok)
                 {
                     //切割出错
-                    LogHelp.WirteLog("文件切分失败");
+                    LogHelp.WriteLog("文件切分失败");
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = "任务切分失败";
                     return resultModel;
                 }
 
-                LogHelp.WirteLog("文件切分成功");
+                LogHelp.WriteLog("文件切分成功");
             }
 
 
@@ -88,11 +88,11 @@ namespace TelteBex.Util
                 parallelOptions.CancellationToken = CancellationTokenSource.Token;//设置终止操作的取消令牌
                 parallelOptions.MaxDegreeOfParallelism = Environment.ProcessorCount;//设置执行时的最大并行数为当前系统的内核数,获取或设置可用来并行处理循环的处理器数。
 
-                LogHelp.WirteLog(string.Format("开始执行分片上传共{0}片", filePathArr.Count));
+                LogHelp.WriteLog(string.Format("开始执行分片上传共{0}片", filePathArr.Count));
                 log.Info(string.Format("开始执行分片上传共{0}片", filePathArr.Count));
                 if (Parallel.For(0, filePathArr.Count, parallelOptions, (m, loopState) =>
                 {
-                    LogHelp.WirteLog(string.Format("开始上传第{0}片", filePathArr[m]));
+                    LogHelp.WriteLog(string.Format("开始上传第{0}片", filePathArr[m]));
                     log.Info(string.Format("开始上传第{0}片", filePathArr[m]));
                     ResultModel resultModelTemp = HttpUploadAsync(fileSize, filePathArr[m], CancellationTokenSource.Token, tjn).Result;
                     //处理每个执行的结果
@@ -100,7 +100,7 @@ namespace TelteBex.Util
                     {
                         if (resultModelTemp.ExecutingState == 1)
                         {
-                            LogHelp.WirteLog(string.Format("第{0}片上传成功", filePathArr[m]));
+                            LogHelp.WriteLog(string.Format("第{0}片上传成功", filePathArr[m]));
                             log.Info(string.Format("第{0}片上传成功", filePathArr[m]));
                             // 单片文件上传成功，删除文件（关键）
                             //删除文件
@@ -114,7 +114,7 @@ namespace TelteBex.Util
                             catch (Exception ex)
                             {
                                 loopState.Stop();
-                                LogHelp.WirteLog(string.Format("分片上传完成，删除异常：{0}", ex.Message), 1);
+                                LogHelp.WriteLog(string.Format("分片上传完成，删除异常：{0}", ex.Message), 1);
                                 log.Error(string.Format("分片上传完成，删除异常：{0}", ex.Message));
                                 Trace.WriteLine(string.Format("分片上传完成，删除异常：{0}", ex.Message));
                                 resultModel.ExecutingState = -1;
@@ -124,7 +124,7 @@ namespace TelteBex.Util
                         }
                         else
                         {
-                            LogHelp.WirteLog(string.Format("第{0}片上传失败", filePathArr[m]));
+                            LogHelp.WriteLog(string.Format("第{0}片上传失败", filePathArr[m]));
                             log.Info(string.Format("第{0}片上传失败", filePathArr[m]));
                             loopState.Stop();
                             log.Error("未能完成全部任务，上传失败");
@@ -138,7 +138,7 @@ namespace TelteBex.Util
                     }
                 }).IsCompleted)
                 {
-                    LogHelp.WirteLog(string.Format("全部分片上传成功,执行合包开始"));
+                    LogHelp.WriteLog(string.Format("全部分片上传成功,执行合包开始"));
                     log.Info("全部分片上传成功");
                     //合并Zip包
                     log.Info("执行合包开始");
@@ -148,10 +148,10 @@ namespace TelteBex.Util
                         if (!RemoveFolder(tjn))
                         {
                             log.Info("全部上传完成并合包完成，删除文件失败");
-                            LogHelp.WirteLog(string.Format("全部上传完成并合包完成，删除文件失败"));
+                            LogHelp.WriteLog(string.Format("全部上传完成并合包完成，删除文件失败"));
                             Trace.WriteLine("上传完成，删除文件失败");
                         }
-                        LogHelp.WirteLog("合包成功");
+                        LogHelp.WriteLog("合包成功");
                         log.Info("合包成功");
                         resultModel.ExecutingState = 1;
                         resultModel.ResultInfo = "上传成功";
@@ -159,7 +159,7 @@ namespace TelteBex.Util
                     }
                     else
                     {
-                        LogHelp.WirteLog("合包失败");
+                        LogHelp.WriteLog("合包失败");
                         log.Info("合包失败");
                         resultModel.ExecutingState = -1;
                         resultModel.ResultInfo = "合包失败";
@@ -170,7 +170,7 @@ namespace TelteBex.Util
                 }
                 else
                 {
-                    LogHelp.WirteLog("出现意外未能全部上传成功，上传失败了");
+                    LogHelp.WriteLog("出现意外未能全部上传成功，上传失败了");
                     log.Info("出现意外未能全部上传成功，上传失败了");
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = "上传失败";
@@ -215,7 +215,7 @@ namespace TelteBex.Util
                 #region 执行上传，返回执行结果
                 try
                 {
-                    LogHelp.WirteLog(string.Format("开始上传分块{0}文件", filePath));
+                    LogHelp.WriteLog(string.Format("开始上传分块{0}文件", filePath));
                     log.Info(string.Format("开始上传分块{0}文件", filePath));
 
                     //设置上传进度显示主键
@@ -285,7 +285,7 @@ namespace TelteBex.Util
 
                             if (responseMegObj.IsSuccessStatusCode)
                             {
-                                LogHelp.WirteLog(string.Format("分块{0}文件上传成功", filePath));
+                                LogHelp.WriteLog(string.Format("分块{0}文件上传成功", filePath));
                                 log.Info(string.Format("分块{0}文件上传成功", filePath));
                                 resultModel.ExecutingState = 1;
                                 resultModel.ResultInfo = "上传成功";
@@ -295,10 +295,10 @@ namespace TelteBex.Util
                             else
                             {
                                 //递增等待后重试
-                                LogHelp.WirteLog(string.Format("分块{0}文件上传失败", filePath));
+                                LogHelp.WriteLog(string.Format("分块{0}文件上传失败", filePath));
                                 log.Info($"分块{filePath}文件上传失败");
                                 Trace.WriteLine($"分块{filePath}文件上传失败");
-                                LogHelp.WirteLog(string.Format("分块上传失败,返回相应状态{0},返回内容{1}", responseMegObj.StatusCode, responseMegObj.Content.ReadAsStringAsync().Result));
+                                LogHelp.WriteLog(string.Format("分块上传失败,返回相应状态{0},返回内容{1}", responseMegObj.StatusCode, responseMegObj.Content.ReadAsStringAsync().Result));
                                 log.Info($"分块上传失败,返回相应状态{responseMegObj.StatusCode},返回内容{responseMegObj.Content.ReadAsStringAsync().Result}");
                                 await Task.Delay(3000 * RetryNumbe);
                                 RetryNumbe++;
@@ -313,7 +313,7 @@ namespace TelteBex.Util
                 }
                 catch (Exception ex)
                 {
-                    LogHelp.WirteLog(string.Format("上传出错，正在第{0}次重试", RetryNumbe));
+                    LogHelp.WriteLog(string.Format("上传出错，正在第{0}次重试", RetryNumbe));
                     log.Error("上传出错：" + ex.ToString());
                     log.Info(string.Format("上传出错，正在第{0}次重试", RetryNumbe));
                     await Task.Delay(3000 * RetryNumbe);
@@ -327,7 +327,7 @@ namespace TelteBex.Util
             }
             #endregion
 
-            LogHelp.WirteLog(string.Format("上传重试{0}次失败，返回上传失败", RetryNumbe));
+            LogHelp.WriteLog(string.Format("上传重试{0}次失败，返回上传失败", RetryNumbe));
             log.Error(string.Format("上传重试{0}次失败，返回上传失败", RetryNumbe));
             resultModel.ExecutingState = -1;
             resultModel.ResultInfo = "上传重试10次失败，返回上传失败";
@@ -353,14 +353,14 @@ namespace TelteBex.Util
                         { "fileName", System.IO.Path.GetFileName(tjn.TaskFilePath) }
 
                     });
-                LogHelp.WirteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
+                LogHelp.WriteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
                 log.Info(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
                 using (HttpResponseMessage response = client.PostAsync(UrlBuilder.Uri, formContent).Result)
                 {
                     if (response.IsSuccessStatusCode)
                     {
                         Trace.WriteLine(string.Format("合包请求已发送成功，返回{0}", response.Content.ReadAsStringAsync().Result));
-                        LogHelp.WirteLog(string.Format("合包请求已发送成功，返回{0}", response.Content.ReadAsStringAsync().Result));
+                        LogHelp.WriteLog(string.Format("合包请求已发送成功，返回{0}", response.Content.ReadAsStringAsync().Result));
                         log.Info(string.Format("合包请求已发送成功，返回{0}", response.Content.ReadAsStringAsync().Result));
                         dynamic jsonobj = JsonConvert.DeserializeObject<object>(response.Content.ReadAsStringAsync().Result);
                         string file_uid = jsonobj.file_uid;

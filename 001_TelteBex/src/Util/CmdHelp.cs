@@ -41,8 +41,8 @@ namespace TelteBex.Util
                 string strRst1 = outTask.Result;
                 p.StandardError.Close();
                 log.Error(strRst2);//返回错误消息
-                LogHelp.WirteLog(string.Format("cmd执行错误消息{0}", strRst2));
-                LogHelp.WirteLog(string.Format("cmd执行消息{0}", strRst1));
+                LogHelp.WriteLog(string.Format("cmd执行错误消息{0}", strRst2));
+                LogHelp.WriteLog(string.Format("cmd执行消息{0}", strRst1));
                 log.Info(strRst1);//返回消息
                 errmsg = strRst2;
                 info = strRst1;

@@ -38,7 +38,7 @@ namespace TelteBex.Util
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message),1);
+                LogHelp.WriteLog(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message),1);
                 log.Error(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message));
                 return false;
             }
@@ -163,14 +163,14 @@ namespace TelteBex.Util
                                 resultApiInfo.ResponseMessage = "身份验证已过期";
                             }
                         }
-                        LogHelp.WirteLog(string.Format("请求的路径为:{0},参数为：{1},返回结果为{2}", requestUrl, requestData, response.StatusCode));
+                        LogHelp.WriteLog(string.Format("请求的路径为:{0},参数为：{1},返回结果为{2}", requestUrl, requestData, response.StatusCode));
                         log.Info(string.Format("请求的路径为:{0},参数为：{1},返回结果为{2}", requestUrl, requestData, response.StatusCode));
                         return resultApiInfo;
                     }
                 }
                 catch (Exception ex)
                 {
-                    LogHelp.WirteLog(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()),1);
+                    LogHelp.WriteLog(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()),1);
                     log.Error(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()));
                     System.Threading.Thread.Sleep(1000 * i);
                     if (i == 3)

@@ -55,15 +55,15 @@ namespace TelteBex.Util
                 string cmd = $"\"{sevenZipcExePath}\" a -t7z \"{zipTargetPath}\"  \"{dirSourcePath}\" -r -mx=5 -m0=LZMA2 -ms=10m -mf=on -mmt=on";
 
                 log.Info($"执行的命令：{cmd}");
-                LogHelp.WirteLog($"执行压缩命令：{cmd}");
+                LogHelp.WriteLog($"执行压缩命令：{cmd}");
                 bool result = CmdHelp.ExecuteByCmd(cmd, ref error, ref output);
                 log.Info($"命令执行的结果：{output}");
-                LogHelp.WirteLog($"命令执行的结果：{output}");
+                LogHelp.WriteLog($"命令执行的结果：{output}");
                 log.Info($"压缩错误日志：{error}");
-                LogHelp.WirteLog($"压缩错误日志：{error}");
+                LogHelp.WriteLog($"压缩错误日志：{error}");
                 stopwatch.Stop();
                 long ticks = stopwatch.ElapsedMilliseconds;
-                LogHelp.WirteLog($"压缩用时：{ticks}毫秒,是否成功：{result}");
+                LogHelp.WriteLog($"压缩用时：{ticks}毫秒,是否成功：{result}");
                 log.Info($"压缩用时：{ticks}毫秒,是否成功：{result}");
                 // Success needs both a true result and empty error text; anything written to the
                 // error stream counts as failure.
@@ -75,7 +75,7 @@ namespace TelteBex.Util
             }
             catch (Exception ex)
             {
-                LogHelp.WirteLog($"压缩异常错误：{ex.Message}",Enums.LogLevel.ERROR);
+                LogHelp.WriteLog($"压缩异常错误：{ex.Message}",Enums.LogLevel.ERROR);
                 log.Error($"压缩异常错误：{ex.Message}");
                 return false;
             }

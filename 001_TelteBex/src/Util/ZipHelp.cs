@@ -120,14 +120,14 @@ namespace TelteBex.Util
                             string fName = Path.GetFileName(filename);
                             if (Path.GetExtension(filename).ToLower().Equals(ext.ToLower()))
                             {
-                                LogHelp.WirteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", 0);
+                                LogHelp.WriteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", 0);
                                 log.Info($"zip包中探测出的文件名：{fName},文件路径：{filename}");
                                 resultStrName += fName + ",";
                             }
                         }
                     }
                     // The count logged is every entry in the archive, not just the matches.
-                    LogHelp.WirteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", 0);
+                    LogHelp.WriteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", 0);
                     log.Info($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件");
                     return resultStrName;
                 }
