@@ -49,7 +49,7 @@ namespace TelteBex.Base
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("删除文件夹失败：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("删除文件夹失败：{0}", ex.Message), LogType.Error);
                 baseLog.Error(string.Format("删除文件夹失败：{0}", ex.Message));
                 return false;
             }

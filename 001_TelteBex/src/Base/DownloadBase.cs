@@ -68,7 +68,7 @@ namespace TelteBex.Base
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("合并文件失败：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("合并文件失败：{0}", ex.Message), LogType.Error);
                 downloadLog.Error(string.Format("合并文件失败：{0}", ex.Message));
                 return false;
             }

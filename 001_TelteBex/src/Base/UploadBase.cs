@@ -25,7 +25,7 @@ namespace TelteBex.Base
             // saveFilePath.
             try
             {
-                LogHelp.WriteLog(string.Format("开始切分文件,filepath:{0},saveFilePath:{1}", filePath, saveFilePath), 0);
+                LogHelp.WriteLog(string.Format("开始切分文件,filepath:{0},saveFilePath:{1}", filePath, saveFilePath), LogType.Info);
                 log.Info(string.Format("开始切分文件,filepath:{0},saveFilePath:{1}", filePath, saveFilePath));
 
                 string fileName = Path.GetFileName(filePath);
@@ -88,7 +88,7 @@ namespace TelteBex.Base
                         chunkNum++;
                     }
 
-                    LogHelp.WriteLog(string.Format("切分文件成功,共切分{0}个文件", chunkNum), 0);
+                    LogHelp.WriteLog(string.Format("切分文件成功,共切分{0}个文件", chunkNum), LogType.Info);
                     log.Info(string.Format("切分文件成功,共切分{0}个文件", chunkNum));
                 }
                 return true;
@@ -96,7 +96,7 @@ namespace TelteBex.Base
             catch (Exception ex)
             {
                 log.Info("切分文件失败");
-                LogHelp.WriteLog(string.Format("切分文件失败,原因：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("切分文件失败,原因：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("切分文件失败,原因：{0}", ex.Message));
                 return false;
             }
@@ -190,14 +190,14 @@ namespace TelteBex.Base
 
                         });
                             
-                        LogHelp.WriteLog(string.Format("开始第{0}次执行查询是否合包完成", i), 0);
+                        LogHelp.WriteLog(string.Format("开始第{0}次执行查询是否合包完成", i), LogType.Info);
                         log.Info(string.Format("开始第{0}次执行查询是否合包完成", i));
 
                         response =  client.PostAsync(builder.Uri, content).Result;
 
                         if (response.IsSuccessStatusCode)
                         {
-                            LogHelp.WriteLog(string.Format("第{0}次执行成功,返回请求状态{1}，返回HTTP状态{2},返回内容：{3}", i, response.IsSuccessStatusCode, response.StatusCode, response.Content), 0);
+                            LogHelp.WriteLog(string.Format("第{0}次执行成功,返回请求状态{1}，返回HTTP状态{2},返回内容：{3}", i, response.IsSuccessStatusCode, response.StatusCode, response.Content), LogType.Info);
                             log.Info(string.Format("第{0}次执行成功,返回请求状态{1}，返回HTTP状态{2},返回内容：{3}", i, response.IsSuccessStatusCode, response.StatusCode, response.Content));
 
                             dynamic retval = JsonConvert.DeserializeObject<dynamic>(response.Content.ReadAsStringAsync().Result);
@@ -218,7 +218,7 @@ namespace TelteBex.Base
                 catch (Exception ex)
                 {
                     // Any exception is logged and the loop continues with the next poll.
-                    LogHelp.WriteLog(string.Format("第{0}次执行失败,返回请求状态{1}，返回HTTP状态{2},返回内容：{3},错误内容:{4}，正在重试", i, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()), 0);
+                    LogHelp.WriteLog(string.Format("第{0}次执行失败,返回请求状态{1}，返回HTTP状态{2},返回内容：{3},错误内容:{4}，正在重试", i, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()), LogType.Info);
                     log.Error(string.Format("第{0}次执行失败,返回请求状态{1}，返回HTTP状态{2},返回内容：{3},错误内容:{4}，正在重试", i, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()));
                 }
                 finally
@@ -236,8 +236,8 @@ namespace TelteBex.Base
             }
             while (!"finished".Equals(res));
 
-            LogHelp.WriteLog(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), 0);
-            log.Info(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), true);
+            LogHelp.WriteLog(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res), LogType.Info);
+            log.Info(string.Format("共执行{0}次请求,合包完成，获取完成{1}的结果", i, res));
             return "ok";
         }
 

@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
+using TelteBex.Model;
 using TelteBex.Util;
 
 namespace TelteBex.Business
@@ -46,7 +47,7 @@ namespace TelteBex.Business
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("检查更新失败:{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("检查更新失败:{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("检查更新失败:{0}", ex.Message));
                 return new List<string>();
             }
@@ -71,7 +72,7 @@ namespace TelteBex.Business
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("升级程序更新失败:{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("升级程序更新失败:{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("升级程序更新失败:{0}", ex.Message));
             }
         }

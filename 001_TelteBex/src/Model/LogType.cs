@@ -8,36 +8,4 @@ namespace TelteBex.Model
         public const int Info = 0;
         public const int Error = 1;
     }
-
-    public static class WriteLogType
-    {
-        public const int Info = 0;
-        public const int Error = 1;
-    }
-}
-
-namespace TelteBex.Model.Enum
-{
-    public enum LogType
-    {
-        Info = 0,
-        Error = 1
-    }
-}
-
-namespace TelteBex.Enums
-{
-    public static class LogLevel
-    {
-        public const int ERROR = 1;
-    }
-}
-
-namespace TelteBex
-{
-    public static class LogLevel
-    {
-        public const int Normal = 0;
-        public const int Error = 1;
-    }
 }

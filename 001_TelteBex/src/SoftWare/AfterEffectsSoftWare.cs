@@ -33,24 +33,24 @@ namespace TelteBex.SoftWare
 
             string output = string.Empty;
             string err = string.Empty;
-            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", command), 0);
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", command), LogType.Info);
             log.Info(string.Format("开始执行硬解析,命令：{0}", command));
             if (!CmdHelp.ExecuteByCmd(command, ref output, ref err))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", output), 1);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", output), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}", output));
                 mr.ExecutingState = -1;
                 mr.ResultInfo = "硬解析失败";
                 return mr;
             }
-            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", command), 0);
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", command), LogType.Info);
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", command));
 
             //3.执行硬分析后取出相应的json分析结果
             string analysisFilePath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisFilePath))
             {
-                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath), 1);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath), LogType.Error);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath));
                 mr.ExecutingState = -1;
                 mr.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath);
@@ -154,7 +154,7 @@ namespace TelteBex.SoftWare
                 slaves_uc = 5,
             };
 
-            LogHelp.WriteLog("分析成功", 1);
+            LogHelp.WriteLog("分析成功", LogType.Error);
             log.Info("分析成功");
             mr.ExecutingState = 1;
             mr.ResultContext = JsonConvert.SerializeObject(ao);
@@ -178,7 +178,7 @@ namespace TelteBex.SoftWare
             {
                 if (!DecryptScript("AEanalize.jsx"))
                 {
-                    LogHelp.WriteLog("脚本解密失败", 0);
+                    LogHelp.WriteLog("脚本解密失败", LogType.Info);
                     log.Info("脚本解密失败");
                     mr.ExecutingState = -1;
                     mr.ResultInfo = "脚本解密失败";
@@ -187,7 +187,7 @@ namespace TelteBex.SoftWare
                 string scriptPath = Path.Combine(GlobalProperty.PyScriptPath, "AEanalize.jsx");
                 if (!File.Exists(scriptPath))
                 {
-                    LogHelp.WriteLog("找不到解密脚本", 0);
+                    LogHelp.WriteLog("找不到解密脚本", LogType.Info);
                     log.Info("找不到解密脚本");
                     mr.ExecutingState = -1;
                     mr.ResultInfo = "找不到解密脚本";
@@ -196,10 +196,10 @@ namespace TelteBex.SoftWare
                 string err = string.Empty;
                 _ = new StringBuilder();
                 string command = "\"" + softPath + "\" -noui -s \"app.open(new File(" + ToScriptString(tjn.TaskFilePath) + "));var jsfile = File(" + ToScriptString(scriptPath) + "); var type = 1; var path =" + ToScriptString(tjn.TaskClientSavePath) + "; if (jsfile.open('r')) { var jscript = jsfile.read(); jsfile.close(); }; eval(jscript)\"";
-                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", command), 0);
+                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", command), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", command));
                 _ = CmdHelp.ExecuteByCmd(command, ref err, ref output);
-                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), 0);
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", output));
                 if (File.Exists(tjn.TaskFilePath))
                 {
@@ -309,7 +309,7 @@ namespace TelteBex.SoftWare
                                         string cpath = Path.Combine(op[i]["path"]?.ToString(), op[i]["filename"]?.ToString());
                                         if (!File.Exists(cpath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath), 1);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath));
                                             result.ExecutingState = -1;
                                             result.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", cpath);
@@ -334,7 +334,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ex2)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex2.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex2.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ex2.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = ex2.Message;
@@ -342,7 +342,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

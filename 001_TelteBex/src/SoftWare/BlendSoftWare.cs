@@ -30,24 +30,24 @@ namespace TelteBex.SoftWare
             string error = string.Empty;
             string output = string.Empty;
             
-            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", strAnalysis), LogLevel.Normal);
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", strAnalysis), LogType.Info);
             log.Info(string.Format("开始执行硬解析,命令：{0}", strAnalysis));
             // Only the failure flag from CmdHelp is checked. Whether the analyser really produced
             // output is decided by the analysis.log check that follows.
             if (!CmdHelp.ExecuteByCmd(strAnalysis, ref error, ref output))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), LogLevel.Error);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}", error));
                 result.ExecutingState = -1;
                 result.ResultInfo = "硬解析失败";
                 return result;
             }
-            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", strAnalysis), LogLevel.Normal);
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", strAnalysis), LogType.Info);
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", strAnalysis));
             string path = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(path))
             {
-                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在",path), LogLevel.Error);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在",path), LogType.Error);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", path));
                 result.ExecutingState = -1;
                 result.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", path); 
@@ -147,7 +147,7 @@ namespace TelteBex.SoftWare
                         analysisjson.settings_uc = null;
                         // slaves_uc is a fixed value sent with every analysis result.
                         analysisjson.slaves_uc = 5;
-                        LogHelp.WriteLog("分析成功", LogLevel.Normal);
+                        LogHelp.WriteLog("分析成功", LogType.Info);
                         log.Info("分析成功");
                         result.ExecutingState = 1;
                         result.ResultContext = JsonConvert.SerializeObject(analysisjson);
@@ -200,13 +200,13 @@ namespace TelteBex.SoftWare
                     output = string.Empty; ;
                     error = string.Empty;
                     string cmd = "\"" + softPath + "\" \"" + tjn.TaskFilePath + "\" --background --python \"" + scriptPath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
-                    LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmd), LogLevel.Normal);
+                    LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmd), LogType.Info);
                     log.Info(string.Format("执行本地脚本命令：{0}", cmd));
                     // The return value is ignored, so a failed Blender run still reaches the
                     // success state. The caller then catches this through the contents of
                     // analysis.log.
                     CmdHelp.ExecuteByCmd(cmd, ref error, ref output);
-                    LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogLevel.Normal);
+                    LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                     log.Info(string.Format("执行命令返回内容：{0}", output));
                     if (File.Exists(tjn.TaskFilePath))
                     {
@@ -226,7 +226,7 @@ namespace TelteBex.SoftWare
                 }
                 else
                 {
-                    LogHelp.WriteLog(string.Format("脚本解密失败"), LogLevel.Normal);
+                    LogHelp.WriteLog(string.Format("脚本解密失败"), LogType.Info);
                     log.Info(string.Format("脚本解密失败"));
                     result.ExecutingState = -1;
                     result.ResultInfo = "脚本解密失败";
@@ -338,7 +338,7 @@ namespace TelteBex.SoftWare
                                         // Files already copied into Temp are left in place.
                                         if (!File.Exists(temp))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", temp), LogLevel.Error);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", temp), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", temp));
                                             result.ExecutingState = -1;
                                             result.ResultInfo =string.Format("压缩时前解析分析结果时没有找到此路径:{0}", temp);
@@ -368,7 +368,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), LogLevel.Error);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ex.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = ex.Message;
@@ -376,7 +376,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogLevel.Error);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

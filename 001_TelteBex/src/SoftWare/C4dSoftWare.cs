@@ -25,22 +25,22 @@ namespace TelteBex.SoftWare
             string cmdComand = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "C4Danalize.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
             string error = string.Empty;
             string output = string.Empty;
-            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdComand), 0);
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdComand), LogType.Info);
             log.Info(string.Format("开始执行硬解析,命令：{0}", cmdComand));
             if (!CmdHelp.ExecuteByCmd(cmdComand, ref error, ref output))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), 1);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}", error));
                 result.ExecutingState = -1;
                 result.ResultInfo = "硬解析失败";
                 return result;
             }
-            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdComand), 0);
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdComand), LogType.Info);
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdComand));
             string analysis_file = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysis_file))
             {
-                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysis_file), 1);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysis_file), LogType.Error);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysis_file));
                 result.ExecutingState = -1;
                 result.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysis_file);
@@ -140,7 +140,7 @@ namespace TelteBex.SoftWare
             logobj.settings = jobj?.settings?.ToString();
             logobj.settings_uc = null;
             logobj.slaves_uc = 5;
-            LogHelp.WriteLog("分析成功", 0);
+            LogHelp.WriteLog("分析成功", LogType.Info);
             log.Info("分析成功");
             result.ExecutingState = 1;
             result.ResultContext = JsonConvert.SerializeObject(logobj);
@@ -165,7 +165,7 @@ namespace TelteBex.SoftWare
                 string scriptName = "lzyrender.pyp";
                 if (!DecryptScript(scriptName))
                 {
-                    LogHelp.WriteLog(string.Format("脚本解密失败"), 0);
+                    LogHelp.WriteLog(string.Format("脚本解密失败"), LogType.Info);
                     log.Info(string.Format("脚本解密失败"));
                     result.ExecutingState = -1;
                     result.ResultInfo = "脚本解密失败";
@@ -179,7 +179,7 @@ namespace TelteBex.SoftWare
 
                 if (!File.Exists(scriptpath))
                 {
-                    LogHelp.WriteLog(string.Format("找不到解密脚本"), 0);
+                    LogHelp.WriteLog(string.Format("找不到解密脚本"), LogType.Info);
                     log.Info(string.Format("找不到解密脚本"));
                     result.ExecutingState = -1;
                     result.ResultInfo = "找不到解密脚本";
@@ -191,12 +191,12 @@ namespace TelteBex.SoftWare
                 string output = string.Empty;
                 string error = string.Empty;
                 string cmdComand = "\"" + softPath + "\" -nogui \"" + tjn.TaskFilePath + "\" 1 \"" + tjn.TaskClientSavePath + "\"";
-                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmdComand), 0);
+                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmdComand), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", cmdComand));
                 // The return value is ignored. Success of the plugin run is judged later by the
                 // contents of analysis.log, not by the exit status.
                 CmdHelp.ExecuteByCmd(cmdComand, ref error, ref output);
-                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), 0);
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", output));
                 //复制数据文件到分析结果目录
                 if (File.Exists(tjn.TaskFilePath))
@@ -309,7 +309,7 @@ namespace TelteBex.SoftWare
                                         // produced without it.
                                         if (!File.Exists(copyFilePath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copyFilePath), 1);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copyFilePath), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copyFilePath));
                                             result.ExecutingState = -1;
                                             result.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copyFilePath);
@@ -336,7 +336,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ex.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = ex.Message;
@@ -344,7 +344,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 result.ExecutingState = -1;
                 result.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

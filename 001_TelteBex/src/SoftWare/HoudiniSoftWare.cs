@@ -25,7 +25,7 @@ namespace TelteBex.SoftWare
             //First,先执行硬解析
             if (ContainsInvalidPathChars(GlobalProperty.PyScriptPath, tjn.TaskFilePath, tjn.TaskClientSavePath))
             {
-                LogHelp.WriteLog("硬解析执行失败，原因：路径包含非法字符", WriteLogType.Error);
+                LogHelp.WriteLog("硬解析执行失败，原因：路径包含非法字符", LogType.Error);
                 log.Error("硬解析执行失败，原因：路径包含非法字符");
                 resultObj.ExecutingState = -1;
                 resultObj.ResultInfo = "硬解析失败";
@@ -35,11 +35,11 @@ namespace TelteBex.SoftWare
           string argStr=  "\"" + Path.Combine(GlobalProperty.PyScriptPath, "HouHanalyse.exe") + "\"" + " \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
           string hardResponseResult = string.Empty;
           string hardLogResult = string.Empty;
-                LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", argStr), WriteLogType.Info);
+                LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", argStr), LogType.Info);
                 log.Info(string.Format("开始执行硬解析,命令：{0}", argStr));
                 if (!CmdHelp.ExecuteByCmd(argStr, ref hardResponseResult, ref hardLogResult))
                 {
-                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", hardResponseResult), WriteLogType.Error);
+                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", hardResponseResult), LogType.Error);
                     log.Error(string.Format("硬解析执行失败，原因：{0}", hardResponseResult));
                     resultObj.ExecutingState = -1;
                     resultObj.ResultInfo = "硬解析失败";
@@ -47,13 +47,13 @@ namespace TelteBex.SoftWare
                 }
                 else
                 {
-                    LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", argStr), WriteLogType.Info);
+                    LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", argStr), LogType.Info);
                     log.Info(string.Format("硬解析执行成功,返回内容：{0}", argStr));
 
                     string analysisLogPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
                     if (!File.Exists(analysisLogPath))
                     {
-                        LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisLogPath), WriteLogType.Error);
+                        LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisLogPath), LogType.Error);
                         log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisLogPath));
                         resultObj.ExecutingState = -1;
                         resultObj.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisLogPath);
@@ -137,7 +137,7 @@ namespace TelteBex.SoftWare
                         settings_uc = null,
                         slaves_uc = 5
                     };
-                    LogHelp.WriteLog("分析成功", WriteLogType.Info);
+                    LogHelp.WriteLog("分析成功", LogType.Info);
                     log.Info("分析成功");
                     resultObj.ExecutingState = 1;
                     resultObj.ResultContext = JsonConvert.SerializeObject(compressAnalysisJson);
@@ -156,7 +156,7 @@ namespace TelteBex.SoftWare
             {
                 if (ContainsInvalidPathChars(softPath, GlobalProperty.PyScriptPath, tjn.TaskFilePath, tjn.TaskClientSavePath))
                 {
-                    LogHelp.WriteLog("执行本地脚本失败，路径包含非法字符", WriteLogType.Error);
+                    LogHelp.WriteLog("执行本地脚本失败，路径包含非法字符", LogType.Error);
                     log.Error("执行本地脚本失败，路径包含非法字符");
                     resultObj.ExecutingState = -1;
                     resultObj.ResultInfo = "路径包含非法字符";
@@ -166,7 +166,7 @@ namespace TelteBex.SoftWare
                 string scriptName = "HouSanalyse.py";
                 if (!DecryptScript(scriptName))
                 {
-                    LogHelp.WriteLog(string.Format("脚本解密失败"), WriteLogType.Info);
+                    LogHelp.WriteLog(string.Format("脚本解密失败"), LogType.Info);
                     log.Info(string.Format("脚本解密失败"));
                     resultObj.ExecutingState = -1;
                     resultObj.ResultInfo = "脚本解密失败";
@@ -175,7 +175,7 @@ namespace TelteBex.SoftWare
                 string pyscriptfile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
                 if (!File.Exists(pyscriptfile))
                 {
-                    LogHelp.WriteLog(string.Format("找不到解密脚本"), WriteLogType.Info);
+                    LogHelp.WriteLog(string.Format("找不到解密脚本"), LogType.Info);
                     log.Info(string.Format("找不到解密脚本"));
                     resultObj.ExecutingState = -1;
                     resultObj.ResultInfo = "找不到解密脚本";
@@ -185,10 +185,10 @@ namespace TelteBex.SoftWare
                 string out0 = string.Empty;
                 string err = string.Empty;
                 string strCom = "\"" + softPath + @"\python27\python.exe"+ "\"" +" \"" + pyscriptfile + "\"" + " \"" + softPath + @"\bin\houdinifx.exe" + "\"" + " \"" + tjn.TaskFilePath + "\"" + " 1 \"" + tjn.TaskClientSavePath + "\"";
-                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCom), WriteLogType.Info);
+                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCom), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", strCom));
                 CmdHelp.ExecuteByCmd(strCom, ref err, ref out0);
-                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", out0), WriteLogType.Info);
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", out0), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", out0));
                 if (File.Exists(tjn.TaskFilePath))
                 {
@@ -303,7 +303,7 @@ namespace TelteBex.SoftWare
                                         string copeFilePath = Path.Combine(jsonObject[i]["path"]?.ToString(), jsonObject[i]["filename"]?.ToString());//file文件路径
                                         if (!File.Exists(copeFilePath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath), WriteLogType.Error);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath));
                                             resultObj.ExecutingState = -1;
                                             resultObj.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath);
@@ -328,7 +328,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ioEx)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ioEx.Message), WriteLogType.Error);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ioEx.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ioEx.Message));
                 resultObj.ExecutingState = -1;
                 resultObj.ResultInfo = ioEx.Message;
@@ -336,7 +336,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception jEx)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", jEx.Message), WriteLogType.Error);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", jEx.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", jEx.Message));
                 resultObj.ExecutingState = -1;
                 resultObj.ResultInfo = string.Format("解析脚本json格式异常：{0}", jEx.Message);

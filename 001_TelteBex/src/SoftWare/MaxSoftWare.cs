@@ -29,37 +29,37 @@ namespace TelteBex.SoftWare
             string output = string.Empty;
             string errorinfo = string.Empty;
             log.Info($"开始执行硬解析,命令：{analysisCommond}");
-            LogHelp.WriteLog($"开始执行硬解析,命令：{analysisCommond}",(int)LogType.Info);
+            LogHelp.WriteLog($"开始执行硬解析,命令：{analysisCommond}",LogType.Info);
 
             if (!CmdHelp.ExecuteByCmd(analysisCommond, ref output, ref errorinfo))
             {
-                LogHelp.WriteLog( $"硬解析执行失败，原因：{output}",(int)LogType.Error);
+                LogHelp.WriteLog( $"硬解析执行失败，原因：{output}",LogType.Error);
                 log.Error($"硬解析执行失败，原因：{output}");
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = "硬解析失败";
                 return tjm;
             }
-            LogHelp.WriteLog($"硬解析执行成功,返回内容：{analysisCommond}", (int)LogType.Error);
+            LogHelp.WriteLog($"硬解析执行成功,返回内容：{analysisCommond}", LogType.Error);
             log.Info($"硬解析执行成功,返回内容：{analysisCommond}");
             string applicationsCfgPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
-            LogHelp.WriteLog("applicationsCfgPath:" + applicationsCfgPath, (int)LogType.Info);
+            LogHelp.WriteLog("applicationsCfgPath:" + applicationsCfgPath, LogType.Info);
             log.Info("applicationsCfgPath:" + applicationsCfgPath);
             if (!File.Exists(applicationsCfgPath))
             {
-                LogHelp.WriteLog($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在", (int)LogType.Info);
-                log.Error($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在",(int)LogType.Error);
+                LogHelp.WriteLog($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在", LogType.Info);
+                log.Error($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在");
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = $"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在";
                 return tjm;
             }
 
             String appStr = File.ReadAllText(applicationsCfgPath);
-            LogHelp.WriteLog("appStr:" + appStr, (int)LogType.Info);
+            LogHelp.WriteLog("appStr:" + appStr, LogType.Info);
             log.Info("appStr:" + appStr);
             dynamic appm = JsonConvert.DeserializeObject(appStr);
             string softWareVersion = appm?.applications?.softwareconfig?.version?.ToString();
             log.Info("softWareVersion:" + softWareVersion);
-            LogHelp.WriteLog("softWareVersion:" + softWareVersion, (int)LogType.Info);
+            LogHelp.WriteLog("softWareVersion:" + softWareVersion, LogType.Info);
             if (softWareVersion == null)
             {
                 tjm.ExecutingState = -1;
@@ -120,7 +120,7 @@ namespace TelteBex.SoftWare
             ajo.settings_uc = null;
             ajo.slaves_uc = 5;
             #endregion
-            LogHelp.WriteLog("分析成功", (int)LogType.Info);
+            LogHelp.WriteLog("分析成功", LogType.Info);
             log.Info("分析成功");
             tjm.ExecutingState = (int)ExecutingState.Success;
             tjm.ResultContext = JsonConvert.SerializeObject(ajo);
@@ -138,7 +138,7 @@ namespace TelteBex.SoftWare
                 string scriptName = "analize.ms";
                 if(!DecryptScript(scriptName))
                 {
-                    LogHelp.WriteLog("脚本解密失败", (int)LogType.Info);
+                    LogHelp.WriteLog("脚本解密失败", LogType.Info);
                     log.Info("脚本解密失败");
                     tjm.ExecutingState = -1;
                     tjm.ResultInfo = "脚本解密失败";
@@ -192,7 +192,7 @@ namespace TelteBex.SoftWare
                 p.WaitForExit();
                 p.Dispose();
 
-                LogHelp.WriteLog($"执行脚本命令：{sb.ToString()}", (int)LogType.Info);
+                LogHelp.WriteLog($"执行脚本命令：{sb.ToString()}", LogType.Info);
                 log.Info($"执行脚本命令：{sb.ToString()}");
                 if (File.Exists(tjn.TaskFilePath))
                 {
@@ -310,7 +310,7 @@ namespace TelteBex.SoftWare
 
                                     if (!File.Exists(fitemPath))
                                     {
-                                        LogHelp.WriteLog($"压缩时前解析分析结果时没有找到此路径:{fitemPath}", (int)LogType.Error);
+                                        LogHelp.WriteLog($"压缩时前解析分析结果时没有找到此路径:{fitemPath}", LogType.Error);
                                         log.Error($"压缩时前解析分析结果时没有找到此路径:{fitemPath}");
                                         tjm.ExecutingState = -1;
                                         tjm.ResultInfo = $"压缩时前解析分析结果时没有找到此路径:{fitemPath}";
@@ -324,7 +324,7 @@ namespace TelteBex.SoftWare
                                     }
                                     else
                                     {
-                                        LogHelp.WriteLog($"压缩解析脚本，存在相同的资源素材名：{fitemKey},路径为：{fitemPath}", (int)LogType.Info);
+                                        LogHelp.WriteLog($"压缩解析脚本，存在相同的资源素材名：{fitemKey},路径为：{fitemPath}", LogType.Info);
                                         log.Info($"压缩解析脚本，存在相同的资源素材名：{fitemKey},路径为：{fitemPath}");
                                     }
                                     
@@ -341,7 +341,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ioex)
             {
-                LogHelp.WriteLog($"解析脚本Copy文件失败：{ioex.Message}",(int)LogType.Error);
+                LogHelp.WriteLog($"解析脚本Copy文件失败：{ioex.Message}",LogType.Error);
                 log.Error($"解析脚本Copy文件失败：{ioex.Message}");
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = ioex.Message;
@@ -349,7 +349,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog($"解析脚本json格式异常：{ex.Message}",(int)LogType.Error);
+                LogHelp.WriteLog($"解析脚本json格式异常：{ex.Message}",LogType.Error);
                 log.Error($"解析脚本json格式异常：{ex.Message}");
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = $"解析脚本json格式异常：{ex.Message}";

@@ -30,23 +30,23 @@ namespace TelteBex.SoftWare
                 string strealt = string.Empty;
                 string strErr = string.Empty;
 
-                LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmd), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmd), LogType.Info);
                 log.Info(string.Format("开始执行硬解析,命令：{0}", cmd));
                 if (!CmdHelp.ExecuteByCmd(cmd, ref strealt, ref strErr))
                 {
-                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strealt), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strealt), LogType.Error);
                     log.Error(string.Format("硬解析执行失败，原因：{0}", strealt));
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = "硬解析失败";
                     return resultm;
                 }
-                LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmd), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmd), LogType.Info);
                 log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmd));
 
                 string analysislog = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
                 if (!System.IO.File.Exists(analysislog))
                 {
-                    LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysislog), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                    LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysislog), LogType.Error);
                     log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysislog));
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysislog);
@@ -148,7 +148,7 @@ namespace TelteBex.SoftWare
                 // every Maya analysis.
                 analysisobj.slaves_uc = 5;
 
-                LogHelp.WriteLog("分析成功", TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                LogHelp.WriteLog("分析成功", LogType.Info);
                 log.Info("分析成功");
                 resultm.ExecutingState = 1;
                 resultm.ResultContext = Newtonsoft.Json.JsonConvert.SerializeObject(analysisobj);
@@ -175,7 +175,7 @@ namespace TelteBex.SoftWare
                 string content = string.Empty;
                 if (!DecryptScript(scriptName))
                 {
-                    LogHelp.WriteLog("脚本解密失败", TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                    LogHelp.WriteLog("脚本解密失败", LogType.Info);
                     log.Info("脚本解密失败");
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = "脚本解密失败";
@@ -199,20 +199,20 @@ namespace TelteBex.SoftWare
                         // arguments in that order.
                         content = GetRemoteScripting(appstr) + "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行远程脚本命令：{0}", content));
-                        LogHelp.WriteLog(string.Format("执行远程脚本命令：{0}", content), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                        LogHelp.WriteLog(string.Format("执行远程脚本命令：{0}", content), LogType.Info);
                     }
                     else
                     {                       
                         content = "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行本地脚本命令：{0}", content));
-                        LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                        LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), LogType.Info);
                     }
                 }
                 else
                 {             
                     content = "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
                     log.Info(string.Format("执行本地脚本命令：{0}", content));
-                    LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                    LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), LogType.Info);
                 }
 
                 if (!CmdHelp.ExecuteByCmd(content, ref stdOut, ref cmdLog))
@@ -222,7 +222,7 @@ namespace TelteBex.SoftWare
                     return resultm;
                 }
                 log.Info(string.Format("执行命令返回内容：{0}", cmdLog));
-                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", cmdLog), TelteBex.Model.Enum.LogType.Info.GetHashCode());
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", cmdLog), LogType.Info);
 
                 // Records the scene's original full path in
                 // SourceData/<user>/<task>/fileSourcePath.txt; ParsingMayaAnalysisJson reads it
@@ -251,7 +251,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("软解析失败：{0}", ex.ToString()), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                LogHelp.WriteLog(string.Format("软解析失败：{0}", ex.ToString()), LogType.Error);
                 log.Error(string.Format("软解析失败：{0}", ex.ToString()));
                 resultm.ExecutingState = -1;
                 resultm.ResultInfo = ex.Message;
@@ -308,7 +308,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception e)
             {
-                LogHelp.WriteLog(string.Format("压缩异常：{0}", e.Message), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                LogHelp.WriteLog(string.Format("压缩异常：{0}", e.Message), LogType.Error);
                 log.Error(string.Format("压缩异常：{0}", e.Message));
                 rm.ExecutingState = -1;
                 rm.ResultInfo = "压缩异常" + e.Message;
@@ -390,7 +390,7 @@ namespace TelteBex.SoftWare
                                         // being skipped.
                                         if (!System.IO.File.Exists(fullPath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", fullPath), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", fullPath), LogType.Error);
                                             log.Error( string.Format("压缩时前解析分析结果时没有找到此路径:{0}", fullPath));
                                             rm.ExecutingState = -1;
                                             rm.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", fullPath);
@@ -425,7 +425,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException ioe)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ioe.Message), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", ioe.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", ioe.Message));
                 rm.ExecutingState = -1;
                 rm.ResultInfo = string.Format("解析脚本Copy文件失败：{0}", ioe.Message);
@@ -433,7 +433,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), TelteBex.Model.Enum.LogType.Error.GetHashCode());
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 rm.ExecutingState = -1;
                 rm.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

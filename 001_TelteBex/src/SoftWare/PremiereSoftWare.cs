@@ -37,7 +37,7 @@ namespace TelteBex.SoftWare
             log.Info(string.Format("开始执行硬解析,命令：{0}", pyScriptPath));
             if (!RunAnalyser(analyserPath, analyserArgs, ref resultStr, ref error))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error), 1);
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}{1}", resultStr, error));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = "硬解析失败";
@@ -50,7 +50,7 @@ namespace TelteBex.SoftWare
             string resultPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
             if (!File.Exists(resultPath))
             {
-                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath), 1);
+                LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath), LogType.Error);
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath);
@@ -211,7 +211,7 @@ namespace TelteBex.SoftWare
                                         string SourseFile = Path.Combine(jarray[i]["path"]?.ToString(), jarray[i]["filename"]?.ToString());
                                         if (!File.Exists(SourseFile))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile), 1);
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile), LogType.Error);
                                             log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile));
                                             resultModel.ExecutingState = -1;
                                             resultModel.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile);
@@ -237,7 +237,7 @@ namespace TelteBex.SoftWare
             }
             catch (IOException iox)
             {
-                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", iox.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本Copy文件失败：{0}", iox.Message), LogType.Error);
                 log.Error(string.Format("解析脚本Copy文件失败：{0}", iox.Message));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = iox.Message;
@@ -245,7 +245,7 @@ namespace TelteBex.SoftWare
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), 1);
+                LogHelp.WriteLog(string.Format("解析脚本json格式异常：{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("解析脚本json格式异常：{0}", ex.Message));
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = string.Format("解析脚本json格式异常：{0}", ex.Message);

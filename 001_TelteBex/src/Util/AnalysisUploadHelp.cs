@@ -114,7 +114,7 @@ namespace TelteBex.Util
                             catch (Exception ex)
                             {
                                 loopState.Stop();
-                                LogHelp.WriteLog(string.Format("分片上传完成，删除异常：{0}", ex.Message), 1);
+                                LogHelp.WriteLog(string.Format("分片上传完成，删除异常：{0}", ex.Message), LogType.Error);
                                 log.Error(string.Format("分片上传完成，删除异常：{0}", ex.Message));
                                 Trace.WriteLine(string.Format("分片上传完成，删除异常：{0}", ex.Message));
                                 resultModel.ExecutingState = -1;

@@ -116,7 +116,7 @@ namespace TelteBex.Util
                     if (result.ExecutingState != 1)
                     {
                         loopState.Break();
-                        LogHelp.WriteLog(result.ResultInfo, 1);
+                        LogHelp.WriteLog(result.ResultInfo, LogType.Error);
                         log.Error(result.ResultInfo);
                         // Only the first failing iteration triggers cancellation; later ones see
                         // the flag already set.
@@ -157,7 +157,7 @@ namespace TelteBex.Util
                     cancellationTokenSource.Cancel();
                 }
                 Trace.WriteLine(string.Format("未能完成全部任务，下载失败：{0}", e.Message));
-                LogHelp.WriteLog(string.Format("未能完成全部任务，下载失败：{0}", e.Message), 1);
+                LogHelp.WriteLog(string.Format("未能完成全部任务，下载失败：{0}", e.Message), LogType.Error);
                 log.Error(string.Format("未能完成全部任务，下载失败：{0}", e.Message));
                 resultModel.ResultInfo = string.Format("未能完成全部任务，下载失败：{0}", e.Message);
                 resultModel.ExecutingState = -1;
@@ -198,7 +198,7 @@ namespace TelteBex.Util
                 //重试10次失败放弃
                 if (RetryNumbe == 10)
                 {
-                    LogHelp.WriteLog("下载重试10次失败，返回下载失败", 1);
+                    LogHelp.WriteLog("下载重试10次失败，返回下载失败", LogType.Error);
                     log.Error("下载重试10次失败，返回下载失败");
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = "下载重试10次失败，返回下载失败";
@@ -282,7 +282,7 @@ namespace TelteBex.Util
                 catch (IOException ioe)
                 {
                     // IO errors are not retried; only the generic catch below loops.
-                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), 1);
+                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), LogType.Error);
                     log.Error(string.Format("下载出错{0}", ioe.Message));
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = string.Format("下载出错{0}", ioe.Message);
@@ -292,7 +292,7 @@ namespace TelteBex.Util
                 {
                     // Every other exception is retried after a blocking 3 s sleep on the calling
                     // thread.
-                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), 1);
+                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), LogType.Error);
                     log.Error("下载出错了：" + e.ToString());
                     log.Info(string.Format("下载出错，正在第{0}次重试", RetryNumbe));
                     Thread.Sleep(3000);

@@ -115,7 +115,7 @@ namespace TelteBex.Util
                                     // The failed result set here tells the catch below that this
                                     // is a failure, not a user cancel.
                                     loopState.Break();
-                                    LogHelp.WriteLog($"分片上传完成，删除异常：{ex.Message}", 1);
+                                    LogHelp.WriteLog($"分片上传完成，删除异常：{ex.Message}", LogType.Error);
                                     log.Error($"分片上传完成，删除异常：{ex.Message}");
                                     result.ExecutingState = -1;
                                     result.ResultInfo = "上传失败";
@@ -126,7 +126,7 @@ namespace TelteBex.Util
                             else
                             {
                                 loopState.Break();
-                                LogHelp.WriteLog($"未能完成全部任务，上传失败", 1);
+                                LogHelp.WriteLog($"未能完成全部任务，上传失败", LogType.Error);
                                 log.Error($"未能完成全部任务，上传失败");
                                 result.ExecutingState = -1;
                                 result.ResultInfo = "上传失败";
@@ -216,7 +216,7 @@ namespace TelteBex.Util
                 // more wait before the failure is returned.
                 if (RetryNumbe == 10)
                 {
-                    LogHelp.WriteLog($"上传重试10次失败，返回上传失败", 1);
+                    LogHelp.WriteLog($"上传重试10次失败，返回上传失败", LogType.Error);
                     log.Error($"上传重试10次失败，返回上传失败");
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = $"上传重试10次失败，返回上传失败";
@@ -361,7 +361,7 @@ namespace TelteBex.Util
                 }
                 catch (Exception ex)
                 {
-                    LogHelp.WriteLog($"上传出错：{ex.ToString()},正在第{RetryNumbe}次重试", 1);
+                    LogHelp.WriteLog($"上传出错：{ex.ToString()},正在第{RetryNumbe}次重试", LogType.Error);
                     log.Error("上传出错：" + ex.ToString());
                     log.Info($"上传出错，正在第{RetryNumbe}次重试");
                     await Task.Delay(3000 * RetryNumbe);
@@ -398,7 +398,7 @@ namespace TelteBex.Util
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        LogHelp.WriteLog($"合包请求已发送成功，返回{response.Content.ReadAsStringAsync().Result}", 0);
+                        LogHelp.WriteLog($"合包请求已发送成功，返回{response.Content.ReadAsStringAsync().Result}", LogType.Info);
                         log.Info($"合包请求已发送成功，返回{response.Content.ReadAsStringAsync().Result}");
                         // The reply body must be JSON with a file_uid field, or the dynamic access
                         // throws to the caller.

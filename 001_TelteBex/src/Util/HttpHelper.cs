@@ -38,7 +38,7 @@ namespace TelteBex.Util
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message),1);
+                LogHelp.WriteLog(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message), LogType.Error);
                 log.Error(string.Format("场景分析软解析脚本下载失败:{0}", ex.Message));
                 return false;
             }
@@ -170,7 +170,7 @@ namespace TelteBex.Util
                 }
                 catch (Exception ex)
                 {
-                    LogHelp.WriteLog(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()),1);
+                    LogHelp.WriteLog(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()), LogType.Error);
                     log.Error(string.Format("第{0}次执行失败,请求路径：{1},返回请求状态{2}，返回HTTP状态{3},返回内容：{4},错误内容:{5}，正在重试", i, requestPath, response.IsSuccessStatusCode, response.StatusCode, response.Content, ex.ToString()));
                     System.Threading.Thread.Sleep(1000 * i);
                     if (i == 3)

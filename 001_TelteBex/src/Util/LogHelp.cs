@@ -39,7 +39,7 @@ namespace TelteBex.Util
             });
         }
 
-        public static void WriteLog(string logtxt, int logtype=0)
+        public static void WriteLog(string logtxt, int logtype = LogType.Info)
         {
             var stackTrace = new StackTrace();           // get call stack
             var stackFrames = stackTrace.GetFrame(1)?.GetMethod();

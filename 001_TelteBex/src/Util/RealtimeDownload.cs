@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using NLog;
 using TelteBex.Base;
+using TelteBex.Model;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -48,7 +49,7 @@ namespace TelteBex.Util
                 //重试10次失败放弃
                 if (RetryNumbe == 10)
                 {
-                    LogHelp.WriteLog("边渲边下载重试10次失败，返回下载失败", 1);
+                    LogHelp.WriteLog("边渲边下载重试10次失败，返回下载失败", LogType.Error);
                     log.Error("边渲边下载重试10次失败，返回下载失败");
                     return false;
                 }
@@ -112,7 +113,7 @@ namespace TelteBex.Util
                         {
 
                             log.Error(string.Format("边渲边下返回响应状态{0}", responseMegObj.StatusCode));
-                            LogHelp.WriteLog(string.Format("边渲边下返回响应状态{0}", responseMegObj.StatusCode), 0);
+                            LogHelp.WriteLog(string.Format("边渲边下返回响应状态{0}", responseMegObj.StatusCode), LogType.Info);
                             // Unlike the chunk download, a non-success status is thrown so that
                             // the generic catch retries it.
                             throw new Exception(string.Format("边渲边下返回响应状态{0}", responseMegObj.StatusCode));
@@ -130,14 +131,14 @@ namespace TelteBex.Util
                 }
                 catch (IOException ioe)
                 {
-                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), 1);
+                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), LogType.Error);
                     log.Error(string.Format("下载出错{0}", ioe.Message));
                     // IO errors return false at once without a retry.
                     return false;
                 }
                 catch (Exception e)
                 {
-                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), 1);
+                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), LogType.Error);
                     log.Error("下载出错了：" + e.ToString());
                     log.Info(string.Format("下载出错，正在第{0}次重试", RetryNumbe));
                     Thread.Sleep(3000);

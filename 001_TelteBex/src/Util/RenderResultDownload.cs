@@ -100,7 +100,7 @@ namespace TelteBex.Util
                     if (result.ExecutingState != 1)
                     {
                         loopState.Break();
-                        LogHelp.WriteLog(result.ResultInfo, 1);
+                        LogHelp.WriteLog(result.ResultInfo, LogType.Error);
                         log.Error(result.ResultInfo);
                         if (!cancellationTokenSource.IsCancellationRequested)
                         {
@@ -113,7 +113,7 @@ namespace TelteBex.Util
 
                 }).IsCompleted)
                 {
-                    LogHelp.WriteLog(string.Format("全部下载完成开始合并文件：{0}，{1}", _downloadPath, _tempFolder), 0);
+                    LogHelp.WriteLog(string.Format("全部下载完成开始合并文件：{0}，{1}", _downloadPath, _tempFolder), LogType.Info);
 
                     //合并文件
                     if (MergeFiles(_downloadPath, _tempFolder))
@@ -155,7 +155,7 @@ namespace TelteBex.Util
                         catch (Exception e)
                         {
 
-                            LogHelp.WriteLog(string.Format("移动下载的文件失败,原因：{0}", e.Message), 1);
+                            LogHelp.WriteLog(string.Format("移动下载的文件失败,原因：{0}", e.Message), LogType.Error);
                             log.Error(string.Format("移动下载的文件失败,原因：{0}", e.Message));
                             resultModel.ResultInfo = string.Format("移动下载的文件失败,原因：{0}", e.Message);
                             resultModel.ExecutingState = -1;
@@ -190,7 +190,7 @@ namespace TelteBex.Util
                     cancellationTokenSource.Cancel();
                 }
                 Trace.WriteLine(string.Format("未能完成全部任务，下载失败：{0}", e.Message));
-                LogHelp.WriteLog(string.Format("未能完成全部任务，下载失败：{0}", e.Message), 1);
+                LogHelp.WriteLog(string.Format("未能完成全部任务，下载失败：{0}", e.Message), LogType.Error);
                 log.Error(string.Format("未能完成全部任务，下载失败：{0}", e.Message));
                 resultModel.ResultInfo = string.Format("未能完成全部任务，下载失败：{0}", e.Message);
                 resultModel.ExecutingState = -1;
@@ -272,7 +272,7 @@ namespace TelteBex.Util
                             Trace.WriteLine("用时：" + sw.ElapsedMilliseconds);
                             string str = responseMegObj.Content.ReadAsStringAsync().Result;
                             log.Info(string.Format("文件切分：{0}", str));
-                            LogHelp.WriteLog(string.Format("文件切分：{0}", str), 0);
+                            LogHelp.WriteLog(string.Format("文件切分：{0}", str), LogType.Info);
                             if (!string.IsNullOrEmpty(str))
                             {
                                 // The count is the text after the first ':'; for example
@@ -290,7 +290,7 @@ namespace TelteBex.Util
                         else
                         {
 
-                            LogHelp.WriteLog("通知后台下载切分失败,可能是后台服务未开启", 1);
+                            LogHelp.WriteLog("通知后台下载切分失败,可能是后台服务未开启", LogType.Error);
                             log.Error("通知后台下载切分失败,可能是后台服务未开启");
                             Trace.WriteLine("通知后台下载切分失败，可能是后台服务未开启");
                             throw new AggregateException("通知后台下载切分失败,可能是后台服务未开启");
@@ -302,7 +302,7 @@ namespace TelteBex.Util
             }
             catch (Exception e)
             {
-                LogHelp.WriteLog("通知服务器切分文件失败：" + e.ToString(), 1);
+                LogHelp.WriteLog("通知服务器切分文件失败：" + e.ToString(), LogType.Error);
                 log.Error("通知服务器切分文件失败：" + e.ToString());
                 throw new AggregateException("通知后台下载切分失败,可能是后台服务未开启");
             }
@@ -345,7 +345,7 @@ namespace TelteBex.Util
                 //重试10次失败放弃
                 if (RetryNumbe == 10)
                 {
-                    LogHelp.WriteLog("下载重试10次失败，返回下载失败", 1);
+                    LogHelp.WriteLog("下载重试10次失败，返回下载失败", LogType.Error);
                     log.Error("下载重试10次失败，返回下载失败");
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = "下载重试10次失败，返回下载失败";
@@ -420,7 +420,7 @@ namespace TelteBex.Util
                 }
                 catch (IOException ioe)
                 {
-                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), 1);
+                    LogHelp.WriteLog(string.Format("下载出错{0}", ioe.Message), LogType.Error);
                     log.Error(string.Format("下载出错{0}", ioe.Message));
                     resultModel.ExecutingState = -1;
                     resultModel.ResultInfo = string.Format("下载出错{0}", ioe.Message);
@@ -429,7 +429,7 @@ namespace TelteBex.Util
                 catch (Exception e)
                 {
                     // Every other exception is retried after a blocking 3 s sleep.
-                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), 1);
+                    LogHelp.WriteLog(string.Format("下载出错了{0},正在第{1}次重试", e.Message, RetryNumbe), LogType.Error);
                     log.Error("下载出错了：" + e.ToString());
                     log.Info(string.Format("下载出错，正在第{0}次重试", RetryNumbe));
                     Thread.Sleep(3000);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using TelteBex.Model;
 
 namespace TelteBex.Util
 {
@@ -75,7 +76,7 @@ namespace TelteBex.Util
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog($"压缩异常错误：{ex.Message}",Enums.LogLevel.ERROR);
+                LogHelp.WriteLog($"压缩异常错误：{ex.Message}",LogType.Error);
                 log.Error($"压缩异常错误：{ex.Message}");
                 return false;
             }

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.IO;
 using SevenZip;
 using NLog;
+using TelteBex.Model;
 
 namespace TelteBex.Util
 {
@@ -120,14 +121,14 @@ namespace TelteBex.Util
                             string fName = Path.GetFileName(filename);
                             if (Path.GetExtension(filename).ToLower().Equals(ext.ToLower()))
                             {
-                                LogHelp.WriteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", 0);
+                                LogHelp.WriteLog($"zip包中探测出的文件名：{ fName},文件路径：{filename}", LogType.Info);
                                 log.Info($"zip包中探测出的文件名：{fName},文件路径：{filename}");
                                 resultStrName += fName + ",";
                             }
                         }
                     }
                     // The count logged is every entry in the archive, not just the matches.
-                    LogHelp.WriteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", 0);
+                    LogHelp.WriteLog($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件", LogType.Info);
                     log.Info($"共探测出{sevenZipExtractor.ArchiveFileNames.Count()}文件");
                     return resultStrName;
                 }
