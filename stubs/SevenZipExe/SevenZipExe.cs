@@ -1,8 +1,8 @@
-// Stand-in for 7-Zip for Windows, the 7z.exe beside the client that Seven7zHelp runs through
+// Stand-in for 7-Zip for Windows, the 7z.exe beside the client that SevenZipHelp runs through
 // cmd.exe, which isn't on this machine. It hands its command on to Debian's 7z (package
 // p7zip-full), which takes the same commands and switches ("a -t7z <archive> <folder>/* -r -mx=5
 // ...", "x <archive> -o<folder> -aoa"). 7z writes to this process's own streams: its normal
-// output to standard output, its errors and warnings to standard error, where Seven7zHelp looks
+// output to standard output, its errors and warnings to standard error, where SevenZipHelp looks
 // for failure.
 using System;
 using System.Diagnostics;

@@ -47,7 +47,7 @@ namespace TelteBex.Tests
 
                 var updaters = check.GetUpdateVersion(1);
                 Assert.Equal(new[] { "TelteBexAutoUpdater-" + newer + ".zip" }, updaters);
-                check.UpadateTeltebexAutoUpadte(updaters[0]);
+                check.UpdateTelteBexAutoUpdater(updaters[0]);
                 Assert.Equal("updater " + newer, File.ReadAllText(fetched));
             }
             finally

@@ -56,7 +56,7 @@ namespace TelteBex.Business
         /// <summary>
         /// 下载升级程序的版本包，解压到程序目录（覆盖旧的升级程序）
         /// </summary>
-        public void UpadateTeltebexAutoUpadte(string version)
+        public void UpdateTelteBexAutoUpdater(string version)
         {
             try
             {

@@ -173,7 +173,7 @@ namespace TelteBex.DAL
         /// Restart reset for uploads: 3 becomes 7 and 4 becomes 6. The else arm never runs, because
         /// the WHERE clause only admits 3 and 4.
         /// </summary>
-        public static bool UploadFileManagementStatus()
+        public static bool UpdateFileManagementStatus()
         {
             var flag = SqliteHelper.ExecuteCommand("UPDATE FileManagement SET TaskStatus =(case TaskStatus when '3' then '7' when '4' then '6' else '9' end ) WHERE TaskStatus in(4,3);");
             return flag;
@@ -182,7 +182,7 @@ namespace TelteBex.DAL
         /// <summary>
         /// Sets every row to 6, including rows with status 0.
         /// </summary>
-        public static bool UploadAllFileManagementStatus()
+        public static bool UpdateAllFileManagementStatus()
         {
             var flag = SqliteHelper.ExecuteCommand("UPDATE FileManagement SET TaskStatus =6 where 1=1;");
             return flag;

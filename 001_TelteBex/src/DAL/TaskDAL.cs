@@ -244,7 +244,7 @@ namespace TelteBex.DAL
         /// Meant for use after a restart. It moves unfinished states 1, 3 and 4 to -1, -2 and -3,
         /// so they can later be told apart from jobs that were never in progress.
         /// </summary>
-        public static bool UploadTaskStatus()
+        public static bool UpdateTaskStatus()
         {
             // The WHERE list must match the CASE arms exactly. A status added to one but not the
             // other would be set to NULL.
@@ -254,7 +254,7 @@ namespace TelteBex.DAL
 
         /// <summary>
         /// True when any task is still in state 1, 3 or 4. This is the same set that
-        /// UploadTaskStatus resets.
+        /// UpdateTaskStatus resets.
         /// </summary>
         public static bool RetrieveTaskStatus()
         {

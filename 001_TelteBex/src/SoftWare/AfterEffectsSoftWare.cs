@@ -253,12 +253,12 @@ namespace TelteBex.SoftWare
         {
             ResultModel mr = new ResultModel();
             //1.前置步骤
-            mr = ParsingHoudiniAnalysisJson(tjn, tjn.TaskFilePath);
+            mr = ParsingAfterEffectsAnalysisJson(tjn, tjn.TaskFilePath);
             if (mr.ExecutingState != 1)
             {
                 return mr;
             }
-            if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
             {
                 mr.ExecutingState = -1;
                 mr.ResultInfo = "压缩失败";
@@ -270,12 +270,12 @@ namespace TelteBex.SoftWare
         }
 
         /// <summary>
-        /// 解析HoudiniAnalysis.json文件
+        /// 解析AE分析结果json
         /// </summary>
         /// <param name="tio">任务实例</param>
         /// <param name="fileSourcePath">发布文件路径</param>
         /// <returns></returns>
-        private ResultModel ParsingHoudiniAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingAfterEffectsAnalysisJson(TaskInfo tio, string fileSourcePath)
         {
             ResultModel result = new ResultModel();
             #region 将「Python分析结果」转换为后续执行脚本所需的数据格式

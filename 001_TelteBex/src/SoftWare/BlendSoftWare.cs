@@ -271,7 +271,7 @@ namespace TelteBex.SoftWare
             }
             // Temp sits beside TaskClientSavePath, matching strTemp in ParsingBlendAnalysisJson.
             // Its tree is archived into the save path.
-            if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
             {
                 result.ExecutingState = -1;
                 result.ResultInfo = "压缩失败";

@@ -248,7 +248,7 @@ namespace TelteBex.SoftWare
             if (result.ExecutingState != 1)
                 return result;
             string remotePath = Path.Combine(new DirectoryInfo(tjn.TaskClientSavePath).Parent.FullName, "Temp");
-            if (!Util.Seven7zHelp.CompressDirectory(remotePath, tjn.TaskClientSavePath))
+            if (!Util.SevenZipHelp.CompressDirectory(remotePath, tjn.TaskClientSavePath))
             {
                 result.ExecutingState = -1;
                 result.ResultInfo = "压缩失败";

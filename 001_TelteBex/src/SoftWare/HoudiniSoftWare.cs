@@ -248,7 +248,7 @@ namespace TelteBex.SoftWare
             {
                 return resultObj;
             }
-            if (Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
             {
                 resultObj.ExecutingState = 1;
                 resultObj.ResultInfo = "压缩成功";

@@ -272,7 +272,7 @@ namespace TelteBex.SoftWare
             {
                 return tjm;
             }
-            if ((!Seven7zHelp.CompressDirectory(tjn.TaskFilePath, tjn.TaskClientSavePath)))
+            if ((!SevenZipHelp.CompressDirectory(tjn.TaskFilePath, tjn.TaskClientSavePath)))
             {
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = "压缩失败";

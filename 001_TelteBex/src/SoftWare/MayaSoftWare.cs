@@ -295,7 +295,7 @@ namespace TelteBex.SoftWare
 
                 // Compresses the Temp folder that sits beside TaskClientSavePath, so
                 // ParsingMayaAnalysisJson must finish filling it first.
-                if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+                if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
                 {
                     rm.ExecutingState = -1;
                     rm.ResultInfo = "压缩失败";

@@ -203,7 +203,7 @@ namespace TelteBex.SoftWare
             ResultModel rm = new ResultModel();
             rm = ParsingNukeAnalysisJson(tjn, tjn.TaskFilePath);
             if (rm.ExecutingState != 1) { return rm; }
-            if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
             {
                 rm.ExecutingState = -1;
                 rm.ResultInfo = "压缩失败";

@@ -157,12 +157,12 @@ namespace TelteBex.SoftWare
         public override ResultModel ExecuteCompress(TaskInfo tjn)
         {
             ResultModel resultModel = new ResultModel();
-            resultModel = ParsingBlendAnalysisJson(tjn, tjn.TaskFilePath);
+            resultModel = ParsingPremiereAnalysisJson(tjn, tjn.TaskFilePath);
             if (resultModel.ExecutingState != 1)
             {
                 return resultModel;
             }
-            if (!Seven7zHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
             {
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = "压缩失败";
@@ -177,7 +177,7 @@ namespace TelteBex.SoftWare
         /// </summary>
         /// <param name="tio"></param>
         /// <param name="fileSourcePath"></param>
-        private ResultModel ParsingBlendAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingPremiereAnalysisJson(TaskInfo tio, string fileSourcePath)
         {
             ResultModel resultModel = new ResultModel();
             try
@@ -185,12 +185,12 @@ namespace TelteBex.SoftWare
                 string sourceFile = Path.Combine(fileSourcePath, tio.TaskFileName);
                 string fileSourcePathFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", tio.TaskUser, tio.TaskId, @"fileSourcePath.txt");
                 string destinationPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string destinationBlendFilePath = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/', '\\'));
-                if (!Directory.Exists(destinationBlendFilePath))
+                string destinationProjectFolder = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/', '\\'));
+                if (!Directory.Exists(destinationProjectFolder))
                 {
-                    Directory.CreateDirectory(destinationBlendFilePath);
+                    Directory.CreateDirectory(destinationProjectFolder);
                 }
-                File.Copy(sourceFile, Path.Combine(destinationBlendFilePath, tio.TaskFileName), true);
+                File.Copy(sourceFile, Path.Combine(destinationProjectFolder, tio.TaskFileName), true);
 
                 //解析任务配置中的 files 字段，找到文件的原始存放路径
                 Hashtable table = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);

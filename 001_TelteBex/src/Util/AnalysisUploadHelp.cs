@@ -56,7 +56,7 @@ namespace TelteBex.Util
         /// 执行上传任务
         /// </summary>
         /// <param name="tjn"></param>
-        public ResultModel ExecutUplaodTask(TaskInfo tjn)
+        public ResultModel ExecuteUploadTask(TaskInfo tjn)
         {
             ResultModel resultModel = new ResultModel();
             //1、判断源目录是否有文件  

@@ -86,7 +86,7 @@ namespace TelteBex.Util
         /// escapes. Returns null when the loop was broken or cancelled, so callers must handle
         /// null.
         /// </summary>
-        public ResultModel ExecutDownloadTask
+        public ResultModel ExecuteDownloadTask
                             (List<string> fileList, TaskInfo tjn)
         {
             ResultModel resultModel = new ResultModel();

@@ -35,7 +35,7 @@ namespace TelteBex.Util
         /// When true the job file goes up whole and no merge request is sent. When false the pieces
         /// in TaskUploadFolderPath are sent and then merged.
         /// </summary>
-        public bool isSingleUpload { get; set; }
+        public bool IsSingleUpload { get; set; }
 
         public FileManageUploadHelp()
         {
@@ -63,7 +63,7 @@ namespace TelteBex.Util
         /// </summary>
         /// <param name="tjn"></param>
         /// <returns></returns>
-        public ResultModel ExecutUplaodTask(TaskInfo tjn)
+        public ResultModel ExecuteUploadTask(TaskInfo tjn)
         {
             ResultModel result = new ResultModel();
             try
@@ -71,7 +71,7 @@ namespace TelteBex.Util
                 // An empty upload folder means the job has not been split yet. A folder that still
                 // holds pieces is reused, so after an earlier run only the pieces that were not
                 // deleted are sent again.
-                if (!isSingleUpload)
+                if (!IsSingleUpload)
                 {
                     if (GetFolderSize(tjn.TaskUploadFolderPath) == 0)
                     {
@@ -261,7 +261,7 @@ namespace TelteBex.Util
                             // The opened stream is not wrapped in using, so it lives until the
                             // request content is disposed.
                             StreamContent fileContent = new StreamContent(File.OpenRead(filePath));
-                            if (isSingleUpload)
+                            if (IsSingleUpload)
                             {
                                 // For a single upload the full server path is sent. For example,
                                 // an empty save path with TaskFileName "j.zip" gives "/j.zip", and
@@ -307,7 +307,7 @@ namespace TelteBex.Util
 
                                     if (UploadProgressEvent != null)
                                     {
-                                        if (isSingleUpload)
+                                        if (IsSingleUpload)
                                         {
                                             // The message format is
                                             // "bytesSent|totalFileSize|pieceId|taskId". A single

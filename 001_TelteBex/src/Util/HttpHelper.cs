@@ -32,7 +32,7 @@ namespace TelteBex.Util
                     var resultByte = client.GetByteArrayAsync(urlBuilder.Uri).Result;
                     File.WriteAllBytes(saveFileFullPath, resultByte);
 
-                    Seven7zHelp.UnCompressDirectory(saveFileFullPath, saveFilePath);
+                    SevenZipHelp.UnCompressDirectory(saveFileFullPath, saveFilePath);
                     return true;
                 }
             }

@@ -69,7 +69,7 @@ namespace TelteBex.Util
         }
 
 
-        public ResultModel ExecutDownloadTask
+        public ResultModel ExecuteDownloadTask
                             (List<string> fileList, TaskInfo tjn)
         {
             ResultModel resultModel = new ResultModel();

@@ -16,7 +16,7 @@ namespace TelteBex.Util
         /// compressor. The output is Zip with UTF-8 names ("cu" on) and fast level. Paths are kept
         /// relative to the source, without the root folder, and empty folders are included.
         /// </summary>
-        private static SevenZipCompressor initialSevenZip()
+        private static SevenZipCompressor InitialSevenZip()
         {
             SevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
             SevenZipCompressor sevenZipCompressor = new SevenZipCompressor();
@@ -42,7 +42,7 @@ namespace TelteBex.Util
             {
                 log.Info("文件开始压缩");
                 log.Info($"文件存放路径：{targetPath}");
-                SevenZipCompressor sevenZipCompressor = initialSevenZip();
+                SevenZipCompressor sevenZipCompressor = InitialSevenZip();
                 sevenZipCompressor.CompressFiles(targetPath, fileFullNames);
                 log.Info("文件压缩结束");
                 return true;
@@ -66,7 +66,7 @@ namespace TelteBex.Util
                
                 log.Info("文件夹开始压缩");
                 log.Info($"文件夹路径：{sourcePath},目标zip存放路径：{targetPath}");
-                SevenZipCompressor sevenZipCompressor= initialSevenZip();
+                SevenZipCompressor sevenZipCompressor= InitialSevenZip();
                 sevenZipCompressor.CompressDirectory(sourcePath, targetPath);
                 log.Info("文件夹压缩结束");
                 return true;
@@ -88,7 +88,7 @@ namespace TelteBex.Util
             {
                 log.Info("文件夹开始压缩");
                 log.Info($"文件夹路径：{sourcePath},目标zip存放路径：{targetPath}");
-                await Task.Run(() => { initialSevenZip().CompressDirectory(sourcePath, targetPath); });
+                await Task.Run(() => { InitialSevenZip().CompressDirectory(sourcePath, targetPath); });
                 log.Info("文件夹压缩结束");
                 return true;
             }

@@ -45,7 +45,7 @@ namespace WinFormTelteBex
                 // 服务器把块 1.gz…n.gz 切在任务输出目录（TaskServerSavePath 的第二部分）的 downSplit 下
                 string chunkFolderUrl = string.Format("{0}/{1}/downSplit/", tjn.TaskDownloadUrl.TrimEnd('/'), download.AnalyticParameter(tjn.TaskServerSavePath)[1].Trim('/'));
                 List<string> fileList = Enumerable.Range(1, count).Select(i => chunkFolderUrl + i + ".gz").ToList();
-                return DownloadAnswer(download.ExecutDownloadTask(fileList, tjn));
+                return DownloadAnswer(download.ExecuteDownloadTask(fileList, tjn));
             }
             catch (Exception ex)
             {
@@ -78,7 +78,7 @@ namespace WinFormTelteBex
             runningDownloads[tjn.TaskId] = download.CancelTask;
             try
             {
-                ResultModel result = download.ExecutDownloadTask(job["FileList"].ToObject<List<string>>(), tjn);
+                ResultModel result = download.ExecuteDownloadTask(job["FileList"].ToObject<List<string>>(), tjn);
                 if (result != null && result.ExecutingState == 1)
                 {
                     string downloadDirectory = GlobalProperty.GlobalSettings.DownloadDirectory;

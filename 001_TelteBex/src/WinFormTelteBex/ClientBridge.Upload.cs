@@ -50,7 +50,7 @@ namespace WinFormTelteBex
             var helper = new AnalysisUploadHelp();
             Action<object> progress = UploadProgress(tjn.TaskId, p => TaskDAL.UpdateTask(new TaskInfo { TaskId = tjn.TaskId, TaskUploadProgress = p }));
             helper.UploadProgressEvent += (message, task) => progress(message);
-            return JsonConvert.SerializeObject(RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecutUplaodTask(tjn)));
+            return JsonConvert.SerializeObject(RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(tjn)));
         }
 
         /// <summary>
@@ -63,8 +63,8 @@ namespace WinFormTelteBex
         {
             JObject argument = JObject.Parse(fileJson);
             TaskInfo tjn = argument.ToObject<TaskInfo>();
-            var helper = new FileManageUploadHelp { isSingleUpload = (bool?)argument["IsSingleUpload"] ?? false };
-            if (!helper.isSingleUpload)
+            var helper = new FileManageUploadHelp { IsSingleUpload = (bool?)argument["IsSingleUpload"] ?? false };
+            if (!helper.IsSingleUpload)
             {
                 if (string.IsNullOrEmpty(tjn.TaskUploadFolderPath))
                 {
@@ -86,7 +86,7 @@ namespace WinFormTelteBex
 
             Action<object> progress = UploadProgress(tjn.TaskId, p => FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = tjn.TaskId, TaskUploadProgress = p }));
             helper.UploadProgressEvent += (message, task) => progress(message);
-            ResultModel result = RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecutUplaodTask(tjn));
+            ResultModel result = RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(tjn));
             FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = tjn.TaskId, TaskStatus = result.ExecutingState == 1 ? FileUploaded : FileStopped });
             return JsonConvert.SerializeObject(result);
         }

@@ -40,8 +40,8 @@ namespace WinFormTelteBex
             }
             LoadGlobalSettings();
 
-            TaskDAL.UploadTaskStatus();
-            FileManagementDAL.UploadFileManagementStatus();
+            TaskDAL.UpdateTaskStatus();
+            FileManagementDAL.UpdateFileManagementStatus();
 
             Browser = new ChromiumWebBrowser(ConfigurationManager.AppSettings.Get("WebPage")) { Dock = DockStyle.Fill };
             Browser.JavascriptObjectRepository.Register(BoundObjectName, new ClientBridge(Browser), true, BindingOptions.DefaultBinder);

@@ -41,7 +41,7 @@ namespace WinFormTelteBex
                         //有新的主版本，自动升级
                         if (mainList.Count > 0)
                         {
-                            check.UpadateTeltebexAutoUpadte(mainList[0]);
+                            check.UpdateTelteBexAutoUpdater(mainList[0]);
                         }
 
                         Task.Delay(1000).Wait();

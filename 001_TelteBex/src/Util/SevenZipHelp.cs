@@ -10,7 +10,7 @@ namespace TelteBex.Util
     /// <summary>
     /// 压缩与解压
     /// </summary>
-    public class Seven7zHelp
+    public class SevenZipHelp
     {
         /// <summary>
         /// 该类全局日志对象
