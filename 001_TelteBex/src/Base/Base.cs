@@ -37,13 +37,13 @@ namespace TelteBex.Base
         /// <summary>
         /// 将上传完成的切片文件夹删除
         /// </summary>
-        public bool RemoveFolder(TaskInfo tjn)
+        public bool RemoveFolder(TaskInfo taskInfo)
         {
             try
             {
-                if (Directory.Exists(tjn.TaskUploadFolderPath))
+                if (Directory.Exists(taskInfo.TaskUploadFolderPath))
                 {
-                    Directory.Delete(tjn.TaskUploadFolderPath, true);
+                    Directory.Delete(taskInfo.TaskUploadFolderPath, true);
                 }
                 return true;
             }

@@ -21,7 +21,7 @@ namespace TelteBex.Base
         /// <summary>
         /// 通知服务器切分文件，返回块数
         /// </summary>
-        public virtual Task<int> DownloadSplitFile(TaskInfo tjn, long segmentSize)
+        public virtual Task<int> DownloadSplitFile(TaskInfo taskInfo, long segmentSize)
         {
             return Task.FromResult(0);
         }
@@ -77,9 +77,9 @@ namespace TelteBex.Base
         /// <summary>
         /// 任务在下载目录下的工作目录：DownloadDirectory\folderName\TaskId
         /// </summary>
-        public string GetDirSavePath(TaskInfo tjn, string folderName)
+        public string GetDirSavePath(TaskInfo taskInfo, string folderName)
         {
-            string path = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, folderName, tjn.TaskId);
+            string path = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, folderName, taskInfo.TaskId);
             Directory.CreateDirectory(path);
             return path;
         }

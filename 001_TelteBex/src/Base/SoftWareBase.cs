@@ -28,16 +28,16 @@ namespace TelteBex.Base
         /// <summary>
         /// 情景分析
         /// </summary>
-        /// <param name="tjn">任务详情</param>
+        /// <param name="taskInfo">任务详情</param>
         /// <returns>执行情景分析结果的内容</returns>
-        public abstract ResultModel ExecuteScenarioAnalysis(TaskInfo tjn);
+        public abstract ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo);
 
         /// <summary>
         /// 执行压缩
         /// </summary>
-        /// <param name="tjn">压缩详情</param>
+        /// <param name="taskInfo">压缩详情</param>
         /// <returns>压缩执行结果</returns>
-        public abstract ResultModel ExecuteCompress(TaskInfo tjn);
+        public abstract ResultModel ExecuteCompress(TaskInfo taskInfo);
 
         /// <summary>
         /// 解密脚本

@@ -166,7 +166,7 @@ namespace TelteBex.Base
         /// <summary>
         /// 告诉农场云文件上传完毕
         /// </summary>
-        public string PostConsolidationResult(string file_uid, TaskInfo tjn)
+        public string PostConsolidationResult(string file_uid, TaskInfo taskInfo)
         {
             int i = 1;
             string res = string.Empty;
@@ -182,7 +182,7 @@ namespace TelteBex.Base
                 {
                     using (HttpClient client = new HttpClient())
                     {
-                        UriBuilder builder = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filemStatus");
+                        UriBuilder builder = new UriBuilder(UploadBaseUrl(taskInfo.TaskUploadUrl) + "/filemStatus");
 
                         FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string>
                         {

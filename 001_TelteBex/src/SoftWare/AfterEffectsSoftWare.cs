@@ -22,14 +22,14 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行软件分析
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel mr = new ResultModel();
-            mr.TaskInfo = tjn;
+            mr.TaskInfo = taskInfo;
             //1.先执行硬分析：AEanalize
-            string command = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "AEanalize.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+            string command = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "AEanalize.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
 
             string output = string.Empty;
             string err = string.Empty;
@@ -47,7 +47,7 @@ namespace TelteBex.SoftWare
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", command));
 
             //3.执行硬分析后取出相应的json分析结果
-            string analysisFilePath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysisFilePath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisFilePath))
             {
                 LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisFilePath), LogType.Error);
@@ -103,7 +103,7 @@ namespace TelteBex.SoftWare
                 IniHelper.Ini_Write("\"Main Pref Section v2\"", "\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\"", "1", settingPath);
             }
             //6.执行「AE插件解析脚本」
-            mr = ExecuteSoftAnalysisScript(appstr, sftModel.SoftWareStartPath, tjn);
+            mr = ExecuteSoftAnalysisScript(appstr, sftModel.SoftWareStartPath, taskInfo);
 
             //7.将原本的首选项文件进行还原
             if (File.Exists(settingPath))
@@ -117,7 +117,7 @@ namespace TelteBex.SoftWare
             {
                 return mr;
             }
-            string analysisLogPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysisLogPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisLogPath))
             {
                 mr.ExecutingState = -1;
@@ -147,7 +147,7 @@ namespace TelteBex.SoftWare
             {
                 analysis_log = ojson.analysis_log?.ToString(),
                 applications = ojson.applications?.ToString(),
-                analysis_file = tjn.TaskFileName,
+                analysis_file = taskInfo.TaskFileName,
                 applications_uc = null,
                 settings = ojson.settings?.ToString(),
                 settings_uc = null,
@@ -167,9 +167,9 @@ namespace TelteBex.SoftWare
         /// </summary>
         /// <param name="appstr">AE解析内容</param>
         /// <param name="softPath">AE启动路径</param>
-        /// <param name="tjn">任务实体</param>
+        /// <param name="taskInfo">任务实体</param>
         /// <returns></returns>
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel mr = new ResultModel();
             _ = JsonConvert.DeserializeObject<dynamic>(appstr);
@@ -195,16 +195,16 @@ namespace TelteBex.SoftWare
                 }
                 string err = string.Empty;
                 _ = new StringBuilder();
-                string command = "\"" + softPath + "\" -noui -s \"app.open(new File(" + ToScriptString(tjn.TaskFilePath) + "));var jsfile = File(" + ToScriptString(scriptPath) + "); var type = 1; var path =" + ToScriptString(tjn.TaskClientSavePath) + "; if (jsfile.open('r')) { var jscript = jsfile.read(); jsfile.close(); }; eval(jscript)\"";
+                string command = "\"" + softPath + "\" -noui -s \"app.open(new File(" + ToScriptString(taskInfo.TaskFilePath) + "));var jsfile = File(" + ToScriptString(scriptPath) + "); var type = 1; var path =" + ToScriptString(taskInfo.TaskClientSavePath) + "; if (jsfile.open('r')) { var jscript = jsfile.read(); jsfile.close(); }; eval(jscript)\"";
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", command), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", command));
                 _ = CmdHelp.ExecuteByCmd(command, ref err, ref output);
                 LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", output));
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
                 if (File.Exists(scriptPath))
                 {
@@ -247,18 +247,18 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行压缩文件
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel mr = new ResultModel();
             //1.前置步骤
-            mr = ParsingAfterEffectsAnalysisJson(tjn, tjn.TaskFilePath);
+            mr = ParsingAfterEffectsAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (mr.ExecutingState != 1)
             {
                 return mr;
             }
-            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
             {
                 mr.ExecutingState = -1;
                 mr.ResultInfo = "压缩失败";
@@ -272,25 +272,25 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 解析AE分析结果json
         /// </summary>
-        /// <param name="tio">任务实例</param>
+        /// <param name="taskInfo">任务实例</param>
         /// <param name="fileSourcePath">发布文件路径</param>
         /// <returns></returns>
-        private ResultModel ParsingAfterEffectsAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingAfterEffectsAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel result = new ResultModel();
             #region 将「Python分析结果」转换为后续执行脚本所需的数据格式
             try
             {
-                string workSourcePath = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
-                string targetPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string workSourcePath = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
+                string targetPath = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
                 string copypath = Path.Combine(targetPath, Path.GetDirectoryName(File.ReadAllText(sourcePath)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(copypath))
                 {
                     _ = Directory.CreateDirectory(copypath);
                 }
-                File.Copy(workSourcePath, Path.Combine(copypath, tio.TaskFileName), true);
-                Hashtable value = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                File.Copy(workSourcePath, Path.Combine(copypath, taskInfo.TaskFileName), true);
+                Hashtable value = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 foreach (var item in value.Keys)
                 {
                     Hashtable rt = JsonConvert.DeserializeObject<Hashtable>(value[item].ToString());

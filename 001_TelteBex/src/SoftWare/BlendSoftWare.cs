@@ -20,13 +20,13 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 硬解析
         /// </summary>
-        /// <param name="tjn">任务信息</param>
+        /// <param name="taskInfo">任务信息</param>
         /// <returns></returns>
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
-            result.TaskInfo = tjn;
-            string strAnalysis = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "blenderH.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+            result.TaskInfo = taskInfo;
+            string strAnalysis = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "blenderH.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
             string error = string.Empty;
             string output = string.Empty;
             
@@ -44,7 +44,7 @@ namespace TelteBex.SoftWare
             }
             LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", strAnalysis), LogType.Info);
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", strAnalysis));
-            string path = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string path = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(path))
             {
                 LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在",path), LogType.Error);
@@ -120,7 +120,7 @@ namespace TelteBex.SoftWare
                 result.ResultInfo = "无效的软件地址";
                 return result;
             }
-            result = ExecuteSoftAnalysisScript(app, softWarePath, tjn);
+            result = ExecuteSoftAnalysisScript(app, softWarePath, taskInfo);
             if (result.ExecutingState != 1)
             {
                 return result;
@@ -128,7 +128,7 @@ namespace TelteBex.SoftWare
             // This is the same analysis.log the hard analysis wrote. The script run in
             // ExecuteSoftAnalysisScript is expected to rewrite it with analysis_log, applications
             // and settings keys, and only analysis_log being non-empty counts as success.
-            string strpath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string strpath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (File.Exists(strpath))
             {
                 Encoding encoding = Encoding.UTF8;
@@ -141,7 +141,7 @@ namespace TelteBex.SoftWare
                         AnalysisJsonObj analysisjson = new AnalysisJsonObj();
                         analysisjson.analysis_log = obj?.analysis_log?.ToString();
                         analysisjson.applications = obj?.applications?.ToString();
-                        analysisjson.analysis_file = tjn.TaskFileName;
+                        analysisjson.analysis_file = taskInfo.TaskFileName;
                         analysisjson.applications_uc = null;
                         analysisjson.settings = obj?.settings?.ToString();
                         analysisjson.settings_uc = null;
@@ -183,9 +183,9 @@ namespace TelteBex.SoftWare
         /// </summary>
         /// <param name="appstr"></param>
         /// <param name="softPath"></param>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
             JsonConvert.DeserializeObject(appstr);
@@ -199,7 +199,7 @@ namespace TelteBex.SoftWare
                     string scriptPath = Path.Combine(GlobalProperty.PyScriptPath, scriptname);
                     output = string.Empty; ;
                     error = string.Empty;
-                    string cmd = "\"" + softPath + "\" \"" + tjn.TaskFilePath + "\" --background --python \"" + scriptPath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
+                    string cmd = "\"" + softPath + "\" \"" + taskInfo.TaskFilePath + "\" --background --python \"" + scriptPath + "\"  1  \"" + taskInfo.TaskClientSavePath + "\"";
                     LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmd), LogType.Info);
                     log.Info(string.Format("执行本地脚本命令：{0}", cmd));
                     // The return value is ignored, so a failed Blender run still reaches the
@@ -208,10 +208,10 @@ namespace TelteBex.SoftWare
                     CmdHelp.ExecuteByCmd(cmd, ref error, ref output);
                     LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                     log.Info(string.Format("执行命令返回内容：{0}", output));
-                    if (File.Exists(tjn.TaskFilePath))
+                    if (File.Exists(taskInfo.TaskFilePath))
                     {
-                        File.WriteAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                        File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                        File.WriteAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                        File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                     }
                     // The decrypted script is removed after use. If an exception is thrown before
                     // this point, it stays on disk.
@@ -259,19 +259,19 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 压缩文件
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
-            result = ParsingBlendAnalysisJson(tjn, tjn.TaskFilePath);
+            result = ParsingBlendAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (result.ExecutingState!=1)
             {
                 return result;
             }
             // Temp sits beside TaskClientSavePath, matching strTemp in ParsingBlendAnalysisJson.
             // Its tree is archived into the save path.
-            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
             {
                 result.ExecutingState = -1;
                 result.ResultInfo = "压缩失败";
@@ -289,18 +289,18 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 解析blender分析结果json
         /// </summary>
-        /// <param name="tio"></param>
+        /// <param name="taskInfo"></param>
         /// <param name="fileSourcePath"></param>
-        private ResultModel ParsingBlendAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingBlendAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel result = new ResultModel();
             try
             {
-                // fileSourcePath is tjn.TaskFilePath, which the compress caller sets to the folder
+                // fileSourcePath is taskInfo.TaskFilePath, which the compress caller sets to the folder
                 // that the analysis copied the scene into, so it is combined here with TaskFileName.
-                string strPath = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string strPathSource = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
-                string strTemp = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string strPath = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string strPathSource = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
+                string strTemp = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
 
                 // Stripping ':' (and leading '/' or '\\' of a share) turns an absolute path into a relative one, so
                 // "D:\proj" becomes "D\proj" under Temp. Path.Combine would otherwise return the second path
@@ -311,11 +311,11 @@ namespace TelteBex.SoftWare
                     Directory.CreateDirectory(strPathDir);
                 }
 
-                File.Copy(strPath, Path.Combine(strPathDir, tio.TaskFileName), true);
+                File.Copy(strPath, Path.Combine(strPathDir, taskInfo.TaskFileName), true);
                 // TaskConfig is a JSON object whose values are objects. Every key except "global"
                 // is searched for a "files" array, and each item needs checkResult, path and
                 // filename.
-                Hashtable h = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                Hashtable h = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 foreach (var key in h.Keys)
                 {
                     Hashtable child = JsonConvert.DeserializeObject<Hashtable>(h[key].ToString());

@@ -16,13 +16,13 @@ namespace TelteBex.SoftWare
     {
         private static Logger log = NLog.LogManager.GetCurrentClassLogger();
 
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
-            result.TaskInfo = tjn;
+            result.TaskInfo = taskInfo;
             // The exe path and both task paths are wrapped in quotes so that spaces in them
             // survive the command line.
-            string cmdComand = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "C4Danalize.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+            string cmdComand = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "C4Danalize.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
             string error = string.Empty;
             string output = string.Empty;
             LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdComand), LogType.Info);
@@ -37,7 +37,7 @@ namespace TelteBex.SoftWare
             }
             LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdComand), LogType.Info);
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdComand));
-            string analysis_file = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysis_file = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysis_file))
             {
                 LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysis_file), LogType.Error);
@@ -102,13 +102,13 @@ namespace TelteBex.SoftWare
             }
             // The returned model replaces the one built above, so TaskInfo set on the old result
             // is not carried over.
-            result = ExecuteSoftAnalysisScript(analysisJson, softpluginpath, tjn);
+            result = ExecuteSoftAnalysisScript(analysisJson, softpluginpath, taskInfo);
             if (result.ExecutingState != 1)
                 return result;
             // The plugin run writes analysis.log to the same path the hard analyser used. The file
             // checked here is therefore only fresh if the plugin overwrote it. Otherwise the hard
             // analyser's output is read again.
-            string analysis_log = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysis_log = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysis_log))
             {
                 result.ExecutingState = -1;
@@ -135,7 +135,7 @@ namespace TelteBex.SoftWare
             AnalysisJsonObj logobj = new AnalysisJsonObj();
             logobj.analysis_log = jobj?.analysis_log?.ToString();
             logobj.applications = jobj?.applications?.ToString();
-            logobj.analysis_file = tjn.TaskFileName;
+            logobj.analysis_file = taskInfo.TaskFileName;
             logobj.applications_uc = null;
             logobj.settings = jobj?.settings?.ToString();
             logobj.settings_uc = null;
@@ -153,9 +153,9 @@ namespace TelteBex.SoftWare
         /// </summary>
         /// <param name="appstr"></param>
         /// <param name="softPath"></param>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
 
@@ -190,7 +190,7 @@ namespace TelteBex.SoftWare
                 //组成软解析命令
                 string output = string.Empty;
                 string error = string.Empty;
-                string cmdComand = "\"" + softPath + "\" -nogui \"" + tjn.TaskFilePath + "\" 1 \"" + tjn.TaskClientSavePath + "\"";
+                string cmdComand = "\"" + softPath + "\" -nogui \"" + taskInfo.TaskFilePath + "\" 1 \"" + taskInfo.TaskClientSavePath + "\"";
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmdComand), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", cmdComand));
                 // The return value is ignored. Success of the plugin run is judged later by the
@@ -199,10 +199,10 @@ namespace TelteBex.SoftWare
                 LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", output));
                 //复制数据文件到分析结果目录
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
                 if (File.Exists(scriptpath))
                 {
@@ -237,18 +237,18 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// softWare拷贝文件压缩
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
             // The scene and its found assets are copied into a sibling "Temp" folder first. That
             // folder, not the task save folder, is what gets compressed.
-            result = ParsingC4dAnalysisJson(tjn, tjn.TaskFilePath);
+            result = ParsingC4dAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (result.ExecutingState != 1)
                 return result;
-            string remotePath = Path.Combine(new DirectoryInfo(tjn.TaskClientSavePath).Parent.FullName, "Temp");
-            if (!Util.SevenZipHelp.CompressDirectory(remotePath, tjn.TaskClientSavePath))
+            string remotePath = Path.Combine(new DirectoryInfo(taskInfo.TaskClientSavePath).Parent.FullName, "Temp");
+            if (!Util.SevenZipHelp.CompressDirectory(remotePath, taskInfo.TaskClientSavePath))
             {
                 result.ExecutingState = -1;
                 result.ResultInfo = "压缩失败";
@@ -260,17 +260,17 @@ namespace TelteBex.SoftWare
             return result;
         }
 
-        private ResultModel ParsingC4dAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingC4dAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel result = new ResultModel();
             try
             {
-                // fileSourcePath is used as a directory here; the caller passes tjn.TaskFilePath
+                // fileSourcePath is used as a directory here; the caller passes taskInfo.TaskFilePath
                 // as that directory.
-                string sourceFilePath = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string filesourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
+                string sourceFilePath = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string filesourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
                 //创建临时文件夹
-                string destFileParentPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string destFileParentPath = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
                 // Drive colons are removed so that absolute paths become relative paths under
                 // Temp. For example, C:\proj\scene.c4d goes to Temp\C\proj\scene.c4d. This keeps
                 // the original folder tree inside the archive.
@@ -279,9 +279,9 @@ namespace TelteBex.SoftWare
                 {
                     Directory.CreateDirectory(destFilePath);
                 }
-                File.Copy(sourceFilePath, Path.Combine(destFilePath, tio.TaskFileName), true);
+                File.Copy(sourceFilePath, Path.Combine(destFilePath, taskInfo.TaskFileName), true);
                 //读取约束配置信息
-                Hashtable ht = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                Hashtable ht = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 // TaskConfig is read as a JSON object of sections. Every section except "global"
                 // may hold a "files" array of assets to pack.
                 foreach (var item in ht.Keys)

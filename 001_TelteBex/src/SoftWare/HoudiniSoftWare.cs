@@ -18,12 +18,12 @@ namespace TelteBex.SoftWare
         /// 执行houdini的硬解析及解析脚本
         /// </summary>
         /// <returns></returns>
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel resultObj = new ResultModel();
-            resultObj.TaskInfo = tjn;
+            resultObj.TaskInfo = taskInfo;
             //First,先执行硬解析
-            if (ContainsInvalidPathChars(GlobalProperty.PyScriptPath, tjn.TaskFilePath, tjn.TaskClientSavePath))
+            if (ContainsInvalidPathChars(GlobalProperty.PyScriptPath, taskInfo.TaskFilePath, taskInfo.TaskClientSavePath))
             {
                 LogHelp.WriteLog("硬解析执行失败，原因：路径包含非法字符", LogType.Error);
                 log.Error("硬解析执行失败，原因：路径包含非法字符");
@@ -32,7 +32,7 @@ namespace TelteBex.SoftWare
                 return resultObj;
             }
             // 拼接Cmd命令
-          string argStr=  "\"" + Path.Combine(GlobalProperty.PyScriptPath, "HouHanalyse.exe") + "\"" + " \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+          string argStr=  "\"" + Path.Combine(GlobalProperty.PyScriptPath, "HouHanalyse.exe") + "\"" + " \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
           string hardResponseResult = string.Empty;
           string hardLogResult = string.Empty;
                 LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", argStr), LogType.Info);
@@ -50,7 +50,7 @@ namespace TelteBex.SoftWare
                     LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", argStr), LogType.Info);
                     log.Info(string.Format("硬解析执行成功,返回内容：{0}", argStr));
 
-                    string analysisLogPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+                    string analysisLogPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
                     if (!File.Exists(analysisLogPath))
                     {
                         LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisLogPath), LogType.Error);
@@ -99,12 +99,12 @@ namespace TelteBex.SoftWare
                     }
                     #endregion
                     //否则，执行软解析
-                    resultObj = ExecuteSoftAnalysisScript(analysisLogContentStr, houdiniSofts[0].SoftWareStartPath, tjn);
+                    resultObj = ExecuteSoftAnalysisScript(analysisLogContentStr, houdiniSofts[0].SoftWareStartPath, taskInfo);
                     if (resultObj.ExecutingState != 1)
                     {
                         return resultObj;
                     }
-                    string analysisResultJsonPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+                    string analysisResultJsonPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
                     //Second,执行完成之后需要将分析的过程写进json格式的log中
                     if (!File.Exists(analysisResultJsonPath))
                     {
@@ -131,7 +131,7 @@ namespace TelteBex.SoftWare
                     {
                         analysis_log = (string)analysisObj.analysis_log?.ToString(),
                         applications = analysisObj.applications?.ToString(),
-                        analysis_file = tjn.TaskFileName,
+                        analysis_file = taskInfo.TaskFileName,
                         applications_uc = null,
                         settings = analysisObj.settings?.ToString(),
                         settings_uc = null,
@@ -148,13 +148,13 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行houdini的软解析
         /// </summary>
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel resultObj = new ResultModel();
             JsonConvert.DeserializeObject(appstr);
             try
             {
-                if (ContainsInvalidPathChars(softPath, GlobalProperty.PyScriptPath, tjn.TaskFilePath, tjn.TaskClientSavePath))
+                if (ContainsInvalidPathChars(softPath, GlobalProperty.PyScriptPath, taskInfo.TaskFilePath, taskInfo.TaskClientSavePath))
                 {
                     LogHelp.WriteLog("执行本地脚本失败，路径包含非法字符", LogType.Error);
                     log.Error("执行本地脚本失败，路径包含非法字符");
@@ -184,16 +184,16 @@ namespace TelteBex.SoftWare
                 }
                 string out0 = string.Empty;
                 string err = string.Empty;
-                string strCom = "\"" + softPath + @"\python27\python.exe"+ "\"" +" \"" + pyscriptfile + "\"" + " \"" + softPath + @"\bin\houdinifx.exe" + "\"" + " \"" + tjn.TaskFilePath + "\"" + " 1 \"" + tjn.TaskClientSavePath + "\"";
+                string strCom = "\"" + softPath + @"\python27\python.exe"+ "\"" +" \"" + pyscriptfile + "\"" + " \"" + softPath + @"\bin\houdinifx.exe" + "\"" + " \"" + taskInfo.TaskFilePath + "\"" + " 1 \"" + taskInfo.TaskClientSavePath + "\"";
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCom), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", strCom));
                 CmdHelp.ExecuteByCmd(strCom, ref err, ref out0);
                 LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", out0), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", out0));
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);  //拷贝文件到客户端分析结果路径
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);  //拷贝文件到客户端分析结果路径
                 }
                 if (File.Exists(pyscriptfile))
                 {
@@ -238,17 +238,17 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行压缩
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel resultObj = new ResultModel();
-            resultObj = ParsingHoudiniAnalysisJson(tjn, tjn.TaskFilePath);
+            resultObj = ParsingHoudiniAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (resultObj.ExecutingState != 1)
             {
                 return resultObj;
             }
-            if (SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
             {
                 resultObj.ExecutingState = 1;
                 resultObj.ResultInfo = "压缩成功";
@@ -264,25 +264,25 @@ namespace TelteBex.SoftWare
         /// <summary>
         ///解析houdini的分析结果 逐条copy 到本地
         /// </summary>
-        /// <param name="tio"></param>
+        /// <param name="taskInfo"></param>
         /// <param name="fileSourcePath"></param>
         /// <returns></returns>
-        ResultModel ParsingHoudiniAnalysisJson(TaskInfo tio, string fileSourcePath)
+        ResultModel ParsingHoudiniAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel resultObj = new ResultModel();
             try
             {
-                string file = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string taskFileSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
-                string tempFolder = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string file = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string taskFileSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
+                string tempFolder = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
                 string fileTempoFolder = Path.Combine(tempFolder, Path.GetDirectoryName(File.ReadAllText(taskFileSource)).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
                 if (!Directory.Exists(fileTempoFolder))
                 {
                     Directory.CreateDirectory(fileTempoFolder);
                 }
 
-                File.Copy(file, Path.Combine(fileTempoFolder, tio.TaskFileName), true);
-                Hashtable hashTable = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                File.Copy(file, Path.Combine(fileTempoFolder, taskInfo.TaskFileName), true);
+                Hashtable hashTable = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 string taskType;
                 foreach (var key in hashTable.Keys)
                 {

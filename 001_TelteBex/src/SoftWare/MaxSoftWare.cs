@@ -15,15 +15,15 @@ namespace TelteBex.SoftWare
     public class MaxSoftWare : SoftWareBase
     {
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel tjm = new ResultModel();
 
-            tjm.TaskInfo = tjn;
+            tjm.TaskInfo = taskInfo;
 
             
 
-            string analysisCommond = $"\"{Path.Combine(GlobalProperty.PyScriptPath, "analize.exe")}\" \"{tjn.TaskFilePath}\" 1 \"{tjn.TaskClientSavePath}\"";
+            string analysisCommond = $"\"{Path.Combine(GlobalProperty.PyScriptPath, "analize.exe")}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
 
 
             string output = string.Empty;
@@ -41,7 +41,7 @@ namespace TelteBex.SoftWare
             }
             LogHelp.WriteLog($"硬解析执行成功,返回内容：{analysisCommond}", LogType.Error);
             log.Info($"硬解析执行成功,返回内容：{analysisCommond}");
-            string applicationsCfgPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string applicationsCfgPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             LogHelp.WriteLog("applicationsCfgPath:" + applicationsCfgPath, LogType.Info);
             log.Info("applicationsCfgPath:" + applicationsCfgPath);
             if (!File.Exists(applicationsCfgPath))
@@ -80,10 +80,10 @@ namespace TelteBex.SoftWare
                 return tjm;
             }
 
-            tjm = ExecuteSoftAnalysisScript(appStr, rftyes[0].SoftWareStartPath, tjn);
+            tjm = ExecuteSoftAnalysisScript(appStr, rftyes[0].SoftWareStartPath, taskInfo);
             if (tjm.ExecutingState != (int)ExecutingState.Success)
                 return tjm;
-            string analysisFilePath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysisFilePath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisFilePath))
             {
                 tjm.ExecutingState = -1;
@@ -114,7 +114,7 @@ namespace TelteBex.SoftWare
             AnalysisJsonObj ajo = new AnalysisJsonObj();
             ajo.analysis_log = actm.analysis_log?.ToString();
             ajo.applications = actm.applications?.ToString();
-            ajo.analysis_file = tjn.TaskFileName;
+            ajo.analysis_file = taskInfo.TaskFileName;
             ajo.applications_uc = null;
             ajo.settings = actm.settings?.ToString();
             ajo.settings_uc = null;
@@ -128,7 +128,7 @@ namespace TelteBex.SoftWare
             return tjm;
         }
 
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath,TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath,TaskInfo taskInfo)
         {
             ResultModel tjm = new ResultModel();
             dynamic appm = JsonConvert.DeserializeObject(appstr);
@@ -170,12 +170,12 @@ namespace TelteBex.SoftWare
                     File.WriteAllText(pluginContentPath, sbPluginPath.ToString(), Encoding.GetEncoding("gb2312"));
 
                     sb.AppendLine(GetRemoteScripting(appstr));
-                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(tjn.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(tjn.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
                     sb.AppendLine(cmdCommond);
                 }
                 else
                 {
-                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(tjn.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(tjn.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
                     sb.AppendLine(cmdCommond);
                 }
                 string analysisScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"maxSoftAnalysisScript.bat");
@@ -194,10 +194,10 @@ namespace TelteBex.SoftWare
 
                 LogHelp.WriteLog($"执行脚本命令：{sb.ToString()}", LogType.Info);
                 log.Info($"执行脚本命令：{sb.ToString()}");
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
                 //执行完将这个ms脚本移除
                 if (File.Exists(cmdFile))
@@ -263,16 +263,16 @@ namespace TelteBex.SoftWare
         {
             return base.SearchPlugInContent(appStr, content);
         }
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel tjm = new ResultModel();
             //执行解析分析文件
-            tjm = ParsingMaxAnalysisJson(tjn.TaskConfig,tjn.TaskFilePath);
+            tjm = ParsingMaxAnalysisJson(taskInfo.TaskConfig,taskInfo.TaskFilePath);
             if (tjm.ExecutingState != (int)ExecutingState.Success)
             {
                 return tjm;
             }
-            if ((!SevenZipHelp.CompressDirectory(tjn.TaskFilePath, tjn.TaskClientSavePath)))
+            if ((!SevenZipHelp.CompressDirectory(taskInfo.TaskFilePath, taskInfo.TaskClientSavePath)))
             {
                 tjm.ExecutingState = -1;
                 tjm.ResultInfo = "压缩失败";

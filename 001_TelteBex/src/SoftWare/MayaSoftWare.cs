@@ -20,13 +20,13 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行场景分析
         /// </summary>
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel resultm = new ResultModel();
-            resultm.TaskInfo = tjn;
+            resultm.TaskInfo = taskInfo;
             try
             {
-                string cmd = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "getInfo.exe") + "\" \"" + tjn.TaskFilePath + "\" \"" + tjn.TaskClientSavePath + "\"";
+                string cmd = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "getInfo.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
                 string strealt = string.Empty;
                 string strErr = string.Empty;
 
@@ -43,7 +43,7 @@ namespace TelteBex.SoftWare
                 LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmd), LogType.Info);
                 log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmd));
 
-                string analysislog = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+                string analysislog = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
                 if (!System.IO.File.Exists(analysislog))
                 {
                     LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysislog), LogType.Error);
@@ -91,7 +91,7 @@ namespace TelteBex.SoftWare
                 // Only the first matching install is used when several share the same version. The
                 // result replaces resultm, so its TaskInfo is not set on any path that returns
                 // from here on.
-                resultm = ExecuteSoftAnalysisScript(analysislogcontent, softSearchList[0].SoftWareStartPath, tjn);
+                resultm = ExecuteSoftAnalysisScript(analysislogcontent, softSearchList[0].SoftWareStartPath, taskInfo);
                 if (resultm.ExecutingState != 1)
                 {
                     return resultm;
@@ -100,7 +100,7 @@ namespace TelteBex.SoftWare
                 // This reads the same analysis.log as the earlier step; the batch script is
                 // expected to overwrite it with the fuller result containing analysis_log and
                 // settings, so this must run after ExecuteSoftAnalysisScript.
-                string analysisscriptpath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+                string analysisscriptpath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
                 if (!System.IO.File.Exists(analysisscriptpath))
                 {
                     resultm.ExecutingState = -1;
@@ -131,15 +131,15 @@ namespace TelteBex.SoftWare
                 AnalysisJsonObj analysisobj = new AnalysisJsonObj();
                 analysisobj.analysis_log = analysisjson.analysis_log?.ToString();
                 analysisobj.applications = analysisjson.applications?.ToString();
-                analysisobj.analysis_file = tjn.TaskFileName;
+                analysisobj.analysis_file = taskInfo.TaskFileName;
                 analysisobj.applications_uc = null;
 
                 // For batch tasks the project path from the task overrides the one the script
                 // reported. If settings is absent from the JSON this assignment throws and the
                 // catch returns -1.
-                if (tjn.IsBatch == 1)
+                if (taskInfo.IsBatch == 1)
                 {
-                    analysisjson.settings.ProjectPath = tjn.ProjectPath;
+                    analysisjson.settings.ProjectPath = taskInfo.ProjectPath;
                 }
 
                 analysisobj.settings = analysisjson.settings?.ToString();
@@ -165,7 +165,7 @@ namespace TelteBex.SoftWare
             }
         }
 
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel resultm = new ResultModel();
             dynamic app = Newtonsoft.Json.JsonConvert.DeserializeObject(appstr);
@@ -197,20 +197,20 @@ namespace TelteBex.SoftWare
                         // Maya is started in batch mode with the scene and the decrypted MEL
                         // script; the literal 1 and the save path are passed through as script
                         // arguments in that order.
-                        content = GetRemoteScripting(appstr) + "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
+                        content = GetRemoteScripting(appstr) + "\"" + softPath + "\" -batch -file \"" + taskInfo.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + taskInfo.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行远程脚本命令：{0}", content));
                         LogHelp.WriteLog(string.Format("执行远程脚本命令：{0}", content), LogType.Info);
                     }
                     else
                     {                       
-                        content = "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
+                        content = "\"" + softPath + "\" -batch -file \"" + taskInfo.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + taskInfo.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行本地脚本命令：{0}", content));
                         LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), LogType.Info);
                     }
                 }
                 else
                 {             
-                    content = "\"" + softPath + "\" -batch -file \"" + tjn.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + tjn.TaskClientSavePath + "\"";
+                    content = "\"" + softPath + "\" -batch -file \"" + taskInfo.TaskFilePath + "\" -script \"" + scriptfilepath + "\"  1  \"" + taskInfo.TaskClientSavePath + "\"";
                     log.Info(string.Format("执行本地脚本命令：{0}", content));
                     LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), LogType.Info);
                 }
@@ -228,10 +228,10 @@ namespace TelteBex.SoftWare
                 // SourceData/<user>/<task>/fileSourcePath.txt; ParsingMayaAnalysisJson reads it
                 // back to rebuild the source directory under Temp. The SourceData/user/task
                 // directory must already exist, otherwise WriteAllText throws and the task fails.
-                if (System.IO.File.Exists(tjn.TaskFilePath))
+                if (System.IO.File.Exists(taskInfo.TaskFilePath))
                 {
-                    System.IO.File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    System.IO.File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    System.IO.File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    System.IO.File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
 
                 // The decrypted script is deleted after a successful run; on failure paths above
@@ -282,12 +282,12 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 执行压缩
         /// </summary>
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel rm = new ResultModel();
             try
             {
-                rm = ParsingMayaAnalysisJson(tjn, tjn.TaskFilePath);
+                rm = ParsingMayaAnalysisJson(taskInfo, taskInfo.TaskFilePath);
                 if (rm.ExecutingState != 1)
                 {
                     return rm;
@@ -295,7 +295,7 @@ namespace TelteBex.SoftWare
 
                 // Compresses the Temp folder that sits beside TaskClientSavePath, so
                 // ParsingMayaAnalysisJson must finish filling it first.
-                if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+                if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
                 {
                     rm.ExecutingState = -1;
                     rm.ResultInfo = "压缩失败";
@@ -322,7 +322,7 @@ namespace TelteBex.SoftWare
         /// Temp\D\proj\tex. ResultContext gets the project path followed by each distinct drive
         /// root, joined by ';'.
         /// </summary>
-        private ResultModel ParsingMayaAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingMayaAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel rm = new ResultModel();
             List<string> filePathList = new List<string>();
@@ -330,10 +330,10 @@ namespace TelteBex.SoftWare
             {
                 // Callers pass TaskFilePath as fileSourcePath, so the scene path is TaskFilePath
                 // joined with TaskFileName.
-                string mayapath = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string originalPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt");
-                string temppath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
-                string dirName = new DirectoryInfo(tio.ProjectPath).Name;
+                string mayapath = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string originalPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
+                string temppath = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
+                string dirName = new DirectoryInfo(taskInfo.ProjectPath).Name;
                 string copytopath = Path.Combine(temppath, dirName);
 
                 if (!System.IO.Directory.Exists(copytopath))
@@ -341,9 +341,9 @@ namespace TelteBex.SoftWare
                     System.IO.Directory.CreateDirectory(copytopath);
                 }
 
-                if (!filePathList.Contains(tio.ProjectPath))
+                if (!filePathList.Contains(taskInfo.ProjectPath))
                 {
-                    filePathList.Add(tio.ProjectPath);
+                    filePathList.Add(taskInfo.ProjectPath);
                 }
 
                 string orpStr = Path.GetDirectoryName(System.IO.File.ReadAllText(originalPath)).Replace(":", "").TrimStart('/', '\\');
@@ -353,7 +353,7 @@ namespace TelteBex.SoftWare
                 if (!System.IO.Directory.Exists(upath))
                 {
                     System.IO.Directory.CreateDirectory(upath);
-                    System.IO.File.Copy(mayapath, Path.Combine(upath, tio.TaskFileName), true);
+                    System.IO.File.Copy(mayapath, Path.Combine(upath, taskInfo.TaskFileName), true);
                 }
                 if (!filePathList.Contains(Path.GetPathRoot(System.IO.File.ReadAllText(originalPath))))
                 {
@@ -363,7 +363,7 @@ namespace TelteBex.SoftWare
                 // TaskConfig is a JSON object whose entries, other than "global", are themselves
                 // objects that may hold a "files" array. Hashtable key order is unspecified, but
                 // every key is visited once.
-                Hashtable torders = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                Hashtable torders = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 int count = torders.Count;
                 for (int i = 0; i < count; i++)
                 {

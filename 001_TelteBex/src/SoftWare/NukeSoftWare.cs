@@ -23,12 +23,12 @@ namespace TelteBex.SoftWare
     {
         static Logger log = LogManager.GetCurrentClassLogger();
 
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
 
             ResultModel rmodel = new ResultModel();
-            rmodel.TaskInfo = tjn;
-            string cmdline = string.Format("\"{0}\" \"{1}\" \"{2}\"", Path.Combine(GlobalProperty.PyScriptPath, "NukeH.exe"), tjn.TaskFilePath, tjn.TaskClientSavePath);
+            rmodel.TaskInfo = taskInfo;
+            string cmdline = string.Format("\"{0}\" \"{1}\" \"{2}\"", Path.Combine(GlobalProperty.PyScriptPath, "NukeH.exe"), taskInfo.TaskFilePath, taskInfo.TaskClientSavePath);
             String strOutput = string.Empty;
             string strErr = string.Empty;
             log.Info(string.Format("开始执行硬解析,命令：{0}", cmdline));
@@ -44,7 +44,7 @@ namespace TelteBex.SoftWare
 
             LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdline));
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdline));
-            string analysisAppFileName = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string analysisAppFileName = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisAppFileName))
             {
                 LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", analysisAppFileName), LogType.Error);
@@ -75,13 +75,13 @@ namespace TelteBex.SoftWare
             }
             else
             {
-                rmodel = ExecuteSoftAnalysisScript(appstr, softWareModels[0].SoftWareStartPath, tjn);
+                rmodel = ExecuteSoftAnalysisScript(appstr, softWareModels[0].SoftWareStartPath, taskInfo);
                 if (rmodel.ExecutingState != 1)
                 {
                     return rmodel;
                 }
 
-                string nukeAnalysisResultPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+                string nukeAnalysisResultPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
                 if (!File.Exists(nukeAnalysisResultPath))
                 {
                     rmodel.ExecutingState = -1;
@@ -109,7 +109,7 @@ namespace TelteBex.SoftWare
                     AnalysisJsonObj aj = new AnalysisJsonObj();
                     aj.analysis_log = nukejobj?.analysis_log?.ToString();
                     aj.applications = nukejobj?.applications?.ToString();
-                    aj.analysis_file = tjn.TaskFileName;
+                    aj.analysis_file = taskInfo.TaskFileName;
                     aj.applications_uc = null;
                     aj.settings = nukejobj?.settings?.ToString();
                     aj.settings_uc = null;
@@ -125,7 +125,7 @@ namespace TelteBex.SoftWare
 
         }
 
-        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo tjn)
+        private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath, TaskInfo taskInfo)
         {
             ResultModel rmodel = new ResultModel();
             dynamic appjobj = JsonConvert.DeserializeObject<dynamic>(appstr);
@@ -154,7 +154,7 @@ namespace TelteBex.SoftWare
                 String strOutput = string.Empty;
                 string strErr = string.Empty;
                 StringBuilder script = new StringBuilder();
-                strCmd = string.Format("\"{0}\" --nukex -q -b -t  \"{1}\" \"{2}\" {3} \"{4}\"", softPath, scriptfile, tjn.TaskFilePath, "1", tjn.TaskClientSavePath);
+                strCmd = string.Format("\"{0}\" --nukex -q -b -t  \"{1}\" \"{2}\" {3} \"{4}\"", softPath, scriptfile, taskInfo.TaskFilePath, "1", taskInfo.TaskClientSavePath);
                 log.Info(string.Format("执行本地脚本命令：{0}", strCmd));
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCmd));
                 CmdHelp.ExecuteByCmd(strCmd, ref strErr, ref strOutput);
@@ -162,10 +162,10 @@ namespace TelteBex.SoftWare
                 LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", strOutput));
 
                 #region 记录源文件路径
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt" }), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    File.WriteAllText(Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt" }), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
                 #endregion 记录源文件路径
 
@@ -198,12 +198,12 @@ namespace TelteBex.SoftWare
             return base.DecryptScript(scriptName);
         }
 
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel rm = new ResultModel();
-            rm = ParsingNukeAnalysisJson(tjn, tjn.TaskFilePath);
+            rm = ParsingNukeAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (rm.ExecutingState != 1) { return rm; }
-            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
             {
                 rm.ExecutingState = -1;
                 rm.ResultInfo = "压缩失败";
@@ -214,25 +214,25 @@ namespace TelteBex.SoftWare
             return rm;
         }
 
-        private ResultModel ParsingNukeAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingNukeAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel rm = new ResultModel();
             try
             {
                 #region Copy .nk文件
-                string nkFileSourcePath = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string fileSourcePathTxt = Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "SourceData", tio.TaskUser, tio.TaskId, "fileSourcePath.txt" });
-                string tempDirectory = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string nkFileSourcePath = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string fileSourcePathTxt = Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt" });
+                string tempDirectory = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
                 string destTempDirectory = Path.Combine(tempDirectory, Path.GetDirectoryName(File.ReadAllText(fileSourcePathTxt)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(destTempDirectory))
                 {
                     Directory.CreateDirectory(destTempDirectory);
                 }
-                File.Copy(nkFileSourcePath, Path.Combine(destTempDirectory, tio.TaskFileName), true);
+                File.Copy(nkFileSourcePath, Path.Combine(destTempDirectory, taskInfo.TaskFileName), true);
                 #endregion Copy .nk文件
 
                 #region Copy 依赖列表文件
-                Hashtable table = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                Hashtable table = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 foreach (var key in table.Keys)
                 {
                     Hashtable hashtable = JsonConvert.DeserializeObject<Hashtable>(table[key].ToString());

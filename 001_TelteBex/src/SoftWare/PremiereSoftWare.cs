@@ -17,17 +17,17 @@ namespace TelteBex.SoftWare
     {
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
-        public override ResultModel ExecuteScenarioAnalysis(TaskInfo tjn)
+        public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
-            resultModel.TaskInfo = tjn;
+            resultModel.TaskInfo = taskInfo;
 
             //1、调用脚本执行  PRanalize.exe
             //参数1：工程文件信息
             //参数2: 0-查询分析日志，1-开始分析
             //参数3：分析结果保存路径
             string analyserPath = Path.Combine(GlobalProperty.PyScriptPath, "PRanalize.exe");
-            string analyserArgs = "\"" + tjn.TaskFilePath + "\"" + "  1 " + "\"" + tjn.TaskClientSavePath + "\"";
+            string analyserArgs = "\"" + taskInfo.TaskFilePath + "\"" + "  1 " + "\"" + taskInfo.TaskClientSavePath + "\"";
             string pyScriptPath = "\"" + analyserPath + "\"" + " " + analyserArgs;
             string resultStr = string.Empty;
             string error = string.Empty;
@@ -47,7 +47,7 @@ namespace TelteBex.SoftWare
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", pyScriptPath));
 
             //2、获取分析生成的analysis.log文件路径，先判断是否存在
-            string resultPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");
+            string resultPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(resultPath))
             {
                 LogHelp.WriteLog(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath), LogType.Error);
@@ -76,7 +76,7 @@ namespace TelteBex.SoftWare
             }
 
             //3、 给文件添加路径(获取路径：用户名/项目id文件下的fileSourcePath.txt)
-            string afterAnalysisJsonPath = Path.Combine(tjn.TaskClientSavePath, "analysis.log");            
+            string afterAnalysisJsonPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");            
             if (!File.Exists(afterAnalysisJsonPath))
             {
                 resultModel.ExecutingState = -1;
@@ -99,16 +99,16 @@ namespace TelteBex.SoftWare
                 return resultModel;
             }
             //复制一份到目录下
-            if (File.Exists(tjn.TaskFilePath))
+            if (File.Exists(taskInfo.TaskFilePath))
             {
-                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", tjn.TaskUser, tjn.TaskId, @"fileSourcePath.txt"), tjn.TaskFilePath);
-                File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", taskInfo.TaskUser, taskInfo.TaskId, @"fileSourcePath.txt"), taskInfo.TaskFilePath);
+                File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
             }
             //4、拼装硬解析数据
             AnalysisJsonObj analysisJsonObj = new AnalysisJsonObj();
             analysisJsonObj.analysis_log = afteranaljson?.analysis_log?.ToString();
             analysisJsonObj.applications = afteranaljson?.applications?.ToString();
-            analysisJsonObj.analysis_file = tjn.TaskFileName;
+            analysisJsonObj.analysis_file = taskInfo.TaskFileName;
             analysisJsonObj.applications_uc = null;
             analysisJsonObj.settings = afteranaljson?.settings?.ToString();
             analysisJsonObj.settings_uc = null;
@@ -154,15 +154,15 @@ namespace TelteBex.SoftWare
             }
         }
 
-        public override ResultModel ExecuteCompress(TaskInfo tjn)
+        public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
-            resultModel = ParsingPremiereAnalysisJson(tjn, tjn.TaskFilePath);
+            resultModel = ParsingPremiereAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (resultModel.ExecutingState != 1)
             {
                 return resultModel;
             }
-            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(tjn.TaskClientSavePath).FullName, "Temp"), tjn.TaskClientSavePath))
+            if (!SevenZipHelp.CompressDirectory(Path.Combine(Directory.GetParent(taskInfo.TaskClientSavePath).FullName, "Temp"), taskInfo.TaskClientSavePath))
             {
                 resultModel.ExecutingState = -1;
                 resultModel.ResultInfo = "压缩失败";
@@ -175,25 +175,25 @@ namespace TelteBex.SoftWare
         /// <summary>
         /// 解析分析得到的json文件
         /// </summary>
-        /// <param name="tio"></param>
+        /// <param name="taskInfo"></param>
         /// <param name="fileSourcePath"></param>
-        private ResultModel ParsingPremiereAnalysisJson(TaskInfo tio, string fileSourcePath)
+        private ResultModel ParsingPremiereAnalysisJson(TaskInfo taskInfo, string fileSourcePath)
         {
             ResultModel resultModel = new ResultModel();
             try
             {
-                string sourceFile = Path.Combine(fileSourcePath, tio.TaskFileName);
-                string fileSourcePathFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", tio.TaskUser, tio.TaskId, @"fileSourcePath.txt");
-                string destinationPath = Path.Combine(Path.GetDirectoryName(tio.TaskClientSavePath), "Temp");
+                string sourceFile = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
+                string fileSourcePathFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SourceData", taskInfo.TaskUser, taskInfo.TaskId, @"fileSourcePath.txt");
+                string destinationPath = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
                 string destinationProjectFolder = Path.Combine(destinationPath, Path.GetDirectoryName(File.ReadAllText(fileSourcePathFilePath)).Replace(":", "").TrimStart('/', '\\'));
                 if (!Directory.Exists(destinationProjectFolder))
                 {
                     Directory.CreateDirectory(destinationProjectFolder);
                 }
-                File.Copy(sourceFile, Path.Combine(destinationProjectFolder, tio.TaskFileName), true);
+                File.Copy(sourceFile, Path.Combine(destinationProjectFolder, taskInfo.TaskFileName), true);
 
                 //解析任务配置中的 files 字段，找到文件的原始存放路径
-                Hashtable table = JsonConvert.DeserializeObject<Hashtable>(tio.TaskConfig);
+                Hashtable table = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 foreach (var onekey in table.Keys)
                 {
                     Hashtable onejsonkey = JsonConvert.DeserializeObject<Hashtable>(table[onekey].ToString());

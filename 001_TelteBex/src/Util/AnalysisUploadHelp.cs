@@ -25,7 +25,7 @@ namespace TelteBex.Util
         /// </summary>
         public CancellationTokenSource CancellationTokenSource;
 
-        public delegate void UploadProgressEventHandler(object obj, TaskInfo tjn);
+        public delegate void UploadProgressEventHandler(object obj, TaskInfo taskInfo);
 
         //定义一个事件,触发器
         public event UploadProgressEventHandler UploadProgressEvent;
@@ -55,15 +55,15 @@ namespace TelteBex.Util
         /// <summary>
         /// 执行上传任务
         /// </summary>
-        /// <param name="tjn"></param>
-        public ResultModel ExecuteUploadTask(TaskInfo tjn)
+        /// <param name="taskInfo"></param>
+        public ResultModel ExecuteUploadTask(TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
             //1、判断源目录是否有文件  
-            if (GetFolderSize(tjn.TaskUploadFolderPath) == 0)
+            if (GetFolderSize(taskInfo.TaskUploadFolderPath) == 0)
             {
                 LogHelp.WriteLog("文件切分开始");
-                var isok = SplitFile(tjn.TaskFilePath, tjn.TaskUploadFolderPath);
+                var isok = SplitFile(taskInfo.TaskFilePath, taskInfo.TaskUploadFolderPath);
                 if (!isok)
                 {
                     //切割出错
@@ -80,9 +80,9 @@ namespace TelteBex.Util
             try
             {
                 // 2、循环文件开始上传切片文件
-                long fileSize = new FileInfo(tjn.TaskFilePath).Length;
+                long fileSize = new FileInfo(taskInfo.TaskFilePath).Length;
                 //切割后要上传的文件路径列表
-                var filePathArr = Directory.GetFiles(tjn.TaskUploadFolderPath).ToList();
+                var filePathArr = Directory.GetFiles(taskInfo.TaskUploadFolderPath).ToList();
                 #region 并行上传切片文件，控制并行数量
                 ParallelOptions parallelOptions = new ParallelOptions();
                 parallelOptions.CancellationToken = CancellationTokenSource.Token;//设置终止操作的取消令牌
@@ -94,7 +94,7 @@ namespace TelteBex.Util
                 {
                     LogHelp.WriteLog(string.Format("开始上传第{0}片", filePathArr[m]));
                     log.Info(string.Format("开始上传第{0}片", filePathArr[m]));
-                    ResultModel resultModelTemp = HttpUploadAsync(fileSize, filePathArr[m], CancellationTokenSource.Token, tjn).Result;
+                    ResultModel resultModelTemp = HttpUploadAsync(fileSize, filePathArr[m], CancellationTokenSource.Token, taskInfo).Result;
                     //处理每个执行的结果
                     if (resultModelTemp != null)
                     {
@@ -142,10 +142,10 @@ namespace TelteBex.Util
                     log.Info("全部分片上传成功");
                     //合并Zip包
                     log.Info("执行合包开始");
-                    if (MergeZip(tjn) == "ok")
+                    if (MergeZip(taskInfo) == "ok")
                     {
                         //将上传完成的文件夹删除
-                        if (!RemoveFolder(tjn))
+                        if (!RemoveFolder(taskInfo))
                         {
                             log.Info("全部上传完成并合包完成，删除文件失败");
                             LogHelp.WriteLog(string.Format("全部上传完成并合包完成，删除文件失败"));
@@ -193,7 +193,7 @@ namespace TelteBex.Util
             }
         }
 
-        public async Task<ResultModel> HttpUploadAsync(long fileSize, string filePath, CancellationToken cancelToken, TaskInfo tjn)
+        public async Task<ResultModel> HttpUploadAsync(long fileSize, string filePath, CancellationToken cancelToken, TaskInfo taskInfo)
         {
             //file 要使用当前切分子文件
             //需要带参数：userId，uuid，serverSavePath（服务器存储名，可以传空串，必传）
@@ -229,13 +229,13 @@ namespace TelteBex.Util
                         //设置缓存请求，更新返回请求
                         client.DefaultRequestHeaders.CacheControl = CacheControlHeaderValue.Parse("no-cache");
                         string serverSaveUrl = string.Empty;
-                        if (tjn.TaskUploadUrl.EndsWith("/file"))
+                        if (taskInfo.TaskUploadUrl.EndsWith("/file"))
                         {
-                            serverSaveUrl = tjn.TaskUploadUrl;
+                            serverSaveUrl = taskInfo.TaskUploadUrl;
                         }
                         else
                         {
-                            serverSaveUrl = $"{tjn.TaskUploadUrl}/file";
+                            serverSaveUrl = $"{taskInfo.TaskUploadUrl}/file";
                         }
                         UriBuilder UrlBuilder = new UriBuilder(serverSaveUrl);
                         using (MultipartFormDataContent multiBody = new MultipartFormDataContent())
@@ -247,11 +247,11 @@ namespace TelteBex.Util
                             serverSavePath.Headers.TryAddWithoutValidation("Content-Disposition", $"form-data; name=\"serverSavePath\"");
                             multiBody.Add(serverSavePath);
 
-                            StringContent uuidforspan = new StringContent(tjn.TaskId, Encoding.UTF8);
+                            StringContent uuidforspan = new StringContent(taskInfo.TaskId, Encoding.UTF8);
                             uuidforspan.Headers.TryAddWithoutValidation("Content-Disposition", $"form-data; name=\"uuid\"");
                             multiBody.Add(uuidforspan);
 
-                            StringContent userIdforspan = new StringContent(tjn.TaskUser, Encoding.UTF8);
+                            StringContent userIdforspan = new StringContent(taskInfo.TaskUser, Encoding.UTF8);
                             userIdforspan.Headers.TryAddWithoutValidation("Content-Disposition", $" form-data; name=\"userId\"");
                             multiBody.Add(userIdforspan);
 
@@ -273,7 +273,7 @@ namespace TelteBex.Util
                                     //进行UI事件
                                     if (UploadProgressEvent != null)
                                     {
-                                        UploadProgressEvent(string.Concat(e.BytesTransferred, "|", fileSize, "|", vs[0], "|", tjn.TaskId), tjn);
+                                        UploadProgressEvent(string.Concat(e.BytesTransferred, "|", fileSize, "|", vs[0], "|", taskInfo.TaskId), taskInfo);
                                     }
                                 }
                             };
@@ -337,24 +337,24 @@ namespace TelteBex.Util
         /// 合包
         /// 需要带参数：userId，uuid，serverSavePath（服务器存储名，可以传空串，必传），fileName
         /// </summary>
-        public string MergeZip(TaskInfo tjn)
+        public string MergeZip(TaskInfo taskInfo)
         {
             using (HttpClient client = new HttpClient())
             {
-                UriBuilder UrlBuilder = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filem");
+                UriBuilder UrlBuilder = new UriBuilder(UploadBaseUrl(taskInfo.TaskUploadUrl) + "/filem");
 
                 // 添加额外的表单字段
                 System.Net.Http.FormUrlEncodedContent formContent =
                     new FormUrlEncodedContent(new Dictionary<string, string>
                     {
-                        { "userId", tjn.TaskUser },
-                        { "uuid", tjn.TaskId },
+                        { "userId", taskInfo.TaskUser },
+                        { "uuid", taskInfo.TaskId },
                         { "serverSavePath", "" },
-                        { "fileName", System.IO.Path.GetFileName(tjn.TaskFilePath) }
+                        { "fileName", System.IO.Path.GetFileName(taskInfo.TaskFilePath) }
 
                     });
-                LogHelp.WriteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
-                log.Info(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, tjn.TaskUser, tjn.TaskId, System.IO.Path.GetFileName(tjn.TaskFilePath)));
+                LogHelp.WriteLog(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, taskInfo.TaskUser, taskInfo.TaskId, System.IO.Path.GetFileName(taskInfo.TaskFilePath)));
+                log.Info(string.Format("开始请求服务器执行和包,参数URL：{0},userId:{1},uuid:{2},fileName:{3}", UrlBuilder.Uri, taskInfo.TaskUser, taskInfo.TaskId, System.IO.Path.GetFileName(taskInfo.TaskFilePath)));
                 using (HttpResponseMessage response = client.PostAsync(UrlBuilder.Uri, formContent).Result)
                 {
                     if (response.IsSuccessStatusCode)
@@ -364,7 +364,7 @@ namespace TelteBex.Util
                         log.Info(string.Format("合包请求已发送成功，返回{0}", response.Content.ReadAsStringAsync().Result));
                         dynamic jsonobj = JsonConvert.DeserializeObject<object>(response.Content.ReadAsStringAsync().Result);
                         string file_uid = jsonobj.file_uid;
-                        return PostConsolidationResult(file_uid, tjn);
+                        return PostConsolidationResult(file_uid, taskInfo);
                     }
                     return string.Empty;
                 }

@@ -17,7 +17,7 @@ namespace TelteBex.Util
 {
     /// <summary>
     /// Downloads a list of chunk URLs in parallel into
-    /// DownloadDirectory\DownloadTemp\&lt;tjn.TaskId&gt;. This class only fetches the chunks; it does
+    /// DownloadDirectory\DownloadTemp\&lt;taskInfo.TaskId&gt;. This class only fetches the chunks; it does
     /// not merge them.
     /// </summary>
     public class FileManageDownloadHelp : DownloadBase
@@ -41,7 +41,7 @@ namespace TelteBex.Util
         /// obj carries a "bytesTransferred|fileLength|chunkId|taskId" string that listeners split
         /// on '|'.
         /// </summary>
-        public delegate void DownloadProgressEventHandler(object obj, TaskInfo tjn);
+        public delegate void DownloadProgressEventHandler(object obj, TaskInfo taskInfo);
 
         public event DownloadProgressEventHandler DownloadProgressEvent;
 
@@ -87,13 +87,13 @@ namespace TelteBex.Util
         /// null.
         /// </summary>
         public ResultModel ExecuteDownloadTask
-                            (List<string> fileList, TaskInfo tjn)
+                            (List<string> fileList, TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
             try
             {
                 //下载目录
-                string _tempFolder = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, "DownloadTemp", tjn.TaskId);
+                string _tempFolder = Path.Combine(GlobalProperty.GlobalSettings.DownloadDirectory, "DownloadTemp", taskInfo.TaskId);
                 var parOpt = new ParallelOptions();
                 parOpt.CancellationToken = cancellationTokenSource.Token;
                 // Each iteration blocks its thread on .Result, so at most one chunk per core is in
@@ -108,8 +108,8 @@ namespace TelteBex.Util
                     //异步下载
                     ResultModel result = HttpDownload(fileList[i],
                         lastFilePathName_1,
-                        tjn.TaskDownloadFileSize, cancellationTokenSource.Token,
-                        tjn,
+                        taskInfo.TaskDownloadFileSize, cancellationTokenSource.Token,
+                        taskInfo,
                         _tempFolder).Result;
                     // Any failed chunk stops new iterations from being scheduled and cancels the
                     // shared token, which aborts chunks still downloading.
@@ -181,7 +181,7 @@ namespace TelteBex.Util
                                 (string filePath,
                                           string fileId, long fileLength,
                                           CancellationToken cancelToken,
-                                          TaskInfo tjn, string _tempFolder)
+                                          TaskInfo taskInfo, string _tempFolder)
         {
             // Downloads one chunk with retries. RetryNumbe starts at 1 and is checked before each
             // attempt, so there are at most 9 attempts with a 3 s sleep between them, about 24 s
@@ -232,9 +232,9 @@ namespace TelteBex.Util
                             if (e.ProgressPercentage > 0 && e.ProgressPercentage % 10 == 0 && executeNum != e.ProgressPercentage)
                             {
                                 executeNum = e.ProgressPercentage;
-                                // fileLength is tjn.TaskDownloadFileSize, the task-wide size, not
+                                // fileLength is taskInfo.TaskDownloadFileSize, the task-wide size, not
                                 // this chunk's size.
-                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + tjn.TaskId, tjn);
+                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + taskInfo.TaskId, taskInfo);
                                 Trace.WriteLine(e.ProgressPercentage + "||" + e.BytesTransferred + "||" + fileId);
                             }
                         };

@@ -61,9 +61,9 @@ namespace TelteBex.Util
         /// <summary>
         /// 资源管理执行任务
         /// </summary>
-        /// <param name="tjn"></param>
+        /// <param name="taskInfo"></param>
         /// <returns></returns>
-        public ResultModel ExecuteUploadTask(TaskInfo tjn)
+        public ResultModel ExecuteUploadTask(TaskInfo taskInfo)
         {
             ResultModel result = new ResultModel();
             try
@@ -73,9 +73,9 @@ namespace TelteBex.Util
                 // deleted are sent again.
                 if (!IsSingleUpload)
                 {
-                    if (GetFolderSize(tjn.TaskUploadFolderPath) == 0)
+                    if (GetFolderSize(taskInfo.TaskUploadFolderPath) == 0)
                     {
-                        if (!SplitFile(tjn.TaskFilePath, tjn.TaskUploadFolderPath))
+                        if (!SplitFile(taskInfo.TaskFilePath, taskInfo.TaskUploadFolderPath))
                         {
                             result.ExecutingState = -1;
                             result.ResultInfo = "任务切分失败";
@@ -84,7 +84,7 @@ namespace TelteBex.Util
                     }
                     // Every file in the folder is treated as a piece, and the order does not
                     // matter because at most four are sent at once.
-                    List<string> filelists = Directory.GetFiles(tjn.TaskUploadFolderPath).ToList();
+                    List<string> filelists = Directory.GetFiles(taskInfo.TaskUploadFolderPath).ToList();
                     var task = Parallel.For(0, filelists.Count, new ParallelOptions
                     {
                         CancellationToken = CancellationTokenSource.Token,
@@ -94,7 +94,7 @@ namespace TelteBex.Util
                         // Blocking on .Result inside the loop keeps each worker busy until its
                         // piece ends. A null model means the upload was cancelled and the piece is
                         // left in place.
-                        ResultModel model = HttpUploadAsync(Convert.ToInt64(tjn.TaskFileSize), filelists[i], CancellationTokenSource.Token, tjn).Result;
+                        ResultModel model = HttpUploadAsync(Convert.ToInt64(taskInfo.TaskFileSize), filelists[i], CancellationTokenSource.Token, taskInfo).Result;
                         if (model != null)
                         {
                             if (model.ExecutingState == 1)
@@ -142,12 +142,12 @@ namespace TelteBex.Util
                     // cancel throws before this line.
                     if (task.IsCompleted)
                     {
-                        string mergeResult = MergeZip(tjn);
+                        string mergeResult = MergeZip(taskInfo);
                         if (mergeResult == "ok")
                         {
                             // Failing to remove the local folder does not change the reported
                             // success, because the server has already merged.
-                            if (!RemoveFolder(tjn))
+                            if (!RemoveFolder(taskInfo))
                             {
                                 Trace.WriteLine("上传完成，删除文件失败");
                             }
@@ -172,7 +172,7 @@ namespace TelteBex.Util
                 }
                 else
                 {
-                    ResultModel model = HttpUploadAsync(Convert.ToInt64(tjn.TaskFileSize), tjn.TaskFilePath, CancellationTokenSource.Token, tjn).Result;
+                    ResultModel model = HttpUploadAsync(Convert.ToInt64(taskInfo.TaskFileSize), taskInfo.TaskFilePath, CancellationTokenSource.Token, taskInfo).Result;
                     if(model != null)
                     {
                         return model;
@@ -206,7 +206,7 @@ namespace TelteBex.Util
         /// by 3 s per attempt (3, 6, 9 … s). The 10th pass gives up, so there are at most 9
         /// attempts and about 108 s of waiting in all. Returns null when cancelled.
         /// </summary>
-        public async Task<ResultModel> HttpUploadAsync(long fileSize, string filePath, CancellationToken cancelToken, TaskInfo tjn)
+        public async Task<ResultModel> HttpUploadAsync(long fileSize, string filePath, CancellationToken cancelToken, TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
             int RetryNumbe = 1;
@@ -236,19 +236,19 @@ namespace TelteBex.Util
                         client.DefaultRequestHeaders.CacheControl = CacheControlHeaderValue.Parse("no-cache");
                         string url = string.Empty;
                         // Adds the "/file" endpoint unless the URL already ends with it.
-                        if (tjn.TaskUploadUrl.EndsWith("/file"))
+                        if (taskInfo.TaskUploadUrl.EndsWith("/file"))
                         {
-                            url = tjn.TaskUploadUrl;
+                            url = taskInfo.TaskUploadUrl;
                         }
                         else
                         {
-                            url = tjn.TaskUploadUrl + "/file";
+                            url = taskInfo.TaskUploadUrl + "/file";
                         }
                         var _baseAddress = new UriBuilder(url);
                         using (var content = new MultipartFormDataContent())
                         {
                             string fileNameMeg = string.Empty;
-                            if (string.IsNullOrWhiteSpace(tjn.TaskServerSavePath))
+                            if (string.IsNullOrWhiteSpace(taskInfo.TaskServerSavePath))
                             {
                                 fileNameMeg = Path.GetFileName(filePath);
                             }
@@ -256,7 +256,7 @@ namespace TelteBex.Util
                             {
                                 // The server name joins the save path and the local file name. For
                                 // example, save path "/a/b" and file "3~x.zip" give "a/b/3~x.zip".
-                                fileNameMeg = tjn.TaskServerSavePath.TrimStart('/').TrimStart('\\') + "/" + Path.GetFileName(filePath);
+                                fileNameMeg = taskInfo.TaskServerSavePath.TrimStart('/').TrimStart('\\') + "/" + Path.GetFileName(filePath);
                             }
                             // The opened stream is not wrapped in using, so it lives until the
                             // request content is disposed.
@@ -267,7 +267,7 @@ namespace TelteBex.Util
                                 // an empty save path with TaskFileName "j.zip" gives "/j.zip", and
                                 // backslashes become '/'. Pieces send an empty serverSavePath
                                 // because the merge request carries the path.
-                                string wjlj = ((string.IsNullOrWhiteSpace(tjn.TaskServerSavePath) ? "/" : tjn.TaskServerSavePath).TrimEnd('/') + "/" + tjn.TaskFileName);
+                                string wjlj = ((string.IsNullOrWhiteSpace(taskInfo.TaskServerSavePath) ? "/" : taskInfo.TaskServerSavePath).TrimEnd('/') + "/" + taskInfo.TaskFileName);
                                 StringContent savePath = new StringContent(wjlj.Replace('\\', '/'), Encoding.UTF8);
                                 Trace.WriteLine(wjlj.Replace('\\', '/'));
                                 savePath.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"serverSavePath\"");
@@ -280,10 +280,10 @@ namespace TelteBex.Util
                                 content.Add(savePath);
                             }
 
-                            StringContent uuid = new StringContent(tjn.TaskId, Encoding.UTF8);
+                            StringContent uuid = new StringContent(taskInfo.TaskId, Encoding.UTF8);
                             uuid.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"uuid\"");
                             content.Add(uuid);
-                            StringContent uploadSavePath = new StringContent(tjn.TaskUser, Encoding.UTF8);
+                            StringContent uploadSavePath = new StringContent(taskInfo.TaskUser, Encoding.UTF8);
                             uploadSavePath.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"userId\"");
                             content.Add(uploadSavePath);
                             StringContent filename = new StringContent(fileNameMeg, Encoding.UTF8);
@@ -314,11 +314,11 @@ namespace TelteBex.Util
                                             // upload uses 0 as the piece id. The bytes sent count
                                             // only this request, while the total is the whole job
                                             // file size.
-                                            UploadProgressEvent($"{e.BytesTransferred}|{fileSize}|0|{tjn.TaskId}", tjn);
+                                            UploadProgressEvent($"{e.BytesTransferred}|{fileSize}|0|{taskInfo.TaskId}", taskInfo);
                                         }
                                         else
                                         {
-                                            UploadProgressEvent($"{e.BytesTransferred}|{fileSize}|{splitNames[0]}|{tjn.TaskId}", tjn);
+                                            UploadProgressEvent($"{e.BytesTransferred}|{fileSize}|{splitNames[0]}|{taskInfo.TaskId}", taskInfo);
                                         }
 
                                     }
@@ -381,18 +381,18 @@ namespace TelteBex.Util
         /// returns for the file_uid in the reply, and the caller treats only "ok" as success. Any
         /// non-success status gives an empty string.
         /// </summary>
-        public string MergeZip(TaskInfo tjn)
+        public string MergeZip(TaskInfo taskInfo)
         {
             using (HttpClient client = new HttpClient())
             {
-                var _baseAddress = new UriBuilder(UploadBaseUrl(tjn.TaskUploadUrl) + "/filem");
+                var _baseAddress = new UriBuilder(UploadBaseUrl(taskInfo.TaskUploadUrl) + "/filem");
                 Dictionary<string, string> nameValues = new Dictionary<string, string>();
-                nameValues.Add("userId", tjn.TaskUser);
-                nameValues.Add("uuid", tjn.TaskId);
+                nameValues.Add("userId", taskInfo.TaskUser);
+                nameValues.Add("uuid", taskInfo.TaskId);
                 // A null save path stays null here and is passed to the form content as it is.
-                nameValues.Add("serverSavePath", tjn.TaskServerSavePath?.TrimStart('/'));
-                nameValues.Add("uploadSavePath", tjn.TaskServerSavePath?.TrimStart('/'));
-                nameValues.Add("fileName",Path.GetFileName(tjn.TaskFilePath));
+                nameValues.Add("serverSavePath", taskInfo.TaskServerSavePath?.TrimStart('/'));
+                nameValues.Add("uploadSavePath", taskInfo.TaskServerSavePath?.TrimStart('/'));
+                nameValues.Add("fileName",Path.GetFileName(taskInfo.TaskFilePath));
                 var content = new FormUrlEncodedContent(nameValues);
                 using (HttpResponseMessage response = client.PostAsync(_baseAddress.Uri, content).Result)
                 {
@@ -404,7 +404,7 @@ namespace TelteBex.Util
                         // throws to the caller.
                         dynamic jsonObj = JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
                         string file_uid = jsonObj.file_uid;
-                        return PostConsolidationResult(file_uid, tjn);
+                        return PostConsolidationResult(file_uid, taskInfo);
                     }
                     else
                     {
@@ -419,8 +419,8 @@ namespace TelteBex.Util
         /// 上传文件请求委托
         /// </summary>
         /// <param name="obj"></param>
-        /// <param name="tjn"></param>
-        public delegate void UploadProgressEventHandler(object obj, TaskInfo tjn);
+        /// <param name="taskInfo"></param>
+        public delegate void UploadProgressEventHandler(object obj, TaskInfo taskInfo);
 
         public event UploadProgressEventHandler UploadProgressEvent;
     }

@@ -32,7 +32,7 @@ namespace TelteBex.Util
 
         #region 事件委托
 
-        public delegate void DownloadProgressEventHandler(object obj, TaskInfo tjn);
+        public delegate void DownloadProgressEventHandler(object obj, TaskInfo taskInfo);
 
         public event DownloadProgressEventHandler DownloadProgressEvent;
 
@@ -70,15 +70,15 @@ namespace TelteBex.Util
 
 
         public ResultModel ExecuteDownloadTask
-                            (List<string> fileList, TaskInfo tjn)
+                            (List<string> fileList, TaskInfo taskInfo)
         {
             ResultModel resultModel = new ResultModel();
             try
             {
                 //下载目录
-                string _tempFolder = GetDirSavePath(tjn,"DownloadTemp");
+                string _tempFolder = GetDirSavePath(taskInfo,"DownloadTemp");
                 //得到下片的下载位置
-                string _downloadPath = Path.Combine(GetDirSavePath(tjn, "Download"), tjn.TaskFileName);
+                string _downloadPath = Path.Combine(GetDirSavePath(taskInfo, "Download"), taskInfo.TaskFileName);
 
 
                 // Parallelism is bounded by core count, and one failing chunk cancels the rest, as
@@ -94,8 +94,8 @@ namespace TelteBex.Util
                     //异步下载
                     ResultModel result = HttpDownload(fileList[i],
                         lastFilePathName_1,
-                        tjn.TaskDownloadFileSize, cancellationTokenSource.Token,
-                        tjn,
+                        taskInfo.TaskDownloadFileSize, cancellationTokenSource.Token,
+                        taskInfo,
                         _tempFolder).Result;
                     if (result.ExecutingState != 1)
                     {
@@ -125,7 +125,7 @@ namespace TelteBex.Util
                             // -1, Substring throws, and the catch below reports it as a move
                             // failure. For example, "scene.max" becomes "scene" and the final file
                             // is "scene_<TaskId>.zip".
-                            string renamePath = tjn.TaskFileName.Substring(0, tjn.TaskFileName.LastIndexOf('.'));
+                            string renamePath = taskInfo.TaskFileName.Substring(0, taskInfo.TaskFileName.LastIndexOf('.'));
                             string localFolderPath = GlobalProperty.GlobalSettings.DownloadDirectory;
                             // The download folder may have been removed since the settings were
                             // saved, so it is created before the move.
@@ -137,14 +137,14 @@ namespace TelteBex.Util
 
                             #region 下载1.3.0
 
-                            string finalLocatFilePath = Path.Combine(localFolderPath, renamePath + "_" + tjn.TaskId + ".zip");
+                            string finalLocatFilePath = Path.Combine(localFolderPath, renamePath + "_" + taskInfo.TaskId + ".zip");
                             // File.Move throws when the destination exists, so an earlier result
                             // for the same task is deleted first.
                             if (File.Exists(finalLocatFilePath))
                             {
                                 File.Delete(finalLocatFilePath);
                             }
-                            File.Move(_downloadPath, Path.Combine(localFolderPath, renamePath + "_" + tjn.TaskId + ".zip"));
+                            File.Move(_downloadPath, Path.Combine(localFolderPath, renamePath + "_" + taskInfo.TaskId + ".zip"));
                             #endregion
 
                             Trace.WriteLine("所有任务完成");
@@ -205,7 +205,7 @@ namespace TelteBex.Util
         /// 通知分发任务服务器进行切分
         /// </summary>
         /// <returns></returns>
-        public override async Task<int> DownloadSplitFile(TaskInfo tjn,long segmentSize)
+        public override async Task<int> DownloadSplitFile(TaskInfo taskInfo,long segmentSize)
         {
             // Asks the server to split the task output into chunks of segmentSize and returns the
             // chunk count it reports. Every failure, including a non-success status or an empty
@@ -224,7 +224,7 @@ namespace TelteBex.Util
                     ////设置请求超时时间
                     client.Timeout = System.Threading.Timeout.InfiniteTimeSpan;
                     // The split request goes to TaskDownloadUrl with "/downfile" appended.
-                    UriBuilder link = new UriBuilder(tjn.TaskDownloadUrl + "/downfile");
+                    UriBuilder link = new UriBuilder(taskInfo.TaskDownloadUrl + "/downfile");
                     //发送请求并获取反馈请求
                     //链接对象
                     using (var content = new MultipartFormDataContent())
@@ -238,13 +238,13 @@ namespace TelteBex.Util
                         content.Add(renderendwork);
 
                         ////文件名称
-                        var taskNameConten = new StringContent(tjn.TaskFileName
+                        var taskNameConten = new StringContent(taskInfo.TaskFileName
                             , Encoding.UTF8);
                         taskNameConten.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"zipFileFrom\"");
                         content.Add(taskNameConten);
 
                         //用户名
-                        var userConten = new StringContent(tjn.TaskUser
+                        var userConten = new StringContent(taskInfo.TaskUser
                             , Encoding.UTF8);
                         userConten.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"userId\"");
                         content.Add(userConten);
@@ -252,7 +252,7 @@ namespace TelteBex.Util
 
                         ////分发服务器下载结果路径
                         var downloadDistributeConten = new StringContent
-                            (string.Format("{0}/downSplit", AnalyticParameter(tjn.TaskServerSavePath)[1]), Encoding.UTF8);
+                            (string.Format("{0}/downSplit", AnalyticParameter(taskInfo.TaskServerSavePath)[1]), Encoding.UTF8);
                         // The target path is the second element returned by AnalyticParameter for
                         // TaskServerSavePath, plus "/downSplit".
                         downloadDistributeConten.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"zipFileTo\"");
@@ -329,7 +329,7 @@ namespace TelteBex.Util
                                 (string filePath,
                                           string fileId, long fileLength,
                                           CancellationToken cancelToken,
-                                          TaskInfo tjn, string _tempFolder)
+                                          TaskInfo taskInfo, string _tempFolder)
         {
             // Downloads one chunk with retries: at most 9 attempts, 3 s apart, with status errors
             // and IO errors not retried.
@@ -373,7 +373,7 @@ namespace TelteBex.Util
                             if (e.ProgressPercentage > 0 && e.ProgressPercentage % 10 == 0 && executeNum != e.ProgressPercentage)
                             {
                                 executeNum = e.ProgressPercentage;
-                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + tjn.TaskId, tjn);
+                                DownloadProgressEvent(e.BytesTransferred + "|" + fileLength + "|" + fileId + "|" + taskInfo.TaskId, taskInfo);
                                 Trace.WriteLine(e.ProgressPercentage + "||" + e.BytesTransferred + "||" + fileId);
                             }
                         };

@@ -19,7 +19,7 @@ namespace TelteBex.Util
         /// <summary>
         /// 执行硬解析，与3dsmax，maya无关
         /// </summary>
-        public static string ExecuteAnalysisSoftwareVersion(TaskInfo tjn, string isMayaOrMax)
+        public static string ExecuteAnalysisSoftwareVersion(TaskInfo taskInfo, string isMayaOrMax)
         {
             string jbName = string.Empty;
             string filename = "analysis.log";
@@ -28,17 +28,17 @@ namespace TelteBex.Util
             if (isMayaOrMax == "0")
             {
                 jbName = "getInfo.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{tjn.TaskFilePath}\" \"{tjn.TaskClientSavePath}\"";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
             }
             else if (isMayaOrMax == "1")
             {
                 jbName = "analize.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{tjn.TaskFilePath}\" 1 \"{tjn.TaskClientSavePath}\"";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
             }
             else if (isMayaOrMax == "2")
             {
                 jbName = "blenderH.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{tjn.TaskFilePath}\" \"{tjn.TaskClientSavePath}\"";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
             }
 
             string result = string.Empty;
@@ -52,7 +52,7 @@ namespace TelteBex.Util
 
             log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdArgs));
             //读取文件
-            string resultPath = Path.Combine(tjn.TaskClientSavePath, filename);
+            string resultPath = Path.Combine(taskInfo.TaskClientSavePath, filename);
             if (!File.Exists(resultPath))
             {
                 log.Error(string.Format("未能找到硬解析的结果文件，路径{0}不存在", resultPath));
@@ -67,22 +67,22 @@ namespace TelteBex.Util
         /// <summary>
         /// 执行软解析脚本
         /// </summary>
-        public static bool ExecuteSoftAnalysisScript(dynamic application, string softPath, TaskInfo tjn)
+        public static bool ExecuteSoftAnalysisScript(dynamic application, string softPath, TaskInfo taskInfo)
         {
             string softContent = "";
             try
             {
                 string scriptFile = string.Empty;
                 string fileName = string.Empty;
-                if (tjn.TaskFileType == "0")
+                if (taskInfo.TaskFileType == "0")
                 {
                     fileName = "getFiles.mel";
                 }
-                else if (tjn.TaskFileType == "1")
+                else if (taskInfo.TaskFileType == "1")
                 {
                     fileName = "analize.ms";
                 }
-                else if (tjn.TaskFileType == "2")
+                else if (taskInfo.TaskFileType == "2")
                 {
                     fileName = "blenderS.py";
                 }
@@ -96,22 +96,22 @@ namespace TelteBex.Util
                 scriptFile = Path.Combine(GlobalProperty.PyScriptPath, fileName);
                 string cmdArgs = string.Empty;
                 string result = string.Empty;
-                if (tjn.TaskFileType == "0")
+                if (taskInfo.TaskFileType == "0")
                 {
                     if ((GlobalProperty.GlobalSettings.Plugintype == 1) && (!string.IsNullOrEmpty(GlobalProperty.GlobalSettings.PluginContent)) && (application.applications.pluginconfig.Count > 0))
                     {
-                        cmdArgs = GetRemoteScripting(application) + "\"" + softPath + "\" " + "-batch" + " -file " + "\"" + tjn.TaskFilePath + "\"" + " -script " + "\"" + scriptFile + "\"" + "  1  " + "\"" + tjn.TaskClientSavePath + "\"";
+                        cmdArgs = GetRemoteScripting(application) + "\"" + softPath + "\" " + "-batch" + " -file " + "\"" + taskInfo.TaskFilePath + "\"" + " -script " + "\"" + scriptFile + "\"" + "  1  " + "\"" + taskInfo.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行远程脚本命令：{0}", cmdArgs));
                     }
                     else
                     {
-                        cmdArgs = "\"" + softPath + "\" " + "-batch" + " -file " + "\"" + tjn.TaskFilePath + "\"" + " -script " + "\"" + scriptFile + "\"" + "  1  " + "\"" + tjn.TaskClientSavePath + "\"";
+                        cmdArgs = "\"" + softPath + "\" " + "-batch" + " -file " + "\"" + taskInfo.TaskFilePath + "\"" + " -script " + "\"" + scriptFile + "\"" + "  1  " + "\"" + taskInfo.TaskClientSavePath + "\"";
                         log.Info(string.Format("执行本地脚本命令：{0}", cmdArgs));
                     }
                     CmdHelp.ExecuteByCmd(cmdArgs, ref result, ref softContent);
                     log.Info(string.Format("执行命令返回内容：{0}", softContent));
                 }
-                else if (tjn.TaskFileType == "1")
+                else if (taskInfo.TaskFileType == "1")
                 {
                     //创建脚本文件
                     StringBuilder sbScript = new StringBuilder();
@@ -140,12 +140,12 @@ namespace TelteBex.Util
 
                         sbScript.AppendLine(GetRemoteScripting(application));
 
-                        sbScript.AppendLine($"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{tjn.TaskFilePath}\\\" quiet:true;global inputdir=@\\\"{tjn.TaskClientSavePath}\\\";global inputType=@\\\"Client\\\";filein @\\\"{scriptFile}\\\"\"");
+                        sbScript.AppendLine($"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{taskInfo.TaskFilePath}\\\" quiet:true;global inputdir=@\\\"{taskInfo.TaskClientSavePath}\\\";global inputType=@\\\"Client\\\";filein @\\\"{scriptFile}\\\"\"");
                     }
                     else
                     {
                         //创建脚本文件
-                        sbScript.AppendLine($"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{tjn.TaskFilePath}\\\" quiet:true;global inputdir=@\\\"{tjn.TaskClientSavePath}\\\";global inputType=@\\\"Client\\\";filein @\\\"{scriptFile}\\\"\"");
+                        sbScript.AppendLine($"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{taskInfo.TaskFilePath}\\\" quiet:true;global inputdir=@\\\"{taskInfo.TaskClientSavePath}\\\";global inputType=@\\\"Client\\\";filein @\\\"{scriptFile}\\\"\"");
                     }
                     File.WriteAllText(filepath, sbScript.ToString(), Encoding.Default);
                     Process pro = new Process();
@@ -160,19 +160,19 @@ namespace TelteBex.Util
                     pro.Dispose();
                     log.Info(string.Format("执行脚本命令：{0}", sbScript.ToString()));
                 }
-                else if (tjn.TaskFileType == "2")
+                else if (taskInfo.TaskFileType == "2")
                 {
-                    cmdArgs = "\"" + softPath + "\" " + "\"" + tjn.TaskFilePath + "\"" + " --background" + " --python " + "\"" + scriptFile + "\"" + "  1  " + "\"" + tjn.TaskClientSavePath + "\"";
+                    cmdArgs = "\"" + softPath + "\" " + "\"" + taskInfo.TaskFilePath + "\"" + " --background" + " --python " + "\"" + scriptFile + "\"" + "  1  " + "\"" + taskInfo.TaskClientSavePath + "\"";
                     log.Info(string.Format("执行本地脚本命令：{0}", cmdArgs));
                     CmdHelp.ExecuteByCmd(cmdArgs, ref result, ref softContent);
                     log.Info(string.Format("执行命令返回内容：{0}", softContent));
                 }
 
                 //复制源文件
-                if (File.Exists(tjn.TaskFilePath))
+                if (File.Exists(taskInfo.TaskFilePath))
                 {
-                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId, "fileSourcePath.txt"), tjn.TaskFilePath);
-                    File.Copy(tjn.TaskFilePath, Path.Combine(tjn.TaskClientSavePath, Path.GetFileName(tjn.TaskFilePath)), true);
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt"), taskInfo.TaskFilePath);
+                    File.Copy(taskInfo.TaskFilePath, Path.Combine(taskInfo.TaskClientSavePath, Path.GetFileName(taskInfo.TaskFilePath)), true);
                 }
 
                 //删除解析脚本
@@ -195,7 +195,7 @@ namespace TelteBex.Util
             finally
             {
                 //还原Max插件配置，备份用后即移走
-                if (tjn.TaskFileType == "1" && File.Exists(softContent))
+                if (taskInfo.TaskFileType == "1" && File.Exists(softContent))
                 {
                     File.Delete(softContent);
                     if (File.Exists(softContent + "_backup"))

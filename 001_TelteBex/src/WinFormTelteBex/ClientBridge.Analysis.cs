@@ -17,32 +17,32 @@ namespace WinFormTelteBex
         /// <returns>ResultModel 的 JSON</returns>
         public string AnalyseScene(string taskJson)
         {
-            TaskInfo tjn = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
-            SoftWareBase softWare = CreateSoftWare(tjn.TaskFileType);
+            TaskInfo taskInfo = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
+            SoftWareBase softWare = CreateSoftWare(taskInfo.TaskFileType);
             if (softWare == null)
             {
-                return JsonConvert.SerializeObject(new ResultModel { ExecutingState = -1, ResultInfo = string.Format("未知的文件类型：{0}", tjn.TaskFileType), TaskInfo = tjn });
+                return JsonConvert.SerializeObject(new ResultModel { ExecutingState = -1, ResultInfo = string.Format("未知的文件类型：{0}", taskInfo.TaskFileType), TaskInfo = taskInfo });
             }
 
             ResultModel result;
             try
             {
-                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", tjn.TaskUser, tjn.TaskId));
-                Directory.CreateDirectory(tjn.TaskClientSavePath);
-                tjn.TaskStatus = "1";
-                TaskDAL.CreateTask(tjn);
-                result = softWare.ExecuteScenarioAnalysis(tjn);
+                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId));
+                Directory.CreateDirectory(taskInfo.TaskClientSavePath);
+                taskInfo.TaskStatus = "1";
+                TaskDAL.CreateTask(taskInfo);
+                result = softWare.ExecuteScenarioAnalysis(taskInfo);
             }
             catch (Exception ex)
             {
                 // 部分软件类的分析没有 try/catch，异常在这里记为失败
-                result = new ResultModel { ExecutingState = -1, ResultInfo = ex.Message, TaskInfo = tjn };
+                result = new ResultModel { ExecutingState = -1, ResultInfo = ex.Message, TaskInfo = taskInfo };
             }
 
             bool success = result.ExecutingState == (int)ExecutingState.Success;
             TaskDAL.UpdateTask(new TaskInfo
             {
-                TaskId = tjn.TaskId,
+                TaskId = taskInfo.TaskId,
                 TaskStatus = success ? "2" : "-1",
                 TaskMsgInfo = result.ResultInfo,
                 TaskErrInfo = success ? null : result.ResultInfo,

@@ -27,7 +27,7 @@ namespace WinFormTelteBex
         /// </summary>
         public string DownloadRenderResult(string taskJson)
         {
-            TaskInfo tjn = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
+            TaskInfo taskInfo = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
             var download = new RenderResultDownload();
             var chunkBytes = new Dictionary<string, long>();
             download.DownloadProgressEvent += (obj, task) =>
@@ -38,14 +38,14 @@ namespace WinFormTelteBex
                     TaskDAL.UpdateTask(new TaskInfo { TaskId = task.TaskId, TaskDownloadProgress = ChunkPercent(chunkBytes, obj) });
                 }
             };
-            runningDownloads[tjn.TaskId] = download.CancelTask;
+            runningDownloads[taskInfo.TaskId] = download.CancelTask;
             try
             {
-                int count = download.DownloadSplitFile(tjn, download.GetBufferChunkSize(tjn.TaskDownloadFileSize) * 1048576).GetAwaiter().GetResult();
+                int count = download.DownloadSplitFile(taskInfo, download.GetBufferChunkSize(taskInfo.TaskDownloadFileSize) * 1048576).GetAwaiter().GetResult();
                 // 服务器把块 1.gz…n.gz 切在任务输出目录（TaskServerSavePath 的第二部分）的 downSplit 下
-                string chunkFolderUrl = string.Format("{0}/{1}/downSplit/", tjn.TaskDownloadUrl.TrimEnd('/'), download.AnalyticParameter(tjn.TaskServerSavePath)[1].Trim('/'));
+                string chunkFolderUrl = string.Format("{0}/{1}/downSplit/", taskInfo.TaskDownloadUrl.TrimEnd('/'), download.AnalyticParameter(taskInfo.TaskServerSavePath)[1].Trim('/'));
                 List<string> fileList = Enumerable.Range(1, count).Select(i => chunkFolderUrl + i + ".gz").ToList();
-                return DownloadAnswer(download.ExecuteDownloadTask(fileList, tjn));
+                return DownloadAnswer(download.ExecuteDownloadTask(fileList, taskInfo));
             }
             catch (Exception ex)
             {
@@ -53,7 +53,7 @@ namespace WinFormTelteBex
             }
             finally
             {
-                runningDownloads.TryRemove(tjn.TaskId, out _);
+                runningDownloads.TryRemove(taskInfo.TaskId, out _);
             }
         }
 
@@ -64,7 +64,7 @@ namespace WinFormTelteBex
         public string DownloadFileManageFile(string taskJson)
         {
             JObject job = JObject.Parse(taskJson);
-            TaskInfo tjn = job.ToObject<TaskInfo>();
+            TaskInfo taskInfo = job.ToObject<TaskInfo>();
             var download = new FileManageDownloadHelp();
             var chunkBytes = new Dictionary<string, long>();
             download.DownloadProgressEvent += (obj, task) =>
@@ -75,15 +75,15 @@ namespace WinFormTelteBex
                     FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = task.TaskId, TaskUploadProgress = ChunkPercent(chunkBytes, obj) });
                 }
             };
-            runningDownloads[tjn.TaskId] = download.CancelTask;
+            runningDownloads[taskInfo.TaskId] = download.CancelTask;
             try
             {
-                ResultModel result = download.ExecuteDownloadTask(job["FileList"].ToObject<List<string>>(), tjn);
+                ResultModel result = download.ExecuteDownloadTask(job["FileList"].ToObject<List<string>>(), taskInfo);
                 if (result != null && result.ExecutingState == 1)
                 {
                     string downloadDirectory = GlobalProperty.GlobalSettings.DownloadDirectory;
-                    result.ResultContext = Path.Combine(downloadDirectory, tjn.TaskFileName);
-                    if (!download.MergeFiles(result.ResultContext, Path.Combine(downloadDirectory, "DownloadTemp", tjn.TaskId)))
+                    result.ResultContext = Path.Combine(downloadDirectory, taskInfo.TaskFileName);
+                    if (!download.MergeFiles(result.ResultContext, Path.Combine(downloadDirectory, "DownloadTemp", taskInfo.TaskId)))
                     {
                         result = new ResultModel { ExecutingState = -1, ResultInfo = "合并文件失败" };
                     }
@@ -92,7 +92,7 @@ namespace WinFormTelteBex
             }
             finally
             {
-                runningDownloads.TryRemove(tjn.TaskId, out _);
+                runningDownloads.TryRemove(taskInfo.TaskId, out _);
             }
         }
 

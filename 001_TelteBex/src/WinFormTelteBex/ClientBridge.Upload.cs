@@ -40,17 +40,17 @@ namespace WinFormTelteBex
         /// </summary>
         public string UploadScene(string taskJson)
         {
-            TaskInfo tjn = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
-            if (string.IsNullOrEmpty(tjn.TaskUploadFolderPath))
+            TaskInfo taskInfo = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
+            if (string.IsNullOrEmpty(taskInfo.TaskUploadFolderPath))
             {
-                tjn.TaskUploadFolderPath = Path.Combine(Path.GetDirectoryName(tjn.TaskFilePath), "Upload");
+                taskInfo.TaskUploadFolderPath = Path.Combine(Path.GetDirectoryName(taskInfo.TaskFilePath), "Upload");
             }
-            Directory.CreateDirectory(tjn.TaskUploadFolderPath);
+            Directory.CreateDirectory(taskInfo.TaskUploadFolderPath);
 
             var helper = new AnalysisUploadHelp();
-            Action<object> progress = UploadProgress(tjn.TaskId, p => TaskDAL.UpdateTask(new TaskInfo { TaskId = tjn.TaskId, TaskUploadProgress = p }));
+            Action<object> progress = UploadProgress(taskInfo.TaskId, p => TaskDAL.UpdateTask(new TaskInfo { TaskId = taskInfo.TaskId, TaskUploadProgress = p }));
             helper.UploadProgressEvent += (message, task) => progress(message);
-            return JsonConvert.SerializeObject(RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(tjn)));
+            return JsonConvert.SerializeObject(RunUpload(taskInfo.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(taskInfo)));
         }
 
         /// <summary>
@@ -62,32 +62,32 @@ namespace WinFormTelteBex
         public string UploadFile(string fileJson)
         {
             JObject argument = JObject.Parse(fileJson);
-            TaskInfo tjn = argument.ToObject<TaskInfo>();
+            TaskInfo taskInfo = argument.ToObject<TaskInfo>();
             var helper = new FileManageUploadHelp { IsSingleUpload = (bool?)argument["IsSingleUpload"] ?? false };
             if (!helper.IsSingleUpload)
             {
-                if (string.IsNullOrEmpty(tjn.TaskUploadFolderPath))
+                if (string.IsNullOrEmpty(taskInfo.TaskUploadFolderPath))
                 {
-                    tjn.TaskUploadFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UploadTemp", tjn.TaskId);
+                    taskInfo.TaskUploadFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UploadTemp", taskInfo.TaskId);
                 }
-                Directory.CreateDirectory(tjn.TaskUploadFolderPath);
+                Directory.CreateDirectory(taskInfo.TaskUploadFolderPath);
             }
-            if (string.IsNullOrEmpty(tjn.TaskFileSize) && File.Exists(tjn.TaskFilePath))
+            if (string.IsNullOrEmpty(taskInfo.TaskFileSize) && File.Exists(taskInfo.TaskFilePath))
             {
-                tjn.TaskFileSize = new FileInfo(tjn.TaskFilePath).Length.ToString();
+                taskInfo.TaskFileSize = new FileInfo(taskInfo.TaskFilePath).Length.ToString();
             }
-            tjn.TaskStatus = FileUploading;
-            tjn.TaskUploadProgress = "0";
+            taskInfo.TaskStatus = FileUploading;
+            taskInfo.TaskUploadProgress = "0";
             // 已有记录（再次上传未完成的文件）时改为更新
-            if (!FileManagementDAL.CreateFileManagement(tjn))
+            if (!FileManagementDAL.CreateFileManagement(taskInfo))
             {
-                FileManagementDAL.UpdateFileManagement(tjn);
+                FileManagementDAL.UpdateFileManagement(taskInfo);
             }
 
-            Action<object> progress = UploadProgress(tjn.TaskId, p => FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = tjn.TaskId, TaskUploadProgress = p }));
+            Action<object> progress = UploadProgress(taskInfo.TaskId, p => FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = taskInfo.TaskId, TaskUploadProgress = p }));
             helper.UploadProgressEvent += (message, task) => progress(message);
-            ResultModel result = RunUpload(tjn.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(tjn));
-            FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = tjn.TaskId, TaskStatus = result.ExecutingState == 1 ? FileUploaded : FileStopped });
+            ResultModel result = RunUpload(taskInfo.TaskId, helper.CancelTask, () => helper.ExecuteUploadTask(taskInfo));
+            FileManagementDAL.UpdateFileManagement(new TaskInfo { TaskId = taskInfo.TaskId, TaskStatus = result.ExecutingState == 1 ? FileUploaded : FileStopped });
             return JsonConvert.SerializeObject(result);
         }
 
@@ -96,9 +96,9 @@ namespace WinFormTelteBex
         /// </summary>
         public string CancelUpload(string taskJson)
         {
-            TaskInfo tjn = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
+            TaskInfo taskInfo = JsonConvert.DeserializeObject<TaskInfo>(taskJson);
             Action cancel;
-            if (!runningUploads.TryGetValue(tjn.TaskId ?? string.Empty, out cancel))
+            if (!runningUploads.TryGetValue(taskInfo.TaskId ?? string.Empty, out cancel))
             {
                 return JsonConvert.SerializeObject(new ResultModel { ExecutingState = -1, ResultInfo = "没有正在上传的任务" });
             }
