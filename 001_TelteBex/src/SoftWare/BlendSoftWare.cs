@@ -71,8 +71,8 @@ namespace TelteBex.SoftWare
             {
                 // Version needs at least major.minor, so a bare "2" throws here, and nothing in
                 // this method catches it. Version compares each part as a whole number, so "2.8"
-                // is greater than "2.79", because 8 > 79 fails but the parts are major 2, minor 8
-                // versus minor 79; in fact minor 8 < 79, so 2.8 passes this check.
+                // is major 2, minor 8, which is below minor 79: a 2.8 file is not greater than
+                // "2.79" and passes this check.
                 Version v1 = new Version(version);
                 Version v2 = new Version("2.79");
                 if (v1 > v2)
