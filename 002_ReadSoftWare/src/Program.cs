@@ -11,8 +11,8 @@ namespace ReadSoftWare
     {
         static void Main(string[] args)
         {
-            var strindo = JsonConvert.SerializeObject(RegeditHelp.ReadSoftWareRegedit());
-            System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "softWareJson.json"), strindo);
+            var softWareJson = JsonConvert.SerializeObject(RegeditHelp.ReadSoftWareRegedit());
+            System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "softWareJson.json"), softWareJson);
         }
     }
 }

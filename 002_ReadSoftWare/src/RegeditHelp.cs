@@ -26,7 +26,7 @@ namespace ReadSoftWare
             {
                 List<SoftWareModel> softList = new List<SoftWareModel>();
                 string[] regeditsArr = SoftMayaRegeditPaths.TrimEnd(',').Split(',');
-                RegistryKey CUserKeys = Registry.LocalMachine;
+                RegistryKey localMachine = Registry.LocalMachine;
 
                 foreach (string item in regeditsArr)
                 {
@@ -39,7 +39,7 @@ namespace ReadSoftWare
                     if (name.Contains("3dmax"))
                     {
                         temp.SoftWareType = 1;
-                        var subregKey = CUserKeys.OpenSubKey(regedits[1]);
+                        var subregKey = localMachine.OpenSubKey(regedits[1]);
                         if (subregKey != null)
                         {
                             var nameLst = subregKey.GetSubKeyNames();
@@ -57,7 +57,7 @@ namespace ReadSoftWare
 
                         // Reopened after the loop because the path may now end in the matched
                         // child key.
-                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1]);
+                        RegistryKey subregKeyValue = localMachine.OpenSubKey(regedits[1]);
                         if (subregKeyValue != null)
                         {
                             var installdir = subregKeyValue.GetValue("Installdir");
@@ -82,7 +82,7 @@ namespace ReadSoftWare
                     else
                     {
                         temp.SoftWareType = 0;
-                        RegistryKey subregKeyValue = CUserKeys.OpenSubKey(regedits[1]);
+                        RegistryKey subregKeyValue = localMachine.OpenSubKey(regedits[1]);
                         if (subregKeyValue != null)
                         {
                             var installdir = subregKeyValue.GetValue("MAYA_INSTALL_LOCATION");
@@ -107,7 +107,7 @@ namespace ReadSoftWare
                 //Nuke
 
                 var reg = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                var slisttk = CUserKeys.OpenSubKey(reg);
+                var slisttk = localMachine.OpenSubKey(reg);
                 if (slisttk != null)
                 {
                     var slistKeyname = slisttk.GetSubKeyNames();
@@ -119,7 +119,7 @@ namespace ReadSoftWare
                         if (item.Contains("Nuke "))//筛选package的键
                         {
                             var key = reg + "\\" + item;
-                            var slisttbk = CUserKeys.OpenSubKey(key);//打开注册表项
+                            var slisttbk = localMachine.OpenSubKey(key);//打开注册表项
                             if (slisttbk != null)
                             {
                                 var displayname = slisttbk.GetValue("DisplayName");
@@ -151,7 +151,7 @@ namespace ReadSoftWare
 
                 //houdini
                 var regs = "SOFTWARE\\Side Effects Software";
-                var slisthtk = CUserKeys.OpenSubKey(regs);
+                var slisthtk = localMachine.OpenSubKey(regs);
                 if (slisthtk != null)
                 {
                     var slistKeyname = slisthtk.GetSubKeyNames();
@@ -163,7 +163,7 @@ namespace ReadSoftWare
                         if (item.Contains("Houdini "))//筛选package的键
                         {
                             var key = regs + "\\" + item;
-                            var slisttbk = CUserKeys.OpenSubKey(key);//打开注册表项
+                            var slisttbk = localMachine.OpenSubKey(key);//打开注册表项
                             temp.SoftWareName = item;
                             if (slisttbk != null)
                             {
@@ -187,7 +187,7 @@ namespace ReadSoftWare
 
                 //AE
                 var AERegs = "SOFTWARE\\Adobe\\After Effects";
-                var AEslisthtk = CUserKeys.OpenSubKey(AERegs);
+                var AEslisthtk = localMachine.OpenSubKey(AERegs);
                 if (AEslisthtk != null)
                 {
                     var slistKeyname = AEslisthtk.GetSubKeyNames();

@@ -111,11 +111,11 @@ namespace TelteBex.Base
             Dictionary<string, string> dic = new Dictionary<string, string>();
             try
             {
-                Hashtable lll = JsonConvert.DeserializeObject<Hashtable>(content);
-                foreach (string aa in lll.Keys)
+                Hashtable groups = JsonConvert.DeserializeObject<Hashtable>(content);
+                foreach (string groupName in groups.Keys)
                 {
-                    Hashtable dd = JsonConvert.DeserializeObject<Hashtable>(lll[aa]?.ToString());
-                    foreach (string key in dd.Keys)
+                    Hashtable group = JsonConvert.DeserializeObject<Hashtable>(groups[groupName]?.ToString());
+                    foreach (string key in group.Keys)
                     {
                         // The plugin list from appStr is parsed again for every key of every
                         // group, so its cost grows with the size of content.
@@ -125,7 +125,7 @@ namespace TelteBex.Base
                             dynamic pluginTable = JsonConvert.DeserializeObject<Hashtable>(plugin?.ToString());
                             foreach (string pluginKey in pluginTable.Keys)
                             {
-                                foreach (var item in JsonConvert.DeserializeObject<JArray>(dd[key]?.ToString()))
+                                foreach (var item in JsonConvert.DeserializeObject<JArray>(group[key]?.ToString()))
                                 {
                                     string version = item["version"]?.ToString();
                                     string appVersion = item["appVersion"]?.ToString();
@@ -179,11 +179,11 @@ namespace TelteBex.Base
             {
                 // content is a JSON object whose values are JSON strings. Each one holds an object
                 // that maps names to arrays of entries with version, appVersion and env.
-                Hashtable lll = JsonConvert.DeserializeObject<Hashtable>(content);
-                foreach (string aa in lll.Keys)
+                Hashtable groups = JsonConvert.DeserializeObject<Hashtable>(content);
+                foreach (string groupName in groups.Keys)
                 {
-                    Hashtable dd = JsonConvert.DeserializeObject<Hashtable>(lll[aa]?.ToString());
-                    foreach (string key in dd.Keys)
+                    Hashtable group = JsonConvert.DeserializeObject<Hashtable>(groups[groupName]?.ToString());
+                    foreach (string key in group.Keys)
                     {
                         dynamic plugins = JsonConvert.DeserializeObject<JArray>(app.applications.pluginconfig.ToString());
                         foreach (var plugin in plugins)
@@ -191,7 +191,7 @@ namespace TelteBex.Base
                             dynamic pluginTable = JsonConvert.DeserializeObject<Hashtable>(plugin?.ToString());
                             foreach (string pluginKey in pluginTable.Keys)
                             {
-                                foreach (var item in JsonConvert.DeserializeObject<JArray>(dd[key]?.ToString()))
+                                foreach (var item in JsonConvert.DeserializeObject<JArray>(group[key]?.ToString()))
                                 {
                                     string version = item["version"]?.ToString();
                                     string appVersion = item["appVersion"]?.ToString();

@@ -35,10 +35,10 @@ namespace TelteBex.SoftWare
             string err = string.Empty;
             LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", command), LogType.Info);
             log.Info(string.Format("开始执行硬解析,命令：{0}", command));
-            if (!CmdHelp.ExecuteByCmd(command, ref output, ref err))
+            if (!CmdHelp.ExecuteByCmd(command, ref err, ref output))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", output), LogType.Error);
-                log.Error(string.Format("硬解析执行失败，原因：{0}", output));
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", err), LogType.Error);
+                log.Error(string.Format("硬解析执行失败，原因：{0}", err));
                 mr.ExecutingState = -1;
                 mr.ResultInfo = "硬解析失败";
                 return mr;
@@ -58,15 +58,15 @@ namespace TelteBex.SoftWare
             }
             //4.读取解析的json
             string appstr = File.ReadAllText(analysisFilePath);
-            dynamic odk = JsonConvert.DeserializeObject<dynamic>(appstr);
-            string softWareVersion = odk?.applications?.softwareconfig?.version?.ToString();
+            dynamic appObj = JsonConvert.DeserializeObject<dynamic>(appstr);
+            string softWareVersion = appObj?.applications?.softwareconfig?.version?.ToString();
             if (softWareVersion == null)
             {
                 mr.ExecutingState = -1;
                 mr.ResultInfo = "无法解析出软件版本";
                 return mr;
             }
-            SoftWareModel sftModel = GlobalProperty.SoftWareList.Find(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == 6 && m.SoftWareName.Split('-')[1] == softWareVersion);
+            SoftWareModel sftModel = GlobalProperty.SoftWareList.Find(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.AfterEffects && m.SoftWareName.Split('-')[1] == softWareVersion);
             if (sftModel == null)
             {
                 mr.ExecutingState = -1;

@@ -22,12 +22,12 @@ namespace TelteBex.SoftWare
             result.TaskInfo = taskInfo;
             // The exe path and both task paths are wrapped in quotes so that spaces in them
             // survive the command line.
-            string cmdComand = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "C4Danalize.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
+            string cmdCommand = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "C4Danalize.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
             string error = string.Empty;
             string output = string.Empty;
-            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdComand), LogType.Info);
-            log.Info(string.Format("开始执行硬解析,命令：{0}", cmdComand));
-            if (!CmdHelp.ExecuteByCmd(cmdComand, ref error, ref output))
+            LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdCommand), LogType.Info);
+            log.Info(string.Format("开始执行硬解析,命令：{0}", cmdCommand));
+            if (!CmdHelp.ExecuteByCmd(cmdCommand, ref error, ref output))
             {
                 LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), LogType.Error);
                 log.Error(string.Format("硬解析执行失败，原因：{0}", error));
@@ -35,8 +35,8 @@ namespace TelteBex.SoftWare
                 result.ResultInfo = "硬解析失败";
                 return result;
             }
-            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdComand), LogType.Info);
-            log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdComand));
+            LogHelp.WriteLog(string.Format("硬解析执行成功,返回内容：{0}", cmdCommand), LogType.Info);
+            log.Info(string.Format("硬解析执行成功,返回内容：{0}", cmdCommand));
             string analysis_file = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysis_file))
             {
@@ -190,12 +190,12 @@ namespace TelteBex.SoftWare
                 //组成软解析命令
                 string output = string.Empty;
                 string error = string.Empty;
-                string cmdComand = "\"" + softPath + "\" -nogui \"" + taskInfo.TaskFilePath + "\" 1 \"" + taskInfo.TaskClientSavePath + "\"";
-                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmdComand), LogType.Info);
-                log.Info(string.Format("执行本地脚本命令：{0}", cmdComand));
+                string cmdCommand = "\"" + softPath + "\" -nogui \"" + taskInfo.TaskFilePath + "\" 1 \"" + taskInfo.TaskClientSavePath + "\"";
+                LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", cmdCommand), LogType.Info);
+                log.Info(string.Format("执行本地脚本命令：{0}", cmdCommand));
                 // The return value is ignored. Success of the plugin run is judged later by the
                 // contents of analysis.log, not by the exit status.
-                CmdHelp.ExecuteByCmd(cmdComand, ref error, ref output);
+                CmdHelp.ExecuteByCmd(cmdCommand, ref error, ref output);
                 LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
                 log.Info(string.Format("执行命令返回内容：{0}", output));
                 //复制数据文件到分析结果目录
@@ -247,8 +247,8 @@ namespace TelteBex.SoftWare
             result = ParsingC4dAnalysisJson(taskInfo, taskInfo.TaskFilePath);
             if (result.ExecutingState != 1)
                 return result;
-            string remotePath = Path.Combine(new DirectoryInfo(taskInfo.TaskClientSavePath).Parent.FullName, "Temp");
-            if (!Util.SevenZipHelp.CompressDirectory(remotePath, taskInfo.TaskClientSavePath))
+            string tempPath = Path.Combine(new DirectoryInfo(taskInfo.TaskClientSavePath).Parent.FullName, "Temp");
+            if (!Util.SevenZipHelp.CompressDirectory(tempPath, taskInfo.TaskClientSavePath))
             {
                 result.ExecutingState = -1;
                 result.ResultInfo = "压缩失败";

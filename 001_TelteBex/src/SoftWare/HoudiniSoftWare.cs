@@ -87,7 +87,7 @@ namespace TelteBex.SoftWare
                     List<SoftWareModel> houdiniSofts = GlobalProperty.SoftWareList.FindAll(m =>
                                                              m.IsSoftWarePathExisted == 1
                                                             &&
-                                                            m.SoftWareType == 5
+                                                            m.SoftWareType == (int)SoftWareType.Houdini
                                                             &&
                                                             m.SoftWareName.ToLower().TrimStart("houdini ".ToCharArray()).Substring(0, m.SoftWareName.ToLower().TrimStart("houdini ".ToCharArray()).IndexOf('.', 3)) == softWareVersion   //5是houdini软件
                                                        );
@@ -275,13 +275,13 @@ namespace TelteBex.SoftWare
                 string file = Path.Combine(fileSourcePath, taskInfo.TaskFileName);
                 string taskFileSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SourceData", taskInfo.TaskUser, taskInfo.TaskId, "fileSourcePath.txt");
                 string tempFolder = Path.Combine(Path.GetDirectoryName(taskInfo.TaskClientSavePath), "Temp");
-                string fileTempoFolder = Path.Combine(tempFolder, Path.GetDirectoryName(File.ReadAllText(taskFileSource)).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
-                if (!Directory.Exists(fileTempoFolder))
+                string sceneTempFolder = Path.Combine(tempFolder, Path.GetDirectoryName(File.ReadAllText(taskFileSource)).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
+                if (!Directory.Exists(sceneTempFolder))
                 {
-                    Directory.CreateDirectory(fileTempoFolder);
+                    Directory.CreateDirectory(sceneTempFolder);
                 }
 
-                File.Copy(file, Path.Combine(fileTempoFolder, taskInfo.TaskFileName), true);
+                File.Copy(file, Path.Combine(sceneTempFolder, taskInfo.TaskFileName), true);
                 Hashtable hashTable = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
                 string taskType;
                 foreach (var key in hashTable.Keys)
@@ -300,22 +300,22 @@ namespace TelteBex.SoftWare
                                     string checkResult = jsonObject[i]["checkResult"]?.ToString();
                                     if (checkResult.ToLower().Equals("found"))
                                     {
-                                        string copeFilePath = Path.Combine(jsonObject[i]["path"]?.ToString(), jsonObject[i]["filename"]?.ToString());//file文件路径
-                                        if (!File.Exists(copeFilePath))
+                                        string assetPath = Path.Combine(jsonObject[i]["path"]?.ToString(), jsonObject[i]["filename"]?.ToString());//file文件路径
+                                        if (!File.Exists(assetPath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath), LogType.Error);
-                                            log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath));
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath), LogType.Error);
+                                            log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath));
                                             resultObj.ExecutingState = -1;
-                                            resultObj.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", copeFilePath);
+                                            resultObj.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath);
                                             return resultObj;
                                         }
-                                        string copyfileName = Path.GetFileName(copeFilePath);
-                                        string copyfilePath = Path.Combine(tempFolder, Path.GetDirectoryName(copeFilePath).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
+                                        string copyfileName = Path.GetFileName(assetPath);
+                                        string copyfilePath = Path.Combine(tempFolder, Path.GetDirectoryName(assetPath).Replace(":", "").TrimStart('/', '\\'));//文件原始路径
                                         if (!Directory.Exists(copyfilePath))
                                         {
                                             Directory.CreateDirectory(copyfilePath);
                                         }
-                                        File.Copy(copeFilePath, Path.Combine(copyfilePath, copyfileName), true);
+                                        File.Copy(assetPath, Path.Combine(copyfilePath, copyfileName), true);
                                     }
                                 }
                             }

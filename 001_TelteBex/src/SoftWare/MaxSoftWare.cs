@@ -17,30 +17,30 @@ namespace TelteBex.SoftWare
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
         public override ResultModel ExecuteScenarioAnalysis(TaskInfo taskInfo)
         {
-            ResultModel tjm = new ResultModel();
+            ResultModel result = new ResultModel();
 
-            tjm.TaskInfo = taskInfo;
+            result.TaskInfo = taskInfo;
 
             
 
-            string analysisCommond = $"\"{Path.Combine(GlobalProperty.PyScriptPath, "analize.exe")}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
+            string analysisCommand = $"\"{Path.Combine(GlobalProperty.PyScriptPath, "analize.exe")}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
 
 
             string output = string.Empty;
             string errorinfo = string.Empty;
-            log.Info($"开始执行硬解析,命令：{analysisCommond}");
-            LogHelp.WriteLog($"开始执行硬解析,命令：{analysisCommond}",LogType.Info);
+            log.Info($"开始执行硬解析,命令：{analysisCommand}");
+            LogHelp.WriteLog($"开始执行硬解析,命令：{analysisCommand}",LogType.Info);
 
-            if (!CmdHelp.ExecuteByCmd(analysisCommond, ref output, ref errorinfo))
+            if (!CmdHelp.ExecuteByCmd(analysisCommand, ref errorinfo, ref output))
             {
-                LogHelp.WriteLog( $"硬解析执行失败，原因：{output}",LogType.Error);
-                log.Error($"硬解析执行失败，原因：{output}");
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "硬解析失败";
-                return tjm;
+                LogHelp.WriteLog( $"硬解析执行失败，原因：{errorinfo}",LogType.Error);
+                log.Error($"硬解析执行失败，原因：{errorinfo}");
+                result.ExecutingState = -1;
+                result.ResultInfo = "硬解析失败";
+                return result;
             }
-            LogHelp.WriteLog($"硬解析执行成功,返回内容：{analysisCommond}", LogType.Error);
-            log.Info($"硬解析执行成功,返回内容：{analysisCommond}");
+            LogHelp.WriteLog($"硬解析执行成功,返回内容：{analysisCommand}", LogType.Error);
+            log.Info($"硬解析执行成功,返回内容：{analysisCommand}");
             string applicationsCfgPath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             LogHelp.WriteLog("applicationsCfgPath:" + applicationsCfgPath, LogType.Info);
             log.Info("applicationsCfgPath:" + applicationsCfgPath);
@@ -48,9 +48,9 @@ namespace TelteBex.SoftWare
             {
                 LogHelp.WriteLog($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在", LogType.Info);
                 log.Error($"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在");
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = $"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = $"未能找到硬解析的结果文件，路径{applicationsCfgPath}不存在";
+                return result;
             }
 
             String appStr = File.ReadAllText(applicationsCfgPath);
@@ -62,33 +62,33 @@ namespace TelteBex.SoftWare
             LogHelp.WriteLog("softWareVersion:" + softWareVersion, LogType.Info);
             if (softWareVersion == null)
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "无法解析出软件版本";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = "无法解析出软件版本";
+                return result;
             }
-            var rftyes = GlobalProperty.SoftWareList.FindAll(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.Max && m.SoftWareName.ToLower().TrimStart("3dmax".ToCharArray()) == softWareVersion).ToList();
+            var installs = GlobalProperty.SoftWareList.FindAll(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.Max && m.SoftWareName.ToLower().TrimStart("3dmax".ToCharArray()) == softWareVersion).ToList();
             if (Convert.ToInt32(softWareVersion) < 2012)
             {
-                tjm.ExecutingState = (int)ExecutingState.UnSupport;
-                tjm.ResultInfo = $"我们不支持2012以下版本，当前版本{softWareVersion}";
-                return tjm;
+                result.ExecutingState = (int)ExecutingState.UnSupport;
+                result.ResultInfo = $"我们不支持2012以下版本，当前版本{softWareVersion}";
+                return result;
             }
-            if (rftyes == null || rftyes.Count() < 1)
+            if (installs == null || installs.Count() < 1)
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = $"当前文件为Max{softWareVersion}文件，本地未安装Max{softWareVersion}版本";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = $"当前文件为Max{softWareVersion}文件，本地未安装Max{softWareVersion}版本";
+                return result;
             }
 
-            tjm = ExecuteSoftAnalysisScript(appStr, rftyes[0].SoftWareStartPath, taskInfo);
-            if (tjm.ExecutingState != (int)ExecutingState.Success)
-                return tjm;
+            result = ExecuteSoftAnalysisScript(appStr, installs[0].SoftWareStartPath, taskInfo);
+            if (result.ExecutingState != (int)ExecutingState.Success)
+                return result;
             string analysisFilePath = Path.Combine(taskInfo.TaskClientSavePath, "analysis.log");
             if (!File.Exists(analysisFilePath))
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "没有找到analysis.log文件";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = "没有找到analysis.log文件";
+                return result;
             }
             Encoding enc = Encoding.UTF8;
             if (softWareVersion.Contains("2012"))
@@ -98,16 +98,16 @@ namespace TelteBex.SoftWare
             string analysisResult = File.ReadAllText(analysisFilePath, enc);
             if (string.IsNullOrEmpty(analysisResult))
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return result;
             }
             dynamic actm = JsonConvert.DeserializeObject(analysisResult);
             if (string.IsNullOrEmpty(actm.analysis_log?.ToString()))
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
+                return result;
             }
 
             #region 解析最后的结果正文
@@ -122,15 +122,15 @@ namespace TelteBex.SoftWare
             #endregion
             LogHelp.WriteLog("分析成功", LogType.Info);
             log.Info("分析成功");
-            tjm.ExecutingState = (int)ExecutingState.Success;
-            tjm.ResultContext = JsonConvert.SerializeObject(ajo);
-            tjm.ResultInfo = "分析成功";
-            return tjm;
+            result.ExecutingState = (int)ExecutingState.Success;
+            result.ResultContext = JsonConvert.SerializeObject(ajo);
+            result.ResultInfo = "分析成功";
+            return result;
         }
 
         private ResultModel ExecuteSoftAnalysisScript(string appstr, string softPath,TaskInfo taskInfo)
         {
-            ResultModel tjm = new ResultModel();
+            ResultModel result = new ResultModel();
             dynamic appm = JsonConvert.DeserializeObject(appstr);
             string pluginContentPath = string.Empty;
             try
@@ -140,13 +140,13 @@ namespace TelteBex.SoftWare
                 {
                     LogHelp.WriteLog("脚本解密失败", LogType.Info);
                     log.Info("脚本解密失败");
-                    tjm.ExecutingState = -1;
-                    tjm.ResultInfo = "脚本解密失败";
-                    return tjm;
+                    result.ExecutingState = -1;
+                    result.ResultInfo = "脚本解密失败";
+                    return result;
                 }
                 //拼接执行脚本命令
                 string cmdFile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
-                string cmdCommond = string.Empty;
+                string cmdCommand = string.Empty;
                 StringBuilder sb = new StringBuilder();
                 if (GlobalProperty.GlobalSettings.Plugintype == 1&&!string.IsNullOrEmpty(GlobalProperty.GlobalSettings.PluginContent) && appm.applications.pluginconfig.Count > 0)
                 {
@@ -170,13 +170,13 @@ namespace TelteBex.SoftWare
                     File.WriteAllText(pluginContentPath, sbPluginPath.ToString(), Encoding.GetEncoding("gb2312"));
 
                     sb.AppendLine(GetRemoteScripting(appstr));
-                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
-                    sb.AppendLine(cmdCommond);
+                    cmdCommand = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    sb.AppendLine(cmdCommand);
                 }
                 else
                 {
-                    cmdCommond = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
-                    sb.AppendLine(cmdCommond);
+                    cmdCommand = $"\"{softPath}\" -q -mi -mxs \"loadMaxFile @\\\"{EscapeBatchPath(taskInfo.TaskFilePath)}\\\" quiet:true;global inputdir=@\\\"{EscapeBatchPath(taskInfo.TaskClientSavePath)}\\\";global inputType=@\\\"Client\\\";filein @\\\"{cmdFile}\\\"\"";
+                    sb.AppendLine(cmdCommand);
                 }
                 string analysisScriptPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"maxSoftAnalysisScript.bat");
                 File.WriteAllText(analysisScriptPath, sb.ToString(), Encoding.Default);
@@ -205,23 +205,23 @@ namespace TelteBex.SoftWare
                     File.Delete(cmdFile);
                 }
 
-                tjm.ExecutingState = (int)ExecutingState.Success;
-                tjm.ResultInfo = "软解析成功";
+                result.ExecutingState = (int)ExecutingState.Success;
+                result.ResultInfo = "软解析成功";
 
-                return tjm;
+                return result;
 
             }
             catch (IOException ioex)
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = ioex.Message;
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = ioex.Message;
+                return result;
             }
             catch (Exception ex)
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = ex.Message;
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = ex.Message;
+                return result;
             }
             finally
             {
@@ -265,28 +265,28 @@ namespace TelteBex.SoftWare
         }
         public override ResultModel ExecuteCompress(TaskInfo taskInfo)
         {
-            ResultModel tjm = new ResultModel();
+            ResultModel result = new ResultModel();
             //执行解析分析文件
-            tjm = ParsingMaxAnalysisJson(taskInfo.TaskConfig,taskInfo.TaskFilePath);
-            if (tjm.ExecutingState != (int)ExecutingState.Success)
+            result = ParsingMaxAnalysisJson(taskInfo.TaskConfig,taskInfo.TaskFilePath);
+            if (result.ExecutingState != (int)ExecutingState.Success)
             {
-                return tjm;
+                return result;
             }
             if ((!SevenZipHelp.CompressDirectory(taskInfo.TaskFilePath, taskInfo.TaskClientSavePath)))
             {
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = "压缩失败";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = "压缩失败";
+                return result;
             }
-            tjm.ExecutingState = (int)ExecutingState.Success;
-            tjm.ResultInfo = "压缩成功";
-            return tjm;
+            result.ExecutingState = (int)ExecutingState.Success;
+            result.ResultInfo = "压缩成功";
+            return result;
         }
 
         private ResultModel ParsingMaxAnalysisJson(string analysisstr,string fileSourcePath)
         { 
             
-            ResultModel tjm = new ResultModel();
+            ResultModel result = new ResultModel();
             Dictionary<string, string> fileMap = new Dictionary<string, string>();
             try
             {
@@ -312,9 +312,9 @@ namespace TelteBex.SoftWare
                                     {
                                         LogHelp.WriteLog($"压缩时前解析分析结果时没有找到此路径:{fitemPath}", LogType.Error);
                                         log.Error($"压缩时前解析分析结果时没有找到此路径:{fitemPath}");
-                                        tjm.ExecutingState = -1;
-                                        tjm.ResultInfo = $"压缩时前解析分析结果时没有找到此路径:{fitemPath}";
-                                        return tjm;
+                                        result.ExecutingState = -1;
+                                        result.ResultInfo = $"压缩时前解析分析结果时没有找到此路径:{fitemPath}";
+                                        return result;
                                     }
                                     string fitemKey = Path.GetFileName(fitemPath);
                                     if (!fileMap.ContainsKey(fitemKey))
@@ -335,25 +335,25 @@ namespace TelteBex.SoftWare
                     }
                 }
 
-                tjm.ExecutingState = (int)ExecutingState.Success;
-                tjm.ResultInfo = "解析脚本成功";
-                return tjm;
+                result.ExecutingState = (int)ExecutingState.Success;
+                result.ResultInfo = "解析脚本成功";
+                return result;
             }
             catch (IOException ioex)
             {
                 LogHelp.WriteLog($"解析脚本Copy文件失败：{ioex.Message}",LogType.Error);
                 log.Error($"解析脚本Copy文件失败：{ioex.Message}");
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = ioex.Message;
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = ioex.Message;
+                return result;
             }
             catch (Exception ex)
             {
                 LogHelp.WriteLog($"解析脚本json格式异常：{ex.Message}",LogType.Error);
                 log.Error($"解析脚本json格式异常：{ex.Message}");
-                tjm.ExecutingState = -1;
-                tjm.ResultInfo = $"解析脚本json格式异常：{ex.Message}";
-                return tjm;
+                result.ExecutingState = -1;
+                result.ResultInfo = $"解析脚本json格式异常：{ex.Message}";
+                return result;
             }
         }
     }

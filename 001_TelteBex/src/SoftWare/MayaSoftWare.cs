@@ -27,15 +27,15 @@ namespace TelteBex.SoftWare
             try
             {
                 string cmd = "\"" + Path.Combine(GlobalProperty.PyScriptPath, "getInfo.exe") + "\" \"" + taskInfo.TaskFilePath + "\" \"" + taskInfo.TaskClientSavePath + "\"";
-                string strealt = string.Empty;
-                string strErr = string.Empty;
+                string error = string.Empty;
+                string output = string.Empty;
 
                 LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmd), LogType.Info);
                 log.Info(string.Format("开始执行硬解析,命令：{0}", cmd));
-                if (!CmdHelp.ExecuteByCmd(cmd, ref strealt, ref strErr))
+                if (!CmdHelp.ExecuteByCmd(cmd, ref error, ref output))
                 {
-                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strealt), LogType.Error);
-                    log.Error(string.Format("硬解析执行失败，原因：{0}", strealt));
+                    LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", error), LogType.Error);
+                    log.Error(string.Format("硬解析执行失败，原因：{0}", error));
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = "硬解析失败";
                     return resultm;
@@ -68,7 +68,7 @@ namespace TelteBex.SoftWare
                 // "2018". TrimStart removes characters, not a prefix, so a name like "mayaya2018"
                 // also yields "2018". This list is built before the version check below, so it is
                 // computed even for versions that are then rejected.
-                List<SoftWareModel> softSearchList = GlobalProperty.SoftWareList.FindAll(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == 0 && m.SoftWareName.ToLower().TrimStart("maya".ToCharArray()) == softWareVersion);
+                List<SoftWareModel> softSearchList = GlobalProperty.SoftWareList.FindAll(m => m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.Maya && m.SoftWareName.ToLower().TrimStart("maya".ToCharArray()) == softWareVersion);
 
                 // The version must be numeric here: a non-numeric value such as "2018.5" makes
                 // Convert.ToInt32 throw, which the outer catch turns into ExecutingState -1 with
@@ -109,16 +109,16 @@ namespace TelteBex.SoftWare
                 }
 
                 Encoding encode = Encoding.UTF8;
-                string scriheContext = System.IO.File.ReadAllText(analysisscriptpath, encode);
+                string analysisContent = System.IO.File.ReadAllText(analysisscriptpath, encode);
 
-                if (string.IsNullOrEmpty(scriheContext))
+                if (string.IsNullOrEmpty(analysisContent))
                 {
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = "分析结果为空，可能是插件加载失败导致的";
                     return resultm;
                 }
 
-                dynamic analysisjson = Newtonsoft.Json.JsonConvert.DeserializeObject(scriheContext);
+                dynamic analysisjson = Newtonsoft.Json.JsonConvert.DeserializeObject(analysisContent);
                 // An empty or missing analysis_log is treated as a failed script run even when the
                 // file itself parsed.
                 if (string.IsNullOrEmpty((string)analysisjson.analysis_log?.ToString()))
@@ -183,8 +183,8 @@ namespace TelteBex.SoftWare
                 }
 
                 string scriptfilepath = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
-                string cmdLog = string.Empty;
-                string stdOut = string.Empty;
+                string output = string.Empty;
+                string error = string.Empty;
 
 
                 if (GlobalProperty.GlobalSettings.Plugintype == 1 && (!string.IsNullOrEmpty(GlobalProperty.GlobalSettings.PluginContent)))
@@ -215,14 +215,14 @@ namespace TelteBex.SoftWare
                     LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", content), LogType.Info);
                 }
 
-                if (!CmdHelp.ExecuteByCmd(content, ref stdOut, ref cmdLog))
+                if (!CmdHelp.ExecuteByCmd(content, ref error, ref output))
                 {
                     resultm.ExecutingState = -1;
                     resultm.ResultInfo = "调用cmd执行软解析脚本失败";
                     return resultm;
                 }
-                log.Info(string.Format("执行命令返回内容：{0}", cmdLog));
-                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", cmdLog), LogType.Info);
+                log.Info(string.Format("执行命令返回内容：{0}", output));
+                LogHelp.WriteLog(string.Format("执行命令返回内容：{0}", output), LogType.Info);
 
                 // Records the scene's original full path in
                 // SourceData/<user>/<task>/fileSourcePath.txt; ParsingMayaAnalysisJson reads it

@@ -33,10 +33,10 @@ namespace TelteBex.SoftWare
             string strErr = string.Empty;
             log.Info(string.Format("开始执行硬解析,命令：{0}", cmdline));
             LogHelp.WriteLog(string.Format("开始执行硬解析,命令：{0}", cmdline));
-            if (!CmdHelp.ExecuteByCmd(cmdline, ref strOutput, ref strErr))
+            if (!CmdHelp.ExecuteByCmd(cmdline, ref strErr, ref strOutput))
             {
-                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strOutput), LogType.Error);
-                log.Error(string.Format("硬解析执行失败，原因：{0}", strOutput));
+                LogHelp.WriteLog(string.Format("硬解析执行失败，原因：{0}", strErr), LogType.Error);
+                log.Error(string.Format("硬解析执行失败，原因：{0}", strErr));
                 rmodel.ExecutingState = -1;
                 rmodel.ResultInfo = "硬解析失败";
                 return rmodel;
@@ -65,7 +65,7 @@ namespace TelteBex.SoftWare
             }
             List<SoftWareModel> softWareModels = GlobalProperty.SoftWareList.FindAll(delegate (SoftWareModel m)
             {
-                return m.IsSoftWarePathExisted == 1 && m.SoftWareType == 4 && Convert.ToDouble(m.SoftWareName.Split('v')[0].ToLower().TrimStart("nuke ".ToCharArray())) >= Convert.ToDouble(softWareVersion);
+                return m.IsSoftWarePathExisted == 1 && m.SoftWareType == (int)SoftWareType.Nuke && Convert.ToDouble(m.SoftWareName.Split('v')[0].ToLower().TrimStart("nuke ".ToCharArray())) >= Convert.ToDouble(softWareVersion);
             });
             if (softWareModels == null || softWareModels.Count() < 1)
             {

@@ -194,36 +194,36 @@ namespace TelteBex.SoftWare
 
                 //解析任务配置中的 files 字段，找到文件的原始存放路径
                 Hashtable table = JsonConvert.DeserializeObject<Hashtable>(taskInfo.TaskConfig);
-                foreach (var onekey in table.Keys)
+                foreach (var sectionName in table.Keys)
                 {
-                    Hashtable onejsonkey = JsonConvert.DeserializeObject<Hashtable>(table[onekey].ToString());
-                    if (!onekey.Equals("global"))
+                    Hashtable section = JsonConvert.DeserializeObject<Hashtable>(table[sectionName].ToString());
+                    if (!sectionName.Equals("global"))
                     {
-                        foreach (var oneonejsonkey in onejsonkey.Keys)
+                        foreach (var itemKey in section.Keys)
                         {
-                            if (oneonejsonkey.Equals("files"))
+                            if (itemKey.Equals("files"))
                             {
-                                JArray jarray = JsonConvert.DeserializeObject<JArray>(onejsonkey[oneonejsonkey].ToString());
+                                JArray jarray = JsonConvert.DeserializeObject<JArray>(section[itemKey].ToString());
                                 for (var i = 0; i < jarray.Count(); i++)
                                 {
                                     if ((jarray[i]["checkResult"]?.ToString()).ToLower().Equals("found"))
                                     {
-                                        string SourseFile = Path.Combine(jarray[i]["path"]?.ToString(), jarray[i]["filename"]?.ToString());
-                                        if (!File.Exists(SourseFile))
+                                        string assetPath = Path.Combine(jarray[i]["path"]?.ToString(), jarray[i]["filename"]?.ToString());
+                                        if (!File.Exists(assetPath))
                                         {
-                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile), LogType.Error);
-                                            log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile));
+                                            LogHelp.WriteLog(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath), LogType.Error);
+                                            log.Error(string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath));
                                             resultModel.ExecutingState = -1;
-                                            resultModel.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", SourseFile);
+                                            resultModel.ResultInfo = string.Format("压缩时前解析分析结果时没有找到此路径:{0}", assetPath);
                                             return resultModel;
                                         }
-                                        string DestinationFile = Path.GetFileName(SourseFile);
-                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(SourseFile).Replace(":", "").TrimStart('/', '\\'));
+                                        string DestinationFile = Path.GetFileName(assetPath);
+                                        string DestinationDirectory = Path.Combine(destinationPath, Path.GetDirectoryName(assetPath).Replace(":", "").TrimStart('/', '\\'));
                                         if (!Directory.Exists(DestinationDirectory))
                                         {
                                             Directory.CreateDirectory(DestinationDirectory);
                                         }
-                                        File.Copy(SourseFile, Path.Combine(DestinationDirectory, DestinationFile), true);
+                                        File.Copy(assetPath, Path.Combine(DestinationDirectory, DestinationFile), true);
                                     }
                                 }
                             }

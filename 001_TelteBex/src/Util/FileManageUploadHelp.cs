@@ -247,16 +247,16 @@ namespace TelteBex.Util
                         var _baseAddress = new UriBuilder(url);
                         using (var content = new MultipartFormDataContent())
                         {
-                            string fileNameMeg = string.Empty;
+                            string uploadFileName = string.Empty;
                             if (string.IsNullOrWhiteSpace(taskInfo.TaskServerSavePath))
                             {
-                                fileNameMeg = Path.GetFileName(filePath);
+                                uploadFileName = Path.GetFileName(filePath);
                             }
                             else
                             {
                                 // The server name joins the save path and the local file name. For
                                 // example, save path "/a/b" and file "3~x.zip" give "a/b/3~x.zip".
-                                fileNameMeg = taskInfo.TaskServerSavePath.TrimStart('/').TrimStart('\\') + "/" + Path.GetFileName(filePath);
+                                uploadFileName = taskInfo.TaskServerSavePath.TrimStart('/').TrimStart('\\') + "/" + Path.GetFileName(filePath);
                             }
                             // The opened stream is not wrapped in using, so it lives until the
                             // request content is disposed.
@@ -267,9 +267,9 @@ namespace TelteBex.Util
                                 // an empty save path with TaskFileName "j.zip" gives "/j.zip", and
                                 // backslashes become '/'. Pieces send an empty serverSavePath
                                 // because the merge request carries the path.
-                                string wjlj = ((string.IsNullOrWhiteSpace(taskInfo.TaskServerSavePath) ? "/" : taskInfo.TaskServerSavePath).TrimEnd('/') + "/" + taskInfo.TaskFileName);
-                                StringContent savePath = new StringContent(wjlj.Replace('\\', '/'), Encoding.UTF8);
-                                Trace.WriteLine(wjlj.Replace('\\', '/'));
+                                string serverFilePath = ((string.IsNullOrWhiteSpace(taskInfo.TaskServerSavePath) ? "/" : taskInfo.TaskServerSavePath).TrimEnd('/') + "/" + taskInfo.TaskFileName);
+                                StringContent savePath = new StringContent(serverFilePath.Replace('\\', '/'), Encoding.UTF8);
+                                Trace.WriteLine(serverFilePath.Replace('\\', '/'));
                                 savePath.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"serverSavePath\"");
                                 content.Add(savePath);
                             }
@@ -286,10 +286,10 @@ namespace TelteBex.Util
                             StringContent uploadSavePath = new StringContent(taskInfo.TaskUser, Encoding.UTF8);
                             uploadSavePath.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"userId\"");
                             content.Add(uploadSavePath);
-                            StringContent filename = new StringContent(fileNameMeg, Encoding.UTF8);
+                            StringContent filename = new StringContent(uploadFileName, Encoding.UTF8);
                             filename.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"filename\"");
                             content.Add(filename);
-                            fileContent.Headers.Add("Content-Disposition", "form-data; name=\"file\"; filename=\"" + fileNameMeg + "\"");
+                            fileContent.Headers.Add("Content-Disposition", "form-data; name=\"file\"; filename=\"" + uploadFileName + "\"");
                             content.Add(fileContent, "file", Path.GetFileName(filePath));
                             int executeNum = 0;
                             // Piece file names are expected to start with "index~". The part

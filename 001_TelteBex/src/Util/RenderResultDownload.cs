@@ -137,12 +137,12 @@ namespace TelteBex.Util
 
                             #region 下载1.3.0
 
-                            string finalLocatFilePath = Path.Combine(localFolderPath, renamePath + "_" + taskInfo.TaskId + ".zip");
+                            string finalLocalFilePath = Path.Combine(localFolderPath, renamePath + "_" + taskInfo.TaskId + ".zip");
                             // File.Move throws when the destination exists, so an earlier result
                             // for the same task is deleted first.
-                            if (File.Exists(finalLocatFilePath))
+                            if (File.Exists(finalLocalFilePath))
                             {
-                                File.Delete(finalLocatFilePath);
+                                File.Delete(finalLocalFilePath);
                             }
                             File.Move(_downloadPath, Path.Combine(localFolderPath, renamePath + "_" + taskInfo.TaskId + ".zip"));
                             #endregion
@@ -238,25 +238,25 @@ namespace TelteBex.Util
                         content.Add(renderendwork);
 
                         ////文件名称
-                        var taskNameConten = new StringContent(taskInfo.TaskFileName
+                        var taskNameContent = new StringContent(taskInfo.TaskFileName
                             , Encoding.UTF8);
-                        taskNameConten.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"zipFileFrom\"");
-                        content.Add(taskNameConten);
+                        taskNameContent.Headers.TryAddWithoutValidation("Content-Disposition", "form-data; name=\"zipFileFrom\"");
+                        content.Add(taskNameContent);
 
                         //用户名
-                        var userConten = new StringContent(taskInfo.TaskUser
+                        var userContent = new StringContent(taskInfo.TaskUser
                             , Encoding.UTF8);
-                        userConten.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"userId\"");
-                        content.Add(userConten);
+                        userContent.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"userId\"");
+                        content.Add(userContent);
 
 
                         ////分发服务器下载结果路径
-                        var downloadDistributeConten = new StringContent
+                        var downloadDistributeContent = new StringContent
                             (string.Format("{0}/downSplit", AnalyticParameter(taskInfo.TaskServerSavePath)[1]), Encoding.UTF8);
                         // The target path is the second element returned by AnalyticParameter for
                         // TaskServerSavePath, plus "/downSplit".
-                        downloadDistributeConten.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"zipFileTo\"");
-                        content.Add(downloadDistributeConten);
+                        downloadDistributeContent.Headers.TryAddWithoutValidation("Content-Disposition", " form-data; name=\"zipFileTo\"");
+                        content.Add(downloadDistributeContent);
 
                         //文件块的大小
                         var segmentSizeContent = new StringContent(segmentSize.ToString(), Encoding.UTF8);

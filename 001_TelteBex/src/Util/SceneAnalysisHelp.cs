@@ -21,24 +21,24 @@ namespace TelteBex.Util
         /// </summary>
         public static string ExecuteAnalysisSoftwareVersion(TaskInfo taskInfo, string isMayaOrMax)
         {
-            string jbName = string.Empty;
+            string analyserName = string.Empty;
             string filename = "analysis.log";
             string cmdArgs = string.Empty;
             // . \运行程序
             if (isMayaOrMax == "0")
             {
-                jbName = "getInfo.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
+                analyserName = "getInfo.exe";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, analyserName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
             }
             else if (isMayaOrMax == "1")
             {
-                jbName = "analize.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
+                analyserName = "analize.exe";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, analyserName)}\" \"{taskInfo.TaskFilePath}\" 1 \"{taskInfo.TaskClientSavePath}\"";
             }
             else if (isMayaOrMax == "2")
             {
-                jbName = "blenderH.exe";
-                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, jbName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
+                analyserName = "blenderH.exe";
+                cmdArgs = $"\"{Path.Combine(GlobalProperty.PyScriptPath, analyserName)}\" \"{taskInfo.TaskFilePath}\" \"{taskInfo.TaskClientSavePath}\"";
             }
 
             string result = string.Empty;
@@ -59,9 +59,9 @@ namespace TelteBex.Util
                 return string.Empty;
             }
 
-            string jg = File.ReadAllText(resultPath);
-            log.Info(string.Format("读取硬解析结果{0}", jg));
-            return jg;
+            string analysisResult = File.ReadAllText(resultPath);
+            log.Info(string.Format("读取硬解析结果{0}", analysisResult));
+            return analysisResult;
         }
 
         /// <summary>
@@ -234,9 +234,9 @@ namespace TelteBex.Util
         {
             try
             {
-                string encryScriptFile = Path.Combine(GlobalProperty.ScriptPath, scriptName);
-                string decryScriptFile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
-                AesEncryptHelper.DecryptFile(encryScriptFile, decryScriptFile, "<SCRIPT_DECRYPTION_PASSWORD>");
+                string encryptedScriptFile = Path.Combine(GlobalProperty.ScriptPath, scriptName);
+                string decryptedScriptFile = Path.Combine(GlobalProperty.PyScriptPath, scriptName);
+                AesEncryptHelper.DecryptFile(encryptedScriptFile, decryptedScriptFile, "<SCRIPT_DECRYPTION_PASSWORD>");
                 return true;
             }
             catch (Exception e)

@@ -50,10 +50,10 @@ namespace TelteBex.Util
                     dirSourcePath += @"\*";
                 }
 
-                string sevenZipcExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.exe");
+                string sevenZipExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.exe");
                 // Options: 7z format, recurse subfolders, compression level 5, LZMA2, 10 MB solid
                 // blocks, filters on, multithreading on.
-                string cmd = $"\"{sevenZipcExePath}\" a -t7z \"{zipTargetPath}\"  \"{dirSourcePath}\" -r -mx=5 -m0=LZMA2 -ms=10m -mf=on -mmt=on";
+                string cmd = $"\"{sevenZipExePath}\" a -t7z \"{zipTargetPath}\"  \"{dirSourcePath}\" -r -mx=5 -m0=LZMA2 -ms=10m -mf=on -mmt=on";
 
                 log.Info($"执行的命令：{cmd}");
                 LogHelp.WriteLog($"执行压缩命令：{cmd}");
@@ -105,10 +105,10 @@ namespace TelteBex.Util
                 {
                     return false;
                 }
-                string sevenZipcExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.exe");
+                string sevenZipExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.exe");
                 // -aoa overwrites existing files in the target without prompting, so no
                 // confirmation can block the process.
-                string cmd = $"\"{sevenZipcExePath}\" x \"{zipSourcePath}\"  -o\"{unZipTargetPath}\" -aoa";
+                string cmd = $"\"{sevenZipExePath}\" x \"{zipSourcePath}\"  -o\"{unZipTargetPath}\" -aoa";
                 log.Info($"解压执行的命令:{cmd}");
                 bool result = CmdHelp.ExecuteByCmd(cmd, ref error, ref output);
 
