@@ -194,7 +194,6 @@ namespace TelteBex.SoftWare
                     return mr;
                 }
                 string err = string.Empty;
-                _ = new StringBuilder();
                 string command = "\"" + softPath + "\" -noui -s \"app.open(new File(" + ToScriptString(taskInfo.TaskFilePath) + "));var jsfile = File(" + ToScriptString(scriptPath) + "); var type = 1; var path =" + ToScriptString(taskInfo.TaskClientSavePath) + "; if (jsfile.open('r')) { var jscript = jsfile.read(); jsfile.close(); }; eval(jscript)\"";
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", command), LogType.Info);
                 log.Info(string.Format("执行本地脚本命令：{0}", command));

@@ -153,7 +153,6 @@ namespace TelteBex.SoftWare
                 }
                 String strOutput = string.Empty;
                 string strErr = string.Empty;
-                StringBuilder script = new StringBuilder();
                 strCmd = string.Format("\"{0}\" --nukex -q -b -t  \"{1}\" \"{2}\" {3} \"{4}\"", softPath, scriptfile, taskInfo.TaskFilePath, "1", taskInfo.TaskClientSavePath);
                 log.Info(string.Format("执行本地脚本命令：{0}", strCmd));
                 LogHelp.WriteLog(string.Format("执行本地脚本命令：{0}", strCmd));
